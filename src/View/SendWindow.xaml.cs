@@ -1,0 +1,739 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using System.Timers;
+using System.Windows;
+using Microsoft.Win32;
+using Quaratra.Annotations;
+using Quaratra.Model;
+using Quaratra.Tools;
+using Quaratra.ViewModel;
+using Path = System.IO.Path;
+
+namespace Quaratra.View
+{
+    /// <summary>
+    ///     Логика взаимодействия для SendWindow.xaml
+    /// </summary>
+    public partial class SendWindow : INotifyPropertyChanged
+    {
+        public string SendText;
+        public ContactsDocs Docs;
+        private string _nameContact;
+        private string _surNameContact;
+        private string _patronContact;
+        private string _inn;
+        private string _ogrn;
+        private string _pn;
+        private string _cd;
+        private string _d;
+        private DateTime _dr;
+
+        private string _bik;
+        private string _bankName;
+        private string _corr;
+        private string _acc;
+
+        private string _zipCodeNew;
+        private string _houseFNew;
+        private string _streetFNew;
+        private string _townFNew;
+        private string _regionFNew;
+        private string _zipCodeFNew;
+        private string _houseNew;
+        private string _streetNew;
+        private string _townNew;
+        private string _regionNew;
+
+        private bool _imageInClip;
+        private string _innScan;
+        private string _ogrnScan;
+        private string _pfScan;
+        private string _prScan;
+
+        [NotifyPropertyChangedInvocator]
+        protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        public string NameContact
+        {
+            get => _nameContact;
+            set
+            {
+                _nameContact = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string SurNameContact
+        {
+            get => _surNameContact;
+            set
+            {
+                _surNameContact = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string PatronContact
+        {
+            get => _patronContact;
+            set
+            {
+                _patronContact = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string Inn
+        {
+            get => _inn;
+            set
+            {
+                _inn = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string Ogrn
+        {
+            get => _ogrn;
+            set
+            {
+                _ogrn = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string PassportNumber
+        {
+            get => _pn;
+            set
+            {
+                _pn = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string CodDepartmen
+        {
+            get => _cd;
+            set
+            {
+                _cd = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string Departmen
+        {
+            get => _d;
+            set
+            {
+                _d = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public DateTime DateResieved
+        {
+            get => _dr;
+            set
+            {
+                _dr = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string BikNew
+        {
+            get => _bik;
+            set
+            {
+                _bik = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string BankNameNew
+        {
+            get => _bankName;
+            set
+            {
+                _bankName = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string CorrAccauntNew
+        {
+            get => _corr;
+            set
+            {
+                _corr = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string AccauntNew
+        {
+            get => _acc;
+            set
+            {
+                _acc = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string ZipCodeNew
+        {
+            get => _zipCodeNew;
+            set
+            {
+                _zipCodeNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string RegionNew
+        {
+            get => _regionNew;
+            set
+            {
+                _regionNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string TownNew
+        {
+            get => _townNew;
+            set
+            {
+                _townNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string StreetNew
+        {
+            // An empty or cleared street reads back as "ул.", so the text box never shows blank
+            // and the Checked handler copies "ул." into the fact address. The same holds for the
+            // house getters, which give "д.".
+            get => !_streetNew.IsClear() ? _streetNew : "ул.";
+            set
+            {
+                _streetNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string HouseNew
+        {
+            get => !_houseNew.IsClear() ? _houseNew : "д.";
+            set
+            {
+                _houseNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string ZipCodeFNew
+        {
+            get => _zipCodeFNew;
+            set
+            {
+                _zipCodeFNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string RegionFNew
+        {
+            get => _regionFNew;
+            set
+            {
+                _regionFNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string TownFNew
+        {
+            get => _townFNew;
+            set
+            {
+                _townFNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string StreetFNew
+        {
+            get => !_streetFNew.IsClear() ? _streetFNew : "ул.";
+            set
+            {
+                _streetFNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string HouseFNew
+        {
+            get => !_houseFNew.IsClear() ? _houseFNew : "д.";
+            set
+            {
+                _houseFNew = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string InnScan
+        {
+            get => _innScan;
+            set
+            {
+                _innScan = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string OgrnScan
+        {
+            get => _ogrnScan;
+            set
+            {
+                _ogrnScan = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string PassportFaceScan
+        {
+            get => _pfScan;
+            set
+            {
+                _pfScan = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public string PassportHoseScan
+        {
+            get => _prScan;
+            set
+            {
+                _prScan = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public bool ImageInClip
+        {
+            get => _imageInClip;
+            set
+            {
+                _imageInClip = value;
+                OnPropertyChanged();
+            }
+        }
+
+        public Dictionary<ScanTypes, string> Folders { get; private set; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        public SendWindow(NewContact contact, bool tab = true)
+        {
+            InitializeComponent();
+            DataContext = this;
+            Send.Text = contact.Sending;
+            Docs = contact.IpRequest;
+
+            if (!tab)
+            {
+                Tabs.SelectedIndex = 1;
+            }
+
+            SurNameContact = Docs.Passport.SurName;
+            NameContact = Docs.Passport.Name;
+            PatronContact = Docs.Passport.PatronName;
+            Inn = Docs.Inn;
+            Ogrn = Docs.Ogrn;
+            PassportNumber = Docs.Passport.Number;
+            CodDepartmen = Docs.Passport.CodDepartmet;
+            Departmen = Docs.Passport.Departmet;
+            DateResieved = Docs.Passport.Date;
+
+            InnScan = Docs.InnScan;
+            OgrnScan = Docs.OgrnScan;
+            PassportFaceScan = Docs.PassportFaceScan;
+            PassportHoseScan = Docs.PassportHoseScan;
+
+            BikNew = Docs.Bank.Bik;
+            BankNameNew = Docs.Bank.Name;
+            CorrAccauntNew = Docs.Bank.CorrAccaunt;
+            AccauntNew = Docs.Bank.Accaunt;
+
+            ZipCodeNew = Docs.LegalAddress.ZipCode;
+            RegionNew = Docs.LegalAddress.Region;
+            TownNew = Docs.LegalAddress.Town;
+            StreetNew = Docs.LegalAddress.Street;
+            HouseNew = Docs.LegalAddress.House;
+
+            ZipCodeFNew = Docs.FactAddress.ZipCode;
+            RegionFNew = Docs.FactAddress.Region;
+            TownFNew = Docs.FactAddress.Town;
+            StreetFNew = Docs.FactAddress.Street;
+            HouseFNew = Docs.FactAddress.House;
+            // The fact-address box starts enabled only when the two addresses differ. The next
+            // line sets the check box, and its Checked handler copies the legal address over the
+            // fact one and disables the box, so the comparison here is overridden at open time.
+            FactAddressBox.IsEnabled = !Docs.LegalAddress.Equals(Docs.FactAddress);
+            // Setting IsChecked from code raises Checked, so AddressCheckBox_Checked runs during
+            // construction, after both addresses have been loaded.
+            AddressCheckBox.IsChecked = true;
+
+            Folders = contact.Folders ?? new Dictionary<ScanTypes, string>();
+            // The timer polls the clipboard once a second for the whole life of the window, and
+            // nothing here stops it. Elapsed fires on a thread-pool thread. The value reaches the
+            // "Из буфера" buttons through PropertyChanged on ImageInClip.
+            var clipTimer = new Timer {Interval = 1000, AutoReset = true};
+            clipTimer.Elapsed += delegate { ImageInClip = Functions.CheckClipboard("Bitmap"); };
+            clipTimer.Start();
+        }
+
+        /// <summary>
+        /// SendText is filled only here, so callers that close the window any other way get null.
+        /// </summary>
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+            SendText = Send.Text;
+            Close();
+        }
+
+        private async void LoadClick(object sender, RoutedEventArgs e)
+        {
+            // Each button's Tag is the ScanTypes value as a string: 0 for ИНН, 1 for ОГРН, 2 for
+            // the passport face page and 3 for the registration page. GetFile and SaveScan throw
+            // for any other value.
+            var enumType = (ScanTypes)int.Parse((string)((FrameworkElement)sender).Tag);
+            // The current stored name is handed to the repository as the save target, so a new
+            // scan is saved under the name this document already has. It is null when no scan
+            // exists yet.
+            var lasName = GetFile(enumType);
+            // The last folder used for each scan type is remembered in Folders; the Desktop is
+            // used until one is chosen.
+            string folder = Folders.ContainsKey(enumType)
+                ? Folders[enumType]
+                : Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
+            var file = new OpenFileDialog {Filter = @"Изображения (*.JPG)|*.JPG|Документы PDF (*.pdf)|*.pdf", InitialDirectory = folder};
+            bool? rc = file.ShowDialog();
+            if (rc == true)
+            {
+                // The folder is recorded as soon as a file is picked, even if the viewer is later
+                // cancelled.
+                Folders[enumType] = Path.GetDirectoryName(file.FileName);
+                // The match is case-sensitive, so a file named ".PDF" falls through to the Bitmap
+                // branch.
+                if (file.FileName.EndsWith("pdf"))
+                {
+                    // PDFs skip the viewer and are stored as raw bytes.
+                    lasName = await SavePdf(file.FileName, lasName);
+                    SaveScan(enumType, lasName);
+                }
+                else
+                {
+                    var myImage = new System.Drawing.Bitmap(file.FileName);
+                    var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
+                    // Only the passport face page shows and returns the passport fields. The
+                    // edited values are copied back only when the viewer closes with true.
+                    if (enumType == ScanTypes.PaspFace)
+                    {
+                        fView.ShowPassport = true;
+                        fView.PaspNum = PassportNumber;
+                        fView.PaspCod = CodDepartmen;
+                        fView.PaspWho = Departmen;
+                        fView.PaspDate = DateResieved;
+                        fView.ButtonsView = true;
+                    }
+                    rc = fView.ShowDialog();
+                    // If the viewer is cancelled, nothing is saved and the stored scan name is
+                    // kept.
+                    if (!(rc == true))
+                    {
+                        return;
+                    }
+                    if (enumType == ScanTypes.PaspFace)
+                    {
+                        PassportNumber = fView.PaspNum;
+                        CodDepartmen = fView.PaspCod;
+                        Departmen = fView.PaspWho;
+                        DateResieved = fView.PaspDate;
+                    }
+                    var ph = new PhotoRepository();
+                    // The repository's returned name replaces the stored one. This may differ from
+                    // lasName, for example when lasName was null.
+                    string result = await ph.Save(myImage, lasName);
+                    SaveScan(enumType, result);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This follows the same flow as LoadClick, but the image comes from the clipboard. The
+        /// button is enabled only while the timer has seen a bitmap there.
+        /// </summary>
+        public async void GetImegeFromClipboard(object sender, RoutedEventArgs e)
+        {
+            var enumType = (ScanTypes) int.Parse((string) ((FrameworkElement) sender).Tag);
+            var lasName = GetFile(enumType);
+            var myImage = Functions.GetImageFromClipboard();
+            var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
+            if (enumType == ScanTypes.PaspFace)
+            {
+                fView.ShowPassport = true;
+                fView.PaspNum = PassportNumber;
+                fView.PaspCod = CodDepartmen;
+                fView.PaspWho = Departmen;
+                fView.PaspDate = DateResieved;
+                fView.ButtonsView = true;
+            }
+            bool? rc = fView.ShowDialog();
+            if (!(rc == true))
+            {
+                return;
+            }
+            if (enumType == ScanTypes.PaspFace)
+            {
+                PassportNumber = fView.PaspNum;
+                CodDepartmen = fView.PaspCod;
+                Departmen = fView.PaspWho;
+                DateResieved = fView.PaspDate;
+            }
+            var ph = new PhotoRepository();
+            string result = await ph.Save(myImage, lasName);
+            SaveScan(enumType, result);
+        }
+
+        /// <summary>
+        /// Writes the new stored name into the property matching the scan type, so a later GetFile
+        /// for that type returns it.
+        /// </summary>
+        private void SaveScan(ScanTypes tag, string result)
+        {
+            switch (tag)
+            {
+                case ScanTypes.Inn:
+                    InnScan = result;
+                    break;
+                case ScanTypes.Ogrn:
+                    OgrnScan = result;
+                    break;
+                case ScanTypes.PaspHome:
+                    PassportHoseScan = result;
+                    break;
+                case ScanTypes.PaspFace:
+                    PassportFaceScan = result;
+                    break;
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(tag));
+            }
+        }
+
+        /// <summary>
+        /// The file is read on a pool thread so the dialog stays responsive for large PDFs.
+        /// </summary>
+        private Task<string> SavePdf(string fileName, string scan)
+        {
+            return Task.Run(async () =>
+            {
+                var res = File.ReadAllBytes(fileName);
+                var ph = new PhotoRepository();
+                return await ph.SaveBytes(res, scan);
+            });
+        }
+
+        private async void ScanClick(object sender, RoutedEventArgs e)
+        {
+            var enumType = (ScanTypes) int.Parse((string) ((FrameworkElement) sender).Tag);
+            var lasName = GetFile(enumType);
+            // The scanner call runs on the UI thread before the viewer opens.
+            System.Drawing.Bitmap myImage = Functions.GetScann();
+            var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
+            if (enumType == ScanTypes.PaspFace)
+            {
+                fView.ShowPassport = true;
+                fView.PaspNum = PassportNumber;
+                fView.PaspCod = CodDepartmen;
+                fView.PaspWho = Departmen;
+                fView.PaspDate = DateResieved;
+                fView.ButtonsView = true;
+            }
+            bool? rc = fView.ShowDialog();
+            if (!(rc == true))
+            {
+                return;
+            }
+            if (enumType == ScanTypes.PaspFace)
+            {
+                PassportNumber = fView.PaspNum;
+                CodDepartmen = fView.PaspCod;
+                Departmen = fView.PaspWho;
+                DateResieved = fView.PaspDate;
+            }
+            var ph = new PhotoRepository();
+            string result = await ph.Save(myImage, lasName);
+            SaveScan(enumType, result);
+        }
+
+        /// <summary>
+        /// Fetches the stored bytes by the current scan name. A null result means nothing is stored
+        /// for this item, and the user is told so.
+        /// </summary>
+        private async void ViewClick(object sender, RoutedEventArgs e)
+        {
+            var enumType = (ScanTypes)int.Parse((string)((FrameworkElement)sender).Tag);
+            var file = GetFile(enumType);
+            
+            var phRepo = new PhotoRepository();
+            var image = await phRepo.LoadBytesFromSrver(file);
+            if (image == null)
+            {
+                MessageBox.Show(
+                    "Не найден файл изображения для этого пункта, если Вы уверены, что он должен быть, обратитесь к администратору базы данных",
+                    "Что-то пошло не так...", MessageBoxButton.OK, MessageBoxImage.Hand);
+                return;
+            }
+            try
+            {
+                using (var ms = new MemoryStream(image))
+                {
+                    var fist = new System.Drawing.Bitmap(ms);
+
+                    // Passing false here, while the load paths pass true, opens the viewer for an
+                    // existing scan.
+                    var fView = new ImageViewer(false) { ContentImage = fist, DateCreate = DateTime.Now };
+                    if (enumType == ScanTypes.PaspFace)
+                    {
+                        fView.ShowPassport = true;
+                        fView.PaspNum = PassportNumber;
+                        fView.PaspCod = CodDepartmen;
+                        fView.PaspWho = Departmen;
+                        fView.PaspDate = DateResieved;
+                        fView.ButtonsView = true;
+                    }
+                    bool? rc = fView.ShowDialog();
+                    if (!(rc == true))
+                    {
+                        return;
+                    }
+                    if (enumType == ScanTypes.PaspFace)
+                    {
+                        PassportNumber = fView.PaspNum;
+                        CodDepartmen = fView.PaspCod;
+                        Departmen = fView.PaspWho;
+                        DateResieved = fView.PaspDate;
+                    }
+
+                    // Only a change in pixel area counts as an edit; if the viewer returns an
+                    // image with the same height times width (say 800x600 against 600x800, both
+                    // 480000), nothing is saved. When the area differs, the bytes saved are the
+                    // ones first loaded, not the viewer's image.
+                    if (fist.Height*fist.Width == fView.ContentImage.Height*fView.ContentImage.Width)
+                    {
+                        return;
+                    }
+                    await phRepo.SaveBytes(image, file);
+                }
+            }
+            catch
+            {
+                // Reached when the bytes are not a bitmap, which is how PDF scans get opened. The
+                // temp name is only the current millisecond (0 to 999) plus ".pdf", relative to
+                // the working directory, so the file is deleted only after the external viewer
+                // process exits.
+                string fileTemp = DateTime.Now.Millisecond + ".pdf";
+                File.WriteAllBytes(fileTemp, image);
+                var p = new System.Diagnostics.Process
+                {
+                    StartInfo = {FileName = fileTemp, UseShellExecute = true}
+                };
+                p.Start();
+                // WaitForExit blocks the UI thread until the program the shell started for the PDF
+                // has closed.
+                p.WaitForExit();
+                File.Delete(fileTemp);
+            }
+        }
+
+        /// <summary>
+        /// Maps a scan type to its stored file name. This is the same mapping SaveScan writes, and
+        /// the two must stay in step.
+        /// </summary>
+        private string GetFile(ScanTypes tag)
+        {
+            switch (tag)
+            {
+                case ScanTypes.Inn:
+                    return InnScan;
+                case ScanTypes.Ogrn:
+                    return OgrnScan;
+                case ScanTypes.PaspFace:
+                    return PassportFaceScan;
+                case ScanTypes.PaspHome:
+                    return PassportHoseScan;
+                default:
+                    throw new ArgumentOutOfRangeException(nameof(tag));
+            }
+        }
+
+        /// <summary>
+        /// Copies through the properties, so the defaults "ул." and "д." are carried over when the
+        /// legal street or house is empty. Later edits to the legal address are not mirrored while
+        /// the box stays checked.
+        /// </summary>
+        private void AddressCheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            ZipCodeFNew = ZipCodeNew;
+            RegionFNew = RegionNew;
+            TownFNew = TownNew;
+            StreetFNew = StreetNew;
+            HouseFNew = HouseNew;
+            FactAddressBox.IsEnabled = false;
+        }
+
+        /// <summary>
+        /// Unchecking keeps the copied values and only unlocks the box for editing.
+        /// </summary>
+        private void AddressCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        {
+            FactAddressBox.IsEnabled = true;
+        }
+
+        private void BikBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        {
+            
+        }
+
+        private async void CheckBikButton_Click(object sender, RoutedEventArgs e)
+        {
+            // A null bank leaves every field unchanged. On success the BIK is rewritten with the
+            // returned value, and the account number is left as it was.
+            var bank = await Functions.CheckBick(BikNew);
+            if (bank == null)
+            {
+                return;
+            }
+            BikNew = bank.Bik;
+            BankNameNew = bank.Name;
+            CorrAccauntNew = bank.CorrAccaunt;
+        }
+    }
+}
