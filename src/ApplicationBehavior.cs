@@ -69,11 +69,12 @@ public sealed class DesktopWakeup : IDisposable
 {
     private readonly EventWaitHandle signal;
     private readonly RegisteredWaitHandle registration;
+    private readonly FileSystemWatcher unixWake;
     /// <summary>
     /// The name carries the user's SID, so each user's instance wakes only its own window inside
     /// the session namespace.
     /// </summary>
-    private static string Name { get { return @"Local\QuaratraVPN.Show." + WindowsIdentity.GetCurrent().User.Value; } }
+    private static string Name { get { return @"Local\QuaratraVPN.Show." + LocalStore.CurrentUser().Value; } }
 
     public DesktopWakeup(MainForm form) : this(form, form.RestoreFromTray) { }
     public DesktopWakeup(Form form, Action restore)
@@ -81,7 +82,7 @@ public sealed class DesktopWakeup : IDisposable
         // Full control goes only to the current user and LocalSystem, so other accounts cannot
         // open or signal this event.
         var security = new System.Security.AccessControl.EventWaitHandleSecurity();
-        security.AddAccessRule(new System.Security.AccessControl.EventWaitHandleAccessRule(WindowsIdentity.GetCurrent().User,
+        security.AddAccessRule(new System.Security.AccessControl.EventWaitHandleAccessRule(LocalStore.CurrentUser(),
             System.Security.AccessControl.EventWaitHandleRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
         security.AddAccessRule(new System.Security.AccessControl.EventWaitHandleAccessRule(
             new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.LocalSystemSid, null),
@@ -97,10 +98,21 @@ public sealed class DesktopWakeup : IDisposable
             try { if (!form.IsDisposed && form.IsHandleCreated) form.BeginInvoke(restore); }
             catch (InvalidOperationException) { }
         }, null, -1, false);
+        // Mono on Unix keeps named events inside one process, so there a second launch writes a
+        // file of the event's name instead, and a watcher on it sets the event.
+        if (UnixMutex.Unix)
+        {
+            unixWake = new FileSystemWatcher(Path.GetTempPath(), WakeFile);
+            FileSystemEventHandler wake = delegate { signal.Set(); };
+            unixWake.Created += wake; unixWake.Changed += wake;
+            unixWake.EnableRaisingEvents = true;
+        }
     }
+    private static string WakeFile { get { return Name.Replace('\\', '.'); } }
 
     public static bool ShowExisting()
     {
+        if (UnixMutex.Unix) { File.WriteAllText(Path.Combine(Path.GetTempPath(), WakeFile), DateTime.UtcNow.Ticks.ToString()); return true; }
         // Modify is enough to call Set. Returns false when no instance is running or access is
         // denied, so the caller can start normally.
         try { using (var existing = EventWaitHandle.OpenExisting(Name, System.Security.AccessControl.EventWaitHandleRights.Modify)) return existing.Set(); }
@@ -108,5 +120,5 @@ public sealed class DesktopWakeup : IDisposable
         catch (UnauthorizedAccessException) { return false; }
     }
 
-    public void Dispose() { registration.Unregister(null); signal.Dispose(); }
+    public void Dispose() { registration.Unregister(null); signal.Dispose(); if (unixWake != null) unixWake.Dispose(); }
 }

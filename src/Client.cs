@@ -214,6 +214,8 @@ namespace Quaratra
                     entered = mutex.WaitOne(immediate ? 0 : 10000);
                 }
                 catch (AbandonedMutexException) { entered = true; }
+                // Mono on Unix keeps named mutexes inside one process; there a locked file carries the name.
+                if (entered && UnixMutex.Unix) entered = UnixMutex.Take(mutexName, immediate ? 0 : 10000);
                 if (!entered)
                 {
                     // A silent account check while Quaratra is already running has no useful owner to wake.

@@ -101,6 +101,8 @@ namespace Quaratra {
             try { using(var controller=new ServiceController(ServiceName))
                 return controller.Status; }
             catch(InvalidOperationException) { return null; }
+            // Mono has no service manager to ask, so no tunnel service exists there.
+            catch(NotImplementedException) { return null; }
         }
         public static void RequireDisconnected() {
             // A profile change is refused while connected, while connecting, or when the policy

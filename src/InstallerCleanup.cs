@@ -1,19 +1,48 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Security.Principal;
 using System.Threading;
 
 namespace Quaratra {
+    /// <summary>
+    /// Mono on Unix keeps named mutexes inside one process. There a locked file in the temp folder
+    /// carries the mutex name across processes: Take holds it for the rest of the process, Present
+    /// tells whether another process holds it.
+    /// </summary>
+    internal static class UnixMutex {
+        internal static bool Unix { get { return Environment.OSVersion.Platform == PlatformID.Unix; } }
+        static readonly List<FileStream> held = new List<FileStream>();
+        static FileStream Open(string name) {
+            return new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '.') + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+        }
+        internal static bool Take(string name, int timeout) {
+            var file = Open(name);
+            for (var clock = Stopwatch.StartNew(); ; Thread.Sleep(100)) {
+                try { file.Lock(0, 1); lock (held) held.Add(file); return true; }
+                catch (IOException) { if (clock.ElapsedMilliseconds >= timeout) { file.Dispose(); return false; } }
+            }
+        }
+        internal static bool Present(string name) {
+            using (var file = Open(name)) {
+                try { file.Lock(0, 1); file.Unlock(0, 1); return false; } catch (IOException) { return true; }
+            }
+        }
+    }
+
     public static class InstallerCleanup {
         /// <summary>
         /// Machine-wide presence mutex; the per-user name below also catches an instance running
         /// under the current account only.
         /// </summary>
         public const string PresenceName = @"Global\QuaratraVPN.Desktop.Running";
-        public static string UserMutexName { get { return @"Local\QuaratraVPN." + WindowsIdentity.GetCurrent().User.Value; } }
+        public static string UserMutexName { get { return @"Local\QuaratraVPN." + LocalStore.CurrentUser().Value; } }
         public static bool AppRunning() { return MutexPresent(PresenceName) || MutexPresent(UserMutexName); }
         public static bool MutexPresent(string name) {
             // Access denied still means the mutex exists, so an unreadable mutex counts as a
             // running app.
+            if (UnixMutex.Unix) return UnixMutex.Present(name);
             try { using (Mutex.OpenExisting(name)) return true; }
             catch (WaitHandleCannotBeOpenedException) { return false; }
             catch (UnauthorizedAccessException) { return true; }

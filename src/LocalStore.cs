@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -168,7 +169,7 @@ namespace Quaratra
                 WellKnownSidType.BuiltinAdministratorsSid, null));
             // With administratorsOnly set, even the current user loses access to the folder.
             if (!administratorsOnly)
-                identities.Add(WindowsIdentity.GetCurrent().User);
+                identities.Add(CurrentUser());
             foreach (var identity in identities) {
                 security.AddAccessRule(new FileSystemAccessRule(identity,
                     FileSystemRights.FullControl, inheritance,
@@ -177,7 +178,19 @@ namespace Quaratra
             // A new folder gets the ACL atomically at creation. An existing one has its ACL
             // replaced.
             if (!Directory.Exists(path)) Directory.CreateDirectory(path, security);
-            else Directory.SetAccessControl(path, security);
+            // Mono on Unix keeps no Windows ACLs, so there the existing folder keeps its mode.
+            else try { Directory.SetAccessControl(path, security); } catch (PlatformNotSupportedException) { }
+        }
+
+        [DllImport("libc")] private static extern uint getuid();
+        /// <summary>
+        /// The current user's SID. Mono on Unix has no Windows SID for the user, so there the uid
+        /// stands in under the Unix-user authority S-1-22-1.
+        /// </summary>
+        public static SecurityIdentifier CurrentUser()
+        {
+            try { return WindowsIdentity.GetCurrent().User; }
+            catch (NotImplementedException) { return new SecurityIdentifier("S-1-22-1-" + getuid()); }
         }
     }
 }

@@ -1,0 +1,6 @@
+namespace Quaratra
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
