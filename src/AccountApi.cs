@@ -78,7 +78,7 @@ namespace Quaratra {
     }
     public static bool OwnsDevice(IDictionary<string, object> response, DeviceProfile profile) {
       // Device lists are trusted only for profiles bound to this exact server address.
-      if (profile == null || profile.ServerUrl != "https://server.quaratra.example") return false;
+      if (profile == null || profile.ServerUrl != "https://" + XrayTunnel.Host) return false;
       object devices;
       if (!response.TryGetValue("devices", out devices)) return false;
       System.Collections.IEnumerable list = devices as System.Collections.IEnumerable;

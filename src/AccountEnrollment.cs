@@ -7,6 +7,9 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace Quaratra {
+    /// <summary>Body of POST account/access-code; the reply carries accessCode.</summary>
+    public sealed class AccessCodeRequest { }
+
     public static class AccountEnrollment {
         public static Task<DeviceProfile> Activate(AuthenticatedAccount account, Func<bool> canChange) {
             return Activate(
@@ -20,7 +23,7 @@ namespace Quaratra {
                     return AccountApi.Request("access-code", "POST", new AccessCodeRequest(), token);
                 },
                 delegate(string code, string identity) {
-                    return Api.Activate("https://vpn.example", code, identity);
+                    return Api.Activate("https://" + XrayTunnel.Host, code, identity);
                 },
                 LocalAccountData.ClearIdentity);
         }

@@ -1,5 +1,6 @@
 using System; using System.Drawing; using System.Windows.Forms; using System.Net.Http; using System.Net.Http.Headers; using System.Collections.Generic; using System.Linq; using System.Text; using System.Threading; using System.Threading.Tasks; using System.IO;
 namespace Quaratra { public sealed partial class AccountForm : Form {
+#if STALE_COPY
 /// <summary>
 /// A fully active engine closes the window right after refresh, and no account view is shown.
 /// </summary>
@@ -8,6 +9,7 @@ async Task LoadSummary(){ try{ var authenticated=await AccountApi.Authenticate(s
 /// The previous config is kept when the server sends no config JSON.
 /// </summary>
 async Task ApplySummary(AuthenticatedAccount refreshed){ session=refreshed.Session; summary=refreshed.Summary; if(!string.IsNullOrEmpty(refreshed.ConfigJson))config=AccountFeatures.ParseConfig(refreshed.ConfigJson); }
+#endif
 bool PaymentsEnabled{get{return AccountFeatures.PaymentMethods(config).Count>0;}}
 /// <summary>
 /// With no local device profile, the account is treated as the current one, so the "other access"
@@ -23,16 +25,22 @@ void ShowAccount(){ if(embedded){ShowSubscription();return;}
  Reset(); Label(session.Email,0,30); Label(SubscriptionText(),40,60); int y=108;
  if(!IsCurrentAccount){ Label("На этом ПК сохранён другой доступ. Покупка для аккаунта не заменит его автоматически.",y,45); y+=51; }
  Button("Подключить новое устройство",y,true,ShowAddDevice); y+=50;
- Button("Продлить подписку",y,false,async()=>{ await LoadCheckoutConfig(); ShowPlans();}); y+=50;
- Button("Добавить места для устройств",y,false,async()=>{ await LoadCheckoutConfig(); ShowDeviceUpgrades();}); y+=50;
- Button("Мои устройства",y,false,async()=>{ await LoadCheckoutConfig(); ShowDevices();}); y+=50;
+ Button("Продлить подписку",y,false,()=>ChangeDevicesClick(null,EventArgs.Empty)); y+=50;
+ Button("Добавить места для устройств",y,false,OnUpgrade); y+=50;
+ Button("Мои устройства",y,false,RefreshDevices); y+=50;
  Button("Написать в поддержку",y,false,()=>{using(var support=new SupportForm(session,preview,false))support.ShowDialog(this);}); y+=50;
- Button("Обновить данные",y,false,async()=>{ await LoadCheckoutConfig(); ShowAccount();}); y+=50;
+ Button("Обновить данные",y,false,RefreshAccount); y+=50;
+#if STALE_COPY
  Button("Выйти из аккаунта",y,false,async()=>{ try{ if(!busy){ await LogOut(); return; } if(!preview&&AccountSessionStore.Load()==null)new LauncherOptions{AccountEmail=""}.Save(); Close(); }catch(Exception ex){ message.Text=ex.Message; } });
+#else
+ Button("Выйти из аккаунта",y,false,async()=>{ try{ if(!busy){ await LogOut(); return; } Close(); }catch(Exception ex){ message.Text=ex.Message; } });
+#endif
 }
-void ShowSubscription(){ Heading("subscription","Ваша подписка","Срок доступа и места для устройств — в одном разделе."); Reset(); var card=new RoundedCard{Location=Point.Empty,Size=new Size(ContentWidth,150)}; card.Controls.Add(MainForm.Label(session==null?"ПОТОК · ВАШ ДОСТУП":session.Email,22,18,ContentWidth-44,25,10,Theme.Accent,FontStyle.Bold)); card.Controls.Add(MainForm.Label(SubscriptionText(),22,54,ContentWidth-44,72,15,Color.White,FontStyle.Bold)); content.Controls.Add(card); Label("ПРОДЛЕНИЕ",174,25); Label("Добавьте месяцы к действующему сроку. Все оплаченные дни сохранятся.",205,43); Button("Продлить подписку",252,true,()=>{ShowPlans();message.Text="Выберите срок и перейдите к оплате.";}); Label("БОЛЬШЕ УСТРОЙСТВ",324,25); Label("Увеличьте число мест с доплатой только за оставшийся срок.",356,43); Button("Добавить места для устройств",401,false,async()=>{ await LoadCheckoutConfig(); ShowDeviceUpgrades(); message.Text="Выберите число мест."; }); }
-void ShowProfileSettings(){ Heading("settings","Ваш аккаунт","Данные аккаунта и безопасный выход."); Reset(); var email=Label(session==null?"":session.Email,5,38); email.Font=new Font("Segoe UI",16f,FontStyle.Bold); email.ForeColor=Color.White; Label(SubscriptionText(),62,68); Label("При выходе Поток отключит VPN и удалит данные этого аккаунта с компьютера.",168,65); Button("Выйти из аккаунта",249,false,async()=>{ try{ if(!busy){ await LogOut(); return; } Close(); }catch(Exception ex){ message.Text=ex.Message; } }); Button("Назад к настройкам",312,false,()=>{ if(yf!=null)yf("settings"); else ShowAccount(); }); }
-void ShowAddDevice(){ Heading("devices","Добавить устройство","Один аккаунт — на всех ваших устройствах."); Reset(); Label("ДОБАВИТЬ УСТРОЙСТВО",0,25); Label(SubscriptionText(),34,58); Label("На другом ПК или Android установите Поток и войдите в этот же аккаунт. Устройство автоматически займёт свободное место подписки.",102,65); Button(current==null?"Активировать этот компьютер":"Проверить доступ компьютера",180,true,async()=>{
+void ShowSubscription(){ Heading("subscription","Ваша подписка","Срок доступа и места для устройств — в одном разделе."); Reset(); var card=new RoundedCard{Location=Point.Empty,Size=new Size(ContentWidth,150)}; card.Controls.Add(MainForm.Label(session==null?"ПОТОК · ВАШ ДОСТУП":session.Email,22,18,ContentWidth-44,25,10,Theme.Accent,FontStyle.Bold)); card.Controls.Add(MainForm.Label(SubscriptionText(),22,54,ContentWidth-44,72,15,Color.White,FontStyle.Bold)); content.Controls.Add(card); Label("ПРОДЛЕНИЕ",174,25); Label("Добавьте месяцы к действующему сроку. Все оплаченные дни сохранятся.",205,43); Button("Продлить подписку",252,true,()=>ChangeDevicesClick(null,EventArgs.Empty)); Label("БОЛЬШЕ УСТРОЙСТВ",324,25); Label("Увеличьте число мест с доплатой только за оставшийся срок.",356,43); Button("Добавить места для устройств",401,false,OnUpgrade); }
+void ShowProfileSettings(){ Heading("settings","Ваш аккаунт","Данные аккаунта и безопасный выход."); Reset(); var email=Label(session==null?"":session.Email,5,38); email.Font=new Font("Segoe UI",16f,FontStyle.Bold); email.ForeColor=Color.White; Label(SubscriptionText(),62,68); Label("При выходе Поток отключит VPN и удалит данные этого аккаунта с компьютера.",168,65); Button("Выйти из аккаунта",249,false,async()=>{ try{ if(!busy){ await LogOut(); return; } Close(); }catch(Exception ex){ message.Text=ex.Message; } }); Button("Назад к настройкам",312,false,()=>{ if(NavigateRequested!=null)NavigateRequested("settings"); else ShowAccount(); }); }
+void ShowAddDevice(){ Heading("devices","Добавить устройство","Один аккаунт — на всех ваших устройствах."); Reset(); Label("ДОБАВИТЬ УСТРОЙСТВО",0,25); Label(SubscriptionText(),34,58); Label("На другом ПК или Android установите Поток и войдите в этот же аккаунт. Устройство автоматически займёт свободное место подписки.",102,65);
+#if STALE_COPY
+ Button(current==null?"Активировать этот компьютер":"Проверить доступ компьютера",180,true,async()=>{
  // The imported profile becomes current before the refresh. If the refresh fails, the file stays
  // in use and only the message reports the failure.
  if(current==null){ var imported=ImportForm.Show(this,preview); if(imported!=null){ current=imported; try{ var refreshed=await AccountApi.Authenticate(session,AccountApi.Device(current),true); await ApplySummary(refreshed); }catch(Exception ex){ message.Text="Файл добавлен, но данные аккаунта пока не обновились. "+ex.Message; return; } } if(current==null)return; } message.Text=current==null?"Обновляю доступ устройства...":"Проверяю доступ компьютера...";
@@ -40,11 +48,20 @@ void ShowAddDevice(){ Heading("devices","Добавить устройство",
  try{ var refreshed=await AccountApi.Authenticate(session,AccountApi.Device(current),true); await ApplySummary(refreshed); if(AccountApi.OwnsDevice(summary,current)){ try{ config=await AccountApi.FetchClientConfigVerified(AccountApi.CheckoutHost,await Engine.ConfigAsync()); }catch{} ShowSupportedDeviceSetup(true); }else{ message.Text="Добавлен другой компьютер. Данные других устройств не были перезаписаны."; ShowAccount(); } }
  catch(Exception ex){ message.Text="Не удалось обновить устройство. "+ex.Message; }
 });
-Button("Увеличить число устройств",235,false,async()=>{ await LoadCheckoutConfig(); ShowDeviceUpgrades(); }); Button("Назад",290,false,()=>{ShowAccount();message.Text="";}); }
+#else
+ Button(current==null?"Активировать этот компьютер":"Проверить доступ компьютера",180,true,OnAdd);
+#endif
+Button("Увеличить число устройств",235,false,OnUpgrade); Button("Назад",290,false,()=>{ShowAccount();message.Text="";}); }
 /// <summary>
 /// Revoked devices are hidden, and "free seats" comes from the summary, not from this list.
 /// </summary>
-void ShowDevices(){ Heading("devices","Ваши устройства","Управляйте подключениями и свободными местами."); Reset(); Label("МОИ УСТРОЙСТВА",0,25); Label(SubscriptionText(),34,62); Button("Добавить устройство",108,true,ShowAddDevice); int y=167; var devices=AccountFeatures.Items(summary,"devices").Where(d=>!AccountApi.Flag(d,"revoked")).ToList(); if(devices.Count==0){Label("Устройств пока нет.",y,35);y+=45;} foreach(var d in devices){ var id=AccountApi.Text(d,"id"); var n=AccountApi.Text(d,"name"); var own=current!=null&&id==current.DeviceId; Label((n==""?"Устройство":n)+(own?" · этот компьютер":""),y,25); y+=29; Label(AccountApi.Text(d,"platform")+" · добавлено "+AccountFeatures.Expiry(AccountApi.Text(d,"createdAt")),y,25); y+=30; Button("Отключить устройство",y,false,async()=>{ if(own){message.Text="Сначала остановите доступ этого компьютера.";return;} busy=true; try{ var refreshed=await AccountApi.RevokeDevice(session,id); await ApplySummary(refreshed); ShowDevices(); message.Text="Устройство отключено."; }catch(Exception ex){message.Text=ex.Message;}finally{busy=false;} }); y+=62; } Button("Назад",y,false,()=>{ShowAccount();message.Text="";}); }
+void ShowDevices(){ Heading("devices","Ваши устройства","Управляйте подключениями и свободными местами."); Reset(); Label("МОИ УСТРОЙСТВА",0,25); Label(SubscriptionText(),34,62); Button("Добавить устройство",108,true,ShowAddDevice); int y=167; var devices=AccountFeatures.Items(summary,"devices").Where(d=>!AccountApi.Flag(d,"revoked")).ToList(); if(devices.Count==0){Label("Устройств пока нет.",y,35);y+=45;} foreach(var d in devices){ var id=AccountApi.Text(d,"id"); var n=AccountApi.Text(d,"name"); var own=current!=null&&id==current.DeviceId; Label((n==""?"Устройство":n)+(own?" · этот компьютер":""),y,25); y+=29; Label(AccountApi.Text(d,"platform")+" · добавлено "+AccountFeatures.Expiry(AccountApi.Text(d,"createdAt")),y,25); y+=30;
+#if STALE_COPY
+ Button("Отключить устройство",y,false,async()=>{ if(own){message.Text="Сначала остановите доступ этого компьютера.";return;} busy=true; try{ var refreshed=await AccountApi.RevokeDevice(session,id); await ApplySummary(refreshed); ShowDevices(); message.Text="Устройство отключено."; }catch(Exception ex){message.Text=ex.Message;}finally{busy=false;} });
+#else
+ Button("Отключить устройство",y,false,()=>RemoveDevice(id,n,own));
+#endif
+ y+=62; } Button("Назад",y,false,()=>{ShowAccount();message.Text="";}); }
 void ShowPlans(){ Heading("subscription","Продлить подписку","Оплата СБП или картой · продление автоматически."); Reset();
  Label("ПРОДЛИТЬ ПОДПИСКУ",0,25); var policy=AccountFeatures.PurchasePolicy(summary); var plans=AccountFeatures.RenewalPlans(config,summary);
  if(plans.Count==0){ Label("Подходящих тарифов пока нет. Напишите в поддержку — ваш текущий доступ сохранён.",44,75); Button("Назад",140,false,()=>ShowAccount()); return; }
@@ -52,6 +69,7 @@ void ShowPlans(){ Heading("subscription","Продлить подписку","О
  Label(policy.RenewalDevicesOnly?"Устройства сохранятся":"Общее количество устройств · минимум "+policy.MinimumDevices,112,25); var devicesBox=Choice(142); var price=Label("",198,58); price.Font=new Font("Segoe UI",15f,FontStyle.Bold);price.ForeColor=Color.White;
  Label("Новый срок добавится к оставшемуся. Количество устройств уменьшить нельзя. Для дополнительных мест используйте «Добавить места для устройств».",265,72);
  if(!IsCurrentAccount){Label("Оплата продлит аккаунт. Отдельный доступ этого ПК останется прежним.",346,48);}
+#if STALE_COPY
  Action selectDevices=delegate{
    // Device options are rebuilt for each duration, sorted by device count, so that index 0 is
    // always the smallest plan for that term.
@@ -61,33 +79,58 @@ void ShowPlans(){ Heading("subscription","Продлить подписку","О
    // options of 1, 3 and 5 devices and a minimum of 2, it selects 3; with a minimum of 6, it
    // selects 5.
    devicesBox.SelectedItem=policy.RenewalDevicesOnly?devicesBox.Items[0]:options.FirstOrDefault(p=>p.Devices==policy.RenewalDevices)??options[0]; if(!policy.RenewalDevicesOnly)devicesBox.SelectedItem=options.FirstOrDefault(p=>p.Devices>=policy.MinimumDevices)??options[options.Count-1]; };
+#else
+ var picker=new PlanPicker{plans=plans,months=durations,devices=devicesBox,price=price,form=this}; picker.selectDevices=picker.FillDevices;
+#endif
+#if STALE_COPY
  durations.SelectedIndexChanged+=(s,e)=>selectDevices(); devicesBox.SelectedIndexChanged+=(s,e)=>{ var p=devicesBox.SelectedItem as AccountPlan; if(p!=null)price.Text=AccountFeatures.RubText(p.PriceMinor); };
+#else
+ durations.SelectedIndexChanged+=picker.MonthsChanged; devicesBox.SelectedIndexChanged+=picker.DevicesChanged;
+#endif
  // Both handlers are attached before this assignment, so setting the duration fills the device
  // list and the price at once. If the policy's month count is not offered, the first duration is
  // used.
  durations.SelectedItem=durations.Items.Contains(policy.RenewalMonths)?policy.RenewalMonths:durations.Items[0]; devicesBox.Enabled=!policy.RenewalDevicesOnly;
+#if STALE_COPY
  Button(PaymentsEnabled?"Продлить — выбрать оплату":"Оплата временно недоступна",IsCurrentAccount?348:402,true,async delegate{ var plan=devicesBox.SelectedItem as AccountPlan; if(plan==null){message.Text="Тарифы загружаются.";return;} busy=true; message.Text="Готовлю продление...";
   // A fresh key is made on every click, and the same key and idempotency string go to both the
   // recovery call and the create call. An unfinished renewal for this request is picked up first,
   // so a repeated click should not open a second order.
   try{var a=AccountApi.CheckoutHost; string key=Guid.NewGuid().ToString("N"),feature="account-renewal",planId=plan.Id,idem="account-renewal-"+key; var quote=await AccountApi.Quote(session,a,feature,planId,null); var requestText=AccountFeatures.QuoteJson(feature,planId,null); await AccountApi.RecoverRenewalOrder(session,a,feature,requestText,quote.ExpectedAmountMinor,key,idem); var response=await AccountApi.CreateVerified(session,a,feature,planId,null,quote.ExpectedAmountMinor,key,idem); var order=AccountFeatures.Map(response,"order")??response; var id=AccountFeatures.Text(order,"id"); if(id.Length==0)throw new Exception("Продление не создано."); message.Text="";await PayOrder(id);}catch(Exception ex){message.Text=ex.Message+" Доступ не изменён.";}finally{busy=false;}});
+#else
+ Button(PaymentsEnabled?"Продлить — выбрать оплату":"Оплата временно недоступна",IsCurrentAccount?348:402,true,picker.Buy);
+#endif
  Button("Назад",IsCurrentAccount?403:458,false,()=>{ShowAccount();message.Text="";});
 }
 void ShowDeviceUpgrades(){ Heading("subscription","Больше устройств","Добавьте места, сохранив дату окончания подписки."); Reset(); Label(session==null?"ДОБАВИТЬ УСТРОЙСТВА":session.Email,0,25); Label(SubscriptionText(),35,62);
  var policy=AccountFeatures.PurchasePolicy(summary); var upgrades=policy.Upgrades; if(upgrades.Count==0){var subscription=AccountApi.Map(summary,"subscription");var needsPlan=subscription==null||!AccountApi.Flag(subscription,"active")||AccountApi.Flag(subscription,"trial");Label(needsPlan?"Сначала выберите или продлите платный тариф. Можно сохранить число устройств или выбрать больше.":"Сейчас нет предложений для увеличения числа устройств. Напишите в поддержку.",112,78);if(needsPlan)Button("Выбрать срок и устройства",210,true,()=>ShowPlans());Button("Назад",needsPlan?265:210,false,()=>{ShowAccount();message.Text="";});return;}
- Label("Сколько мест добавить",111,25); var devices=Choice(143); foreach(var upgrade in upgrades)devices.Items.Add(upgrade); var price=Label("",200,58);price.Font=new Font("Segoe UI",15f,FontStyle.Bold);price.ForeColor=Color.White; var terms=Label("",266,96);
+ Label("Сколько мест добавить",111,25); var devices=Choice(143); foreach(var upgrade in upgrades)devices.Items.Add(upgrade); var price=Label("",200,58);price.Font=new Font("Segoe UI",15f,FontStyle.Bold);price.ForeColor=Color.White; var terms=Label("",266,96); upgradePicker=new UpgradePicker{devices=devices,price=price,terms=terms,form=this};
+#if STALE_COPY
  devices.SelectedIndexChanged+=delegate{var upgrade=devices.SelectedItem as AccountDeviceUpgrade; if(upgrade==null)return; price.Text=AccountFeatures.RubText(upgrade.PriceMinor); terms.Text="+"+upgrade.AdditionalDevices+" · "+(upgrade.CapacityToDate==null?"до конца срока":"до "+AccountFeatures.Expiry(upgrade.CapacityToDate));};devices.SelectedIndex=0;
+#else
+ devices.SelectedIndexChanged+=upgradePicker.DevicesChanged;devices.SelectedIndex=0;
+#endif
+#if STALE_COPY
  Button(PaymentsEnabled?"Добавить — выбрать оплату":"Оплата временно недоступна",372,true,async delegate{var upgrade=devices.SelectedItem as AccountDeviceUpgrade; if(upgrade==null){message.Text="Предложение загружается.";return;} busy=true;message.Text="Готовлю увеличение числа устройств...";
   // The access transition is checked before any checkout request, so an invalid running state
   // throws here and no quote or order is made.
   try{AccessReconciler.AssertTransition(Engine.ClaimedAccess(),AccountApi.OwnsDevice(summary,current)&&Engine.Status().Running);var a=AccountApi.CheckoutHost;string key=Guid.NewGuid().ToString("N");var feature="account-device-upgrade";var requestText=AccountFeatures.UpgradeQuoteJson(feature,upgrade.AdditionalDevices,key);var quote=await AccountApi.Quote(session,a,feature,null,null,upgrade.AdditionalDevices); await AccountApi.RecoverRenewalOrder(session,a,feature,requestText,quote.ExpectedAmountMinor,key,"device-upgrade-"+key);var response=await AccountApi.CreateVerified(session,a,feature,null,null,quote.ExpectedAmountMinor,key,"device-upgrade-"+key,upgrade.AdditionalDevices);var order=AccountFeatures.Map(response,"order")??response;var id=AccountFeatures.Text(order,"id");if(id.Length==0)throw new Exception("Создание назначения оплаты не подтверждено.");message.Text="";await PayOrder(id);}catch(Exception ex){message.Text="Увеличение не завершено. "+ex.Message;}finally{busy=false;}});
+#else
+ Button(PaymentsEnabled?"Добавить — выбрать оплату":"Оплата временно недоступна",372,true,()=>MorePlaces(null,EventArgs.Empty));
+#endif
+#if STALE_COPY
  Button("Обновить расчёт",427,false,async()=>{try{busy=true;message.Text="Прочитано в "+DateTime.Now.ToString("HH:mm")+".";}catch(Exception ex){message.Text="Данные ещё не обновлены. "+ex.Message;}finally{busy=false;}});
+#else
+ Button("Обновить расчёт",427,false,()=>RefreshPrices(null,EventArgs.Empty));
+#endif
  Button("Назад",482,false,()=>{ShowAccount();message.Text="";});
 }
+#if STALE_COPY
 async Task PayOrder(string id){ if(busy)return;
  busy=true; message.Text=preview?"Открываю способы оплаты...":"Проверяю оплату, обновляю доступ и подключаю VPN...";
  try{ string status=await AccountApi.PollOrderAsync(session,AccountApi.CheckoutHost,id,CancellationToken.None); AuthenticatedAccount refreshed=await AccountApi.Authenticate(session,current==null?"":AccountApi.Device(current),true); await ApplySummary(refreshed); ShowAccount(); message.Text="Доступ обновлён.";}catch(Exception ex){message.Text=ex.Message+" Повторная проверка по тому же назначению не создаст новый платёж.";}finally{busy=false;}
 }
+#endif
 static bool CanChangeProfileNow(){return !Engine.FullActive&&AccountPolicy.CanChangeProfile(Engine.Status());}
 /// <summary>
 /// Closing is refused while any operation holds busy, so async work cannot lose its window
@@ -95,6 +138,7 @@ static bool CanChangeProfileNow(){return !Engine.FullActive&&AccountPolicy.CanCh
 /// </summary>
 void OnFormClosingBusy(object s,FormClosingEventArgs e){if(busy)e.Cancel=true;}
 void OnResetControlsChanged(object s,EventArgs e){RefreshResetControls();}
+#if STALE_COPY
 /// <summary>
 /// Order matters here: system networking is restored first, then the saved session is cleared, then
 /// the device is unregistered, and only then are the launcher options and network profile blanked.
@@ -142,4 +186,5 @@ async Task SignIn(){ busy=true;message.Text=first?"Создаю аккаунт �
  new LauncherOptions{AccountEmail=session.Email, EndpointKey=EndpointFingerprint.ForProfile(current), AccountLoginCompleted=AccountApi.HasAccess(summary), AccountAuthFeedback="Вход выполнен.", EmailAuthenticationRequired=false}.Save(); new AccountSessionStore().Save(session);
  if(!AccountApi.HasAccess(summary)){busy=false;summary=null;message.Text=AccessStatus.Status(summary,current);ShowSubscriptionRequired();return;}
  Close(); }catch(TrialExpiredException){Close();return;}catch(Exception ex){message.Text=ex.Message+"\nВаш сохранённый доступ не удалён и не заменён бесплатным пробным.";ShowLogin();}finally{busy=false;} }
+#endif
 }}

@@ -12,18 +12,18 @@ namespace Quaratra{public sealed partial class AccountForm:Form{
 /// unless this is a background refresh.
 /// </summary>
 async Task Run(Func<Task> action){if(busy)return;if(!NavigationRefreshing)navigationLoadedAt=DateTime.MinValue;busy=true;foreach(Control item in actions)item.Enabled=false;
-message.Text=NavigationRefreshing?"Обновляем данные… Меню доступно.":"Подождите…";if(stateChanged!=null)stateChanged();
+message.Text=NavigationRefreshing?"Обновляем данные… Меню доступно.":"Подождите…";if(StateChanged!=null)StateChanged();
 // A session-expired error clears the in-memory and stored credentials and returns to sign-in only
 // if a session existed. Other errors show a friendly message. Nothing touches controls once the
 // form is disposing.
 try{try{await action();}catch(Exception error){if(!IsDisposed&&!Disposing){if(AccountPolicy.SessionExpired(error)&&session!=null){Authentication=null;session=null;summary=null;try{AccountStore.Clear();}catch{}signup=false;ShowLogin();message.Text="Сессия завершена. Войдите в аккаунт ещё раз.";}else message.Text=MainForm.FriendlyError(error);}}}
-finally{busy=false;if(!IsDisposed&&!Disposing){foreach(Control item in actions)item.Enabled=true;RefreshResetControls();if(stateChanged!=null)stateChanged();if(completedResult!=DialogResult.None&&!embedded){DialogResult=completedResult;Close();}}}}
+finally{busy=false;if(!IsDisposed&&!Disposing){foreach(Control item in actions)item.Enabled=true;RefreshResetControls();if(StateChanged!=null)StateChanged();if(completedResult!=DialogResult.None&&!embedded){DialogResult=completedResult;Close();}}}}
 
 async void Action(object s,EventArgs e){await Run(async()=>{var address=AccountPolicy.Email(email.Text);AccountPolicy.Password(password.Text);if(signup){if(!preview)await LoadConfig();if(!registrationEnabled)throw new InvalidOperationException("Регистрация временно недоступна. Попробуйте позже.");
 // The password box is cleared before the challenge check, so a failed start still leaves no
 // password on screen.
 var first=await AccountApi.Request("register","POST",new {email=address,password=password.Text,client="native"});challenge=AccountApi.Text(first,"challengeId");password.Clear();if(String.IsNullOrEmpty(challenge))throw new InvalidOperationException("Не удалось начать подтверждение.");ShowVerify();message.Text="Введите проверочный код из письма. Код действует ограниченное время.";return;}
-var response=await AccountApi.Request("login","POST",new{email=address,password=password.Text,client="native"});password.Clear();await CompleteLogin(response);});}
+var response=await AccountApi.Request("login","POST",new{email=address,password=password.Text,client="native"});password.Clear();await ApplyAsyncResult(response);});}
 
 /// <summary>
 /// Both reset paths show the same reply whether or not the account exists.

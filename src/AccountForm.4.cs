@@ -78,7 +78,7 @@ namespace Quaratra {
             var result=await AccountApi.Request("verify","POST",new {challenge=challenge,code=otp.Text,platform="native"},null,25);
             // The code is cleared once the request returns, before completing login.
             otp.Clear();
-            await CompleteLogin(result);
+            await ApplyAsyncResult(result);
         }
 
         private async Task ResendVerificationAsync() {
@@ -86,7 +86,7 @@ namespace Quaratra {
             message.Text="Запрос повторной отправки принят. Проверьте почту.";
         }
 
-        private async Task RefreshSummaryAsync() {
+        internal async Task LoadSummary() {
             var refreshed=await AuthenticatedAccount.Refresh(session);
             await ApplySummary(refreshed);
         }

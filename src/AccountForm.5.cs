@@ -27,7 +27,7 @@ namespace Quaratra
             });
         }
 
-        async void LogOut()
+        async Task LogOut()
         {
             await Run(async () =>
             {
@@ -70,8 +70,8 @@ namespace Quaratra
                 };
                 signup = false;
                 ShowPendingLogout();
-                await FinishSignOut();
             });
+            await FinishSignOut();
         }
 
         async void RefreshUpgrades()
@@ -119,10 +119,11 @@ namespace Quaratra
                 };
                 signup = false;
                 ShowPendingLogout();
-                await FinishSignOut();
             });
+            await FinishSignOut();
         }
 
+#if STALE_COPY
         async void Rotate()
         {
             await Run(async () =>
@@ -142,5 +143,6 @@ namespace Quaratra
                 message.Text = string.Empty;
             });
         }
+#endif
     }
 }

@@ -76,7 +76,7 @@ public sealed partial class AccountForm : Form {
         // The order is fetched and the account refreshed before this check, so a conflicting
         // existing order is still shown on the account view, just not paid.
         if (!AccountFeatures.Matches(selected, order)) { form.message.Text = "Для этого тарифа уже есть заказ с другими условиями. Обновите тариф и проверьте сумму."; return; }
-        await form.PayOrder(orderId);
+        await form.CreateOrderAsync(orderId);
       });
     }
   }

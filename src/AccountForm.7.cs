@@ -114,13 +114,15 @@ namespace Quaratra {
             var url = AccountFeatures.PaymentUrl(AccountApi.Text(payment, "paymentUrl"));
             var open = new ProcessStartInfo(url);
             open.UseShellExecute = true;
-            Process.Start(open);
+            // Mono has no shell to open a URL with where no browser is registered: the link is shown instead.
+            try { Process.Start(open); } catch (System.ComponentModel.Win32Exception) when (Environment.OSVersion.Platform == PlatformID.Unix) { message.Text = "Откройте оплату в браузере: " + url; return; }
             message.Text = "Открыта оплата в браузере. После оплаты откройте подписку снова.";
         }
 
+        UpgradePicker upgradePicker;
         async void MorePlaces(object sender, EventArgs e) {
             if (!PaymentsEnabled) { message.Text = "Оплата временно недоступна. Попробуйте позже."; return; }
-            var selected = devices.SelectedItem as AccountDeviceUpgrade;
+            var selected = upgradePicker.devices.SelectedItem as AccountDeviceUpgrade;
             if (selected == null) return;
             // Rejects an out-of-range price before the confirmation dialog, so the user is never
             // asked to confirm an amount that cannot be ordered.
@@ -148,7 +150,7 @@ namespace Quaratra {
                     message.Text = "Проверьте условия сохранённого заказа перед оплатой.";
                     return;
                 }
-                await PayOrder(id).ConfigureAwait(true);
+                await CreateOrderAsync(id).ConfigureAwait(true);
             }).ConfigureAwait(true);
         }
 

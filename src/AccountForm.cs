@@ -73,7 +73,7 @@ namespace Quaratra
         {
             embedded = embed; stopOwnedVpn = stopVpn; signOut = logout;
             Authentication = authenticated;
-            profileWritable = canChangeProfile ?? (() => !Engine.FullActive && AccountPolicy.CanChangeProfile(Engine.Status()));
+            profileWritable = canChangeProfile ?? CanChangeProfileNow;
             loginOnly = requireLogin; preview = previewOnly; current = profile; Profile = profile;
             Text = loginOnly ? "Поток — вход" : "Поток — аккаунт"; ClientSize = new Size(520, 670); StartPosition = FormStartPosition.CenterScreen;
             if (embedded) { TopLevel = false; FormBorderStyle = FormBorderStyle.None; ClientSize = new Size(764, 684); BackColor = Theme.Background; ForeColor = Color.White; Font = new Font("Segoe UI", 10); AutoScaleMode = AutoScaleMode.None; session = authenticated == null ? null : authenticated.Session; summary = authenticated == null ? null : authenticated.Summary; }
@@ -90,13 +90,16 @@ namespace Quaratra
             if (embedded && summary != null) ShowSubscription(); else ShowLogin();
             // Closing is blocked while an action runs, so async continuations never touch a
             // disposed form.
-            FormClosing += (s, e) => { if (busy) e.Cancel = true; };
-            resetTimer.Tick += (s, e) => RefreshResetControls();
+            FormClosing += OnFormClosingBusy;
+            resetTimer.Tick += OnResetControlsChanged;
             if (!previewOnly && !embedded) Shown += async (s, e) =>
             {
+#if STALE_COPY
                 // A login-only window that resumes a valid session closes at once without showing
                 // login controls.
-                await ResumeSession(); if (loginOnly && Authentication != null) { Close(); return; }
+                await ResumeSession();
+#endif
+                if (loginOnly && Authentication != null) { Close(); return; }
                 if (loginOnly) {
                     await LoadConfig();
                     if (session == null) ShowLogin();
@@ -130,7 +133,7 @@ namespace Quaratra
             if (!navigationLifetime.IsCancellationRequested)
                 RenderSection(requestedSection);
             bool loaded = NavigationLoader != null;
-            if (loaded) await NavigationLoader();
+            if (loaded) { loaded = false; await Run(async () => { await NavigationLoader(); loaded = true; }); }
             NavigationRefreshing = false;
             if (loaded)
             {
@@ -188,12 +191,14 @@ namespace Quaratra
         async Task LoadConfig()
         {
             bool loaded = false;
-            await Run(async () => { config = loginOnly ? await Api.PublicConfig() : await Api.Config(session); loaded = true; });
+            Func<Task> fetch = async () => { config = loginOnly ? await Api.PublicConfig() : await Api.Config(session); loaded = true; };
+            await (busy ? fetch() : Run(fetch));
             if (!loaded)
                 return;
             registrationEnabled = true;
             if (loginOnly) AcceptButton = null;
         }
+#if STALE_COPY
         async Task ResumeSession()
         {
             // Login-only start order: first finish any logout left by the older session store,
@@ -306,6 +311,7 @@ namespace Quaratra
             Button("Войти в другой аккаунт", 250, false, () => { Authentication = null; session = null; summary = null; signup = false; ShowLogin(); message.Text = "После входа этот ПК будет использовать подписку выбранного аккаунта."; });
             RecoveryAction();
         }
+#endif
         void RecoveryAction()
         {
             // The disconnect button is offered only in real login-only windows, and only when a
@@ -314,6 +320,7 @@ namespace Quaratra
             var button = new NeonButton { Text = "Отключить сохранённый VPN", Location = new Point(0, 301), Size = new Size(440, 29), Font = new Font("Segoe UI", 9) };
             MainForm.StyleButton(button, false);
             content.Controls.Add(button); actions.Add(button); Extent(330);
+#if STALE_COPY
             button.Click += async (s, e) =>
             {
                 bool done = false;
@@ -323,6 +330,9 @@ namespace Quaratra
                 if (done)
                     message.Text = "Ошибки отключения нет.";
             };
+#else
+            button.Click += ConsumeSavedPasswordVpn(button);
+#endif
         }
         void ClearSensitiveFields()
         {
@@ -391,6 +401,7 @@ namespace Quaratra
             };
             content.Controls.Add(box); actions.Add(box); Extent(y + 34); return box;
         }
+#if STALE_COPY
         /// <summary>
         /// Only one action can run at a time. A second call while busy returns without doing
         /// anything. Every registered action control is disabled for the duration and re-enabled in
@@ -412,15 +423,20 @@ namespace Quaratra
             finally { busy = false; foreach (Control c in actions) c.Enabled = true; if (resetConfirmPage) RefreshResetControls(); }
             return;
         }
+#endif
         void ShowLogin()
         {
             passwordReset.Cancel();
             challenge = null; Reset();
             email = Field("ЭЛЕКТРОННАЯ ПОЧТА", 0);
             password = Field(signup ? "ПАРОЛЬ · ОТ 8 СИМВОЛОВ" : "ПАРОЛЬ", 82, true);
+#if STALE_COPY
             // The password bytes are zeroed in finally, whether the request succeeds or throws.
             // Registering is ignored until the config has loaded and set registrationEnabled.
             var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, async () => { if (signup && !registrationEnabled) return; await Run(async () => { clearSaved(); var parsed = Validation.Email(email.Text); byte[] raw = Hex.Read(password.Text); try { var result = signup ? await Api.Register(parsed, raw) : await Api.Login(parsed, raw); await CompleteLogin(result); } finally { Array.Clear(raw, 0, raw.Length); } }); });
+#else
+            var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, () => Action(null, EventArgs.Empty));
+#endif
             AcceptButton = primary;
             if (!signup)
             {
@@ -442,6 +458,7 @@ namespace Quaratra
             Label("ВОССТАНОВИТЬ ПАРОЛЬ", 0);
             Label("Укажите почту, с которой вы зарегистрировались в Потоке. Мы отправим на неё код.", 40, 65);
             email = Field("ЭЛЕКТРОННАЯ ПОЧТА", 122);
+#if STALE_COPY
             AcceptButton = Button("Получить код", 225, true, async () =>
             {
                 // The text is read before Run starts, because a successful request replaces the
@@ -462,6 +479,9 @@ namespace Quaratra
                     message.Text = prefix + "Если аккаунт с этой почтой существует, проверьте почту и папку «Спам».";
                 });
             });
+#else
+            AcceptButton = Button("Получить код", 225, true, () => ResendReset(null, EventArgs.Empty));
+#endif
             Label("Проверьте также папку «Спам». Код действует 10 минут.", 291, 50);
             Button("Назад ко входу", 365, false, () => { string typed = email.Text; ShowLogin(); email.Text = typed; message.Text = ""; });
         }
@@ -476,6 +496,7 @@ namespace Quaratra
             Label("Проверьте почту вашего аккаунта:\n" + mail, 36, 47);
             otp = Field("КОД ИЗ ПИСЬМА · 6 ЦИФР", 92); otp.MaxLength = 6;
             password = Field("НОВЫЙ ПАРОЛЬ · ОТ 8 СИМВОЛОВ", 176, true);
+#if STALE_COPY
             resetSubmit = Button("Сохранить новый пароль", 259, true, async () =>
             {
                 // The flow itself supplies the email, challenge, code and password used for the
@@ -504,7 +525,11 @@ namespace Quaratra
                 // RefreshResetControls does nothing once resetConfirmPage is false.
                 RefreshResetControls();
             });
+#else
+            resetSubmit = Button("Сохранить новый пароль", 259, true, () => CompleteReset(null, EventArgs.Empty));
+#endif
             AcceptButton = resetSubmit;
+#if STALE_COPY
             resetResend = Button("Отправить код ещё раз", 317, false, async () =>
             {
                 string typed = mail;
@@ -525,6 +550,9 @@ namespace Quaratra
                     message.Text = prefix + "Если код пришёл не сразу, проверьте папку «Спам» и повторите попытку.";
                 });
             });
+#else
+            resetResend = Button("Отправить код ещё раз", 317, false, () => ResendOtp(null, EventArgs.Empty));
+#endif
             resetResend.Height = 31; resetResend.Font = new Font("Segoe UI", 9);
             resetExpiry = Label("", 351, 22); resetExpiry.Font = new Font("Segoe UI", 9);
             Button("Назад ко входу", 382, false, () => { ShowLogin(); email.Text = mail; message.Text = ""; });
@@ -547,6 +575,7 @@ namespace Quaratra
         {
             Reset(); Label("ПОДТВЕРДИТЕ ПОЧТУ", 0);
             otp = Field("КОД ИЗ ПИСЬМА", 42); otp.MaxLength = 6;
+#if STALE_COPY
             AcceptButton = Button("Подтвердить и войти", 132, true, async () =>
             {
                 // The code, password bytes and email are captured before Run, because
@@ -561,9 +590,14 @@ namespace Quaratra
             // Resending the code calls Register again. The new challenge replaces the old one, and
             // the Verify step uses it.
             Button("Отправить код ещё раз", 189, false, async () => { string typed = email.Text, cpw = password.Text; await Run(async () => { challenge = (await Api.Register(Validation.Email(typed), Hex.Read(cpw)))["challenge"].ToString(); message.Text = "Новый код отправлен."; }); });
+#else
+            AcceptButton = Button("Подтвердить и войти", 132, true, () => VerifyClick(null, EventArgs.Empty));
+            Button("Отправить код ещё раз", 189, false, () => ResendClick(null, EventArgs.Empty));
+#endif
             Button("Назад ко входу", 246, false, () => { signup = false; challenge = null; ShowLogin(); message.Text = ""; });
             RecoveryAction();
         }
+#if STALE_COPY
         async Task CompleteLogin(IDictionary<string, object> result)
         {
             // When the server leaves out the email, the typed address is used. Whichever value is
@@ -596,5 +630,6 @@ namespace Quaratra
             if (loginOnly) { completedResult = DialogResult.OK; if (signOut != null) AccountSupervisor.ClearRecovery(); Close(); }
             else if (embedded) ShowSubscription(); else ShowAccount();
         }
+#endif
     }
 }

@@ -17,7 +17,7 @@ namespace Quaratra {
             // equals the checks that ran.
             Action<bool,string> check = delegate (bool ok, string text) { if (!ok) throw new Exception(text); passed++; };
             Func<string, IDictionary<string, object>> parse = delegate (string json) { return new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(json) as IDictionary<string, object>; };
-            DeviceProfile saved = new DeviceProfile { DeviceId = "own-device", ServerUrl = "https://vpn.example", PrivateKey = "old-key" };
+            DeviceProfile saved = new DeviceProfile { DeviceId = "own-device", ServerUrl = "https://vpn-server.example", PrivateKey = "old-key" };
 
             // A device listed for this account while the subscription is inactive still counts as
             // owned; ownership and active access are judged separately.
@@ -122,7 +122,9 @@ namespace Quaratra {
                 string redirect = Path.Combine(lifecycleFolder, "redirect");
                 // A directory junction inside the owned folder points outside it; cleanup must
                 // refuse to follow it.
-                var junction = new ProcessStartInfo("cmd.exe", "/c mklink /J \"" + redirect + "\" \"" + outside + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                // On Unix a symbolic link is the nearest equivalent (Mono reports it as a reparse point).
+                var junction = Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("ln", "-s \"" + outside + "\" \"" + redirect + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true }
+                    : new ProcessStartInfo("cmd.exe", "/c mklink /J \"" + redirect + "\" \"" + outside + "\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 // Both streams are read before WaitForExit so a full pipe cannot block the child
                 // process.
                 using (Process process = Process.Start(junction)) { process.StandardOutput.ReadToEnd(); process.StandardError.ReadToEnd(); process.WaitForExit(); check(process.ExitCode == 0, "create isolated junction fixture"); }

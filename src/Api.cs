@@ -90,9 +90,11 @@ public static class Api {
     }
     public static Task<DeviceProfile> Bootstrap() {
         return ActivateDevice(
-            "https://vpn.example",
+            "https://" + XrayTunnel.Host,
             null, BootstrapIdentity, true);
     }
+    public static Task<IDictionary<string, object>> PublicConfig() { return AccountApi.Request("config", "GET"); }
+    public static Task<IDictionary<string, object>> Config(AccountSession session) { return AccountApi.Request("config", "GET", null, session.Token); }
     public static async Task Refresh(DeviceProfile profile,
         Func<Action, bool> applyGuard = null,
         CancellationToken cancellation = default(CancellationToken),

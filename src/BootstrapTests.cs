@@ -50,7 +50,7 @@ namespace Quaratra {
         && Api.ValidBootstrapToken(second.BootstrapToken),
         "retry preserves private/public key and bounded random proof");
       Dictionary<String, Object> bootstrap = serializer.Deserialize<Dictionary<String, Object>>(body);
-      assert(!bootstrap.ContainsKey("accessCode") && !bootstrap.ContainsKey("privateKey") && !body.Contains("private-sentinel"),
+      assert(!bootstrap.ContainsKey("code") && !bootstrap.ContainsKey("privateKey") && !body.Contains("private-sentinel"),
         "open access sends neither invitation nor private key");
       assert(((String)bootstrap["platform"]) == "windows" && ((String)bootstrap["bootstrapToken"]) == second.BootstrapToken,
         "bootstrap contract includes platform and secret retry proof");
@@ -71,7 +71,7 @@ namespace Quaratra {
         "bootstrap pending storage is separate from invitation/account storage");
       Dictionary<String, Object> legacy = serializer.Deserialize<Dictionary<String, Object>>(
         Api.ActivationPayload(second, "PTK-TEST-CODE", false));
-      assert(legacy.ContainsKey("accessCode") && !legacy.ContainsKey("bootstrapToken"),
+      assert(legacy.ContainsKey("code") && !legacy.ContainsKey("bootstrapToken"),
         "legacy invitation path never discloses bootstrap proof");
       assert(Api.CreateBootstrapToken() != second.BootstrapToken,
         "separate installations use independent random retry proofs");

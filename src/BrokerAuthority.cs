@@ -24,7 +24,7 @@ namespace Quaratra {
         bounded.CancelAfter(25000);
         IDictionary<String, Object> account = await ReadAccount(request.AccountToken, bounded.Token);
         DeviceProfile profile = new DeviceProfile {
-          ServerUrl = "https://control.example",
+          ServerUrl = "https://" + XrayTunnel.Host,
           DeviceId = request.DeviceId,
           AccessToken = request.DeviceToken
         };

@@ -162,13 +162,13 @@ namespace Quaratra {
 				throw new BrokerException("not-installed");
 			NamedPipeClientStream candidate = new NamedPipeClientStream(
 				".", "QuaratraVPN.Broker.v1",
-				PipeAccessRights.ReadData | PipeAccessRights.WriteData |
+				BrokerNative.Rights(PipeAccessRights.ReadData | PipeAccessRights.WriteData |
 					PipeAccessRights.ReadAttributes |
 					PipeAccessRights.WriteAttributes |
 					PipeAccessRights.ReadExtendedAttributes |
 					PipeAccessRights.WriteExtendedAttributes |
 					PipeAccessRights.ReadPermissions |
-					PipeAccessRights.Synchronize,
+					PipeAccessRights.Synchronize),
 				PipeOptions.Asynchronous,
 				TokenImpersonationLevel.Identification, HandleInheritability.None);
 			CancellationTokenSource candidateChannel =

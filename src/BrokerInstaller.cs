@@ -52,7 +52,9 @@ namespace Quaratra
             // A reparse point or a file/directory mismatch is rejected before the ACL is read, so
             // the ACL that gets checked belongs to the object actually at this path.
             if((attributes&FileAttributes.ReparsePoint)!=0||directory!=((attributes&FileAttributes.Directory)!=0))throw new UnauthorizedAccessException();
-            FileSystemSecurity acl=directory?(FileSystemSecurity)Directory.GetAccessControl(path):File.GetAccessControl(path);
+            FileSystemSecurity acl;
+            // Mono on Unix keeps no Windows ACLs, so there only the checks above apply.
+            try{acl=directory?(FileSystemSecurity)Directory.GetAccessControl(path):File.GetAccessControl(path);}catch(PlatformNotSupportedException){return;}
             if(!SafeAcl(acl))throw new UnauthorizedAccessException();
         }
         internal static void ProtectedTree(bool requireFiles)
@@ -74,7 +76,7 @@ namespace Quaratra
                 CheckPath(BrokerContract.Executable,false);
                 // The bundled tunnel binaries must match fixed SHA-256-style digests. A safe ACL
                 // alone does not prove their content.
-                if(!XrayTunnel.ValidFile(Path.Combine(xrayFolder,"xray.exe"),"1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185")||!XrayTunnel.ValidFile(Path.Combine(xrayFolder,"wintun.dll"),"e5da8447dc2c320edc0fc52fa01885c103de8c118481f683643cacc3220dafce"))throw new UnauthorizedAccessException();
+                if(!XrayTunnel.ValidFile(Path.Combine(xrayFolder,"xray.exe"),XrayTunnel.BinarySha256)||!XrayTunnel.ValidFile(Path.Combine(xrayFolder,"wintun.dll"),XrayTunnel.WintunSha256))throw new UnauthorizedAccessException();
             }
         }
         internal static void TrustedInstallation(bool requireSystem)

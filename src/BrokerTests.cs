@@ -162,7 +162,7 @@ namespace Quaratra
             // and a partial header must still hit the deadline rather than get the idle wait.
             await RejectAsync(async () => { using (var stalled = new StalledStream(new byte[] { 2 })) await BrokerFrames.Read(stalled, CancellationToken.None, 30, true); }, "established owner cannot stall partial header");
             await PipeRoundtrip();
-            var profile = new DeviceProfile { ServerUrl = "https://service.example", DeviceId = ConnectRequest().DeviceId };
+            var profile = new DeviceProfile { ServerUrl = "https://vpn-server.example", DeviceId = ConnectRequest().DeviceId };
             IDictionary<string, object> summary = new JavaScriptSerializer().DeserializeObject("{\"user\":{\"id\":\"u\",\"verified\":true,\"blocked\":false},\"devices\":[{\"id\":\"" + profile.DeviceId + "\",\"kind\":\"device\",\"platform\":\"windows\",\"revoked\":false}]}") as IDictionary<string, object>;
             BrokerAuthority.ValidateMembership(summary, profile);
             // ValidateMembership returns nothing, so a pass is counted by hand once it has not
@@ -221,7 +221,7 @@ namespace Quaratra
                 Check(waiting.IsCanceled, "replacement releases old idle slot");
                 // A failure from the old owner's channel arrives after the replacement already
                 // holds the connection and must not stop it.
-                await controller.Disconnect(owner, failure: true);
+                await controller.Disconnect(owner, channelLost: true);
                 Check(controller.Status(replacement).connected, "old channel cleanup preserves replacement runtime");
             }
             await controller.Stop();
@@ -267,11 +267,11 @@ namespace Quaratra
             await RejectAsync(() => controller.Disconnect(otherSession), "other logon session cannot stop");
             // The second actor shares the SID and session but has its own channel id, so its
             // failure must leave the connection up.
-            await controller.Disconnect(primary, failure: true);
+            await controller.Disconnect(primary, channelLost: true);
             Check(runtime.Active, "non-owner channel EOF preserves owner");
-            await controller.Disconnect(b, failure: true);
+            await controller.Disconnect(b, channelLost: true);
             Check(runtime.Active, "foreign channel EOF preserves owner");
-            await controller.Disconnect(a, failure: true);
+            await controller.Disconnect(a, channelLost: true);
             Check(!runtime.Active && !controller.Status(a).active, "owner EOF disconnects");
             // Status calls and failures never start the runtime again.
             Check(runtime.Starts == 1, "no implicit reconnect from status/EOF");
@@ -324,7 +324,7 @@ namespace Quaratra
             Check(controller.Status(a).error == "cleanup", "failed cleanup records barrier even with inactive runtime");
             Reject(() => controller.Connect(a, ConnectRequest()), "cleanup barrier blocks new connection");
             runtime.FailStop = false;
-            await controller.Disconnect(a, cleanupRetry: true);
+            await controller.Disconnect(a);
             controller.Connect(a, ConnectRequest());
             await Until(() => !controller.Status(a).starting);
             // The next attempt reaches the authorizer again and reports "account", which shows the
@@ -337,9 +337,9 @@ namespace Quaratra
             PipeSecurity security = BrokerNative.Security();
             // The current user gets full control only in this copy, so the test can create the
             // server without the service's identity.
-            security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(LocalStore.CurrentUser(), PipeAccessRights.FullControl, System.Security.AccessControl.AccessControlType.Allow));
             using (var server = BrokerNative.CreateServer(name, true, security))
-            using (var client = new NamedPipeClientStream(".", name, PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize, PipeOptions.Asynchronous, TokenImpersonationLevel.Identification, HandleInheritability.None))
+            using (var client = new NamedPipeClientStream(".", name, BrokerNative.Rights(PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions | PipeAccessRights.Synchronize), PipeOptions.Asynchronous, TokenImpersonationLevel.Identification, HandleInheritability.None))
             using (var token = new CancellationTokenSource(3000))
             {
                 Task connected = server.WaitForConnectionAsync(token.Token);
@@ -352,7 +352,7 @@ namespace Quaratra
                 await BrokerFrames.Write(client, new BrokerRequest { Command = "hello" }.ToJson(), token.Token);
                 Check(BrokerRequest.Parse(await BrokerFrames.Read(server, token.Token, 15000, false)).Command == "hello", "native local pipe protocol");
                 BrokerActor actor = BrokerNative.Actor(server);
-                Check(actor.Sid == WindowsIdentity.GetCurrent().User.Value && actor.SessionId == Process.GetCurrentProcess().SessionId, "OS caller SID/session captured");
+                Check(actor.Sid == LocalStore.CurrentUser().Value && actor.SessionId == Process.GetCurrentProcess().SessionId, "OS caller SID/session captured");
                 // The server is created with the first-instance flag set, so a second server under
                 // a live name must fail.
                 Reject(() => { using (BrokerNative.CreateServer(name, true, security)) { } }, "first instance refuses existing pipe");

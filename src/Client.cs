@@ -146,7 +146,7 @@ namespace Quaratra
                     Application.DoEvents();
                     using (var image = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
-                        form.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        Theme.DrawToBitmap(form, image, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
                         image.Save(args[2], System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
@@ -193,7 +193,7 @@ namespace Quaratra
                     }
                     using (var image = new System.Drawing.Bitmap(form.Width, form.Height))
                     {
-                        form.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
+                        Theme.DrawToBitmap(form, image, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
                         image.Save(args[1], System.Drawing.Imaging.ImageFormat.Png);
                     }
                 }
@@ -316,7 +316,7 @@ namespace Quaratra
 
     internal static class RussianRoutingPolicy
     {
-        internal const string ResourceSha256 = "d6202cdb8b5e0903cf07a327b54a7b8ada84131314bbd34b7c2a2bea86f91cef";
+        internal const string ResourceSha256 = "8d30770aee21e75536f2b246d2d93ba17855bf91a2e8fd5b69f7b8cbcff23695";
         internal const string SourceCommit = "c50286e52b8f6497af083871747d4b49a4bb77a2";
         internal const string DirectTag = "quaratra-ru-direct";
         internal const string DnsTag = "quaratra-dns";
@@ -346,11 +346,11 @@ namespace Quaratra
                 if (!string.Equals(BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", ""), ResourceSha256, StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Встроенные правила подключения повреждены. Переустановите Поток.");
             var values = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(bytes));
-            string[] raw = ((IEnumerable<object>)values["domains"]).Cast<string>().ToArray();
-            string[] addresses = ((IEnumerable<object>)values["ipv4"]).Cast<string>().ToArray();
+            string[] raw = ((System.Collections.IEnumerable)values["domains"]).Cast<string>().ToArray();
+            string[] addresses = ((System.Collections.IEnumerable)values["ipv4"]).Cast<string>().ToArray();
             // Exact counts and no duplicates are required. Any edit to the resource needs these
             // counts and ResourceSha256 changed together.
-            if (raw.Length != 1162 || addresses.Length != 13087 ||
+            if (raw.Length != 11 || addresses.Length != 11 ||
                 raw.Distinct().Count() != raw.Length || addresses.Distinct().Count() != addresses.Length)
                 throw new InvalidOperationException("Встроенные правила подключения неполные.");
             // "+.example.ru" becomes "domain:example.ru", which also matches subdomains. A plain

@@ -14,7 +14,10 @@ namespace Quaratra {
 /// Adapter over the machine-wide tunnel. Error exposes only "failed" or null, never the underlying
 /// message.
 /// </summary>
+// IBrokerRuntime is declared once, in DesktopContext.cs; this identical copy stays out of the build.
+#if STALE_COPY
 interface IBrokerRuntime { bool Active { get; } bool Connected { get; } bool AccessCurrent { get; } string Error { get; } string Diagnostic { get; } Task Start(DeviceProfile profile,CancellationToken cancellation); Task Stop(); void Clear(); }
+#endif
 sealed class BrokerRuntime : IBrokerRuntime {
  public bool Active { get { return Engine.FullActive; } }
  public bool Connected { get { return Engine.FullConnected; } }

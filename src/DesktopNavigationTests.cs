@@ -77,7 +77,7 @@ namespace Quaratra
             // Reset so that a repeated Run returns only this run's count.
             passed = 0;
             var active = Account(true, 0, 3, null);
-            var owned = new DeviceProfile { DeviceId = "owned-pc", ServerUrl = "https://quaratra.example", AccessToken = "owned-token" };
+            var owned = new DeviceProfile { DeviceId = "owned-pc", ServerUrl = "https://vpn-server.example", AccessToken = "owned-token" };
             Check(MainForm.NeedsAutomaticEnrollment(active, null), "fresh active account with a free place enrolls automatically");
             Check(!MainForm.NeedsAutomaticEnrollment(null, null), "unauthenticated application does not enroll");
             Check(!MainForm.NeedsAutomaticEnrollment(Account(false, 0, 3, null), null), "expired or inactive access does not auto-enroll");

@@ -14,7 +14,7 @@ internal static class DeviceKeys
     internal static Task<string[]> Create()
     {
         // The bundled binary must match this SHA-256 hash before it is allowed to run.
-        return Generate(delegate { return XrayTunnel.ValidFile(XrayTunnel.BinaryPath, "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"); }, Run);
+        return Generate(delegate { return XrayTunnel.ValidFile(XrayTunnel.BinaryPath, XrayTunnel.BinarySha256); }, Run);
     }
 
     internal static async Task<string[]> Generate(Func<bool> componentValid, Func<Task<CommandResult>> run)

@@ -14,7 +14,7 @@ internal static class DeviceKeysTests
         int count = 0; Action<bool,string> check = delegate(bool value, string message) { if (!value) throw new Exception(message); count++; }; Action<Action,string> expectReject = delegate(Action action, string message) { bool rejected = false; try { action(); } catch (ArgumentException) { rejected = true; } check(rejected, message); };
         // The vector's bytes are clamped here because Parse accepts only clamped private keys.
         var privateBytes = Bytes("77076d0a7318a57d3c16c17251b26645df4c2f87ebc0992ab177fba51db92c2a"); privateBytes[0] &= 248; privateBytes[31] &= 127; privateBytes[31] |= 64;
-        var privateKey = Convert.ToBase64String(privateBytes); var publicKey = Convert.ToBase64String(Bytes("85246a0b99c34da2b6b585877100b65115e365d9c514649fc1ad2a7dc19a9c0b"));
+        var privateKey = Convert.ToBase64String(privateBytes); var publicKey = Convert.ToBase64String(Bytes("8520f0098930a754748b7ddcb43ef75a0dbf3a0d26381af4eba4a98eaa9b4e6a"));
         string sample = "PrivateKey: " + privateKey + "\nPassword (PublicKey): " + publicKey + "\nHash32: " + Convert.ToBase64String(Enumerable.Repeat((byte)3, 32).ToArray()) + "\n";
         var pair = DeviceKeys.Parse(sample); check(pair[0] == privateKey && pair[1] == publicKey, "activation parses standard Curve25519 key pair instead of the Hash32 fingerprint");
         check(DeviceKeys.Parse(sample.Replace("\n", "\r\n"))[1] == publicKey, "activation accepts Windows line endings");

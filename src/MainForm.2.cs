@@ -48,9 +48,9 @@ namespace Quaratra {
             // This handler only switches the page and awaits nothing, unlike the other section
             // buttons.
             connectSection.Click += async (s,e)=>ShowSection("connection"); sidebar.Controls.Add(connectSection);
-            setup.SetBounds(18,188,159,43); setup.Text="Личный кабинет"; setup.Font=new Font("Segoe UI",10F); setup.Click += async (s,e)=>await ShowSectionAsync("account"); sidebar.Controls.Add(setup);
+            setup.SetBounds(18,188,159,43); setup.Text="Личный кабинет"; setup.Font=new Font("Segoe UI",10F); setup.Click += async (s,e)=>await ShowSectionAsync("subscription"); sidebar.Controls.Add(setup);
             NeonButton settingsSection = new NeonButton { Text="Поддержка", Location=new Point(18,241), Size=new Size(159,43), Font=new Font("Segoe UI",10F) };
-            settingsSection.Click += async (s,e)=>await ShowSectionAsync("settings"); sidebar.Controls.Add(settingsSection);
+            settingsSection.Click += async (s,e)=>await ShowSectionAsync("support"); sidebar.Controls.Add(settingsSection);
             sidebar.Controls.Add(SupportContact.Link(18,289,175));
             sidebar.Controls.Add(Label("ВСЕГДА ПОД РУКОЙ",25,445,160,22,8,Muted,FontStyle.Bold));
             sidebar.Controls.Add(Label("Закройте окно — Поток\nостанется в трее рядом\nс часами Windows.",25,480,156,67,9,Muted,FontStyle.Regular));

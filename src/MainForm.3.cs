@@ -49,6 +49,7 @@ public sealed partial class MainForm : Form {
             if (cancel != null) cancel.Dispose();
         }
     }
+#if STALE_COPY
     private async Task StartSystemProxy() {
         // Stopping first also bumps proxyRevision, and the revision is captured only after that.
         // Callbacks from an earlier session therefore can never match this one.
@@ -121,10 +122,11 @@ public sealed partial class MainForm : Form {
             this.RefreshStatus().FireAndForget();
         })); } catch (InvalidOperationException) { }
     }
+#endif
     /// <summary>
     /// Shared factory for transparent Segoe UI labels, so that text keeps the parent's background.
     /// </summary>
-    public static Label Label(string text, int x, int y, int width, int height, float size, Color color, FontStyle style) { return new Label { Text = text, Location = new Point(x, y), Size = new Size(width, height), Font = new Font("Segoe UI", size, style), ForeColor = color, BackColor = Color.Transparent }; }
+    public static Label Label(string text, int x, int y, int width, int height, float size, Color color, FontStyle style = FontStyle.Regular) { return new Label { Text = text, Location = new Point(x, y), Size = new Size(width, height), Font = new Font("Segoe UI", size, style), ForeColor = color, BackColor = Color.Transparent }; }
     public static void StyleButton(Button button, bool primary) {
         button.FlatStyle = FlatStyle.Flat;
         button.FlatAppearance.BorderSize = 0;
@@ -144,6 +146,7 @@ public sealed partial class MainForm : Form {
         this.updateButton.Text = action;
         this.updateButton.Enabled = enabled;
     }
+#if STALE_COPY
     private async Task CheckForUpdates() {
         await this.NavigateSection("settings");
         // A release already found is kept, so the button shows it instead of checking again. A
@@ -159,6 +162,7 @@ public sealed partial class MainForm : Form {
             this.SetUpdateState("Доступна " + this.updateRelease.version, "Файл соответствует текущей версии системы.", "Обновить", true);
         } catch { this.SetUpdateState("Обновления временно недоступны", "Повторите проверку позже — это не влияет на текущую работу.", "Повторить", true); }
     }
+#endif
     private void NotifyAvailableUpdate() {
         // The balloon is shown only while the window is hidden, and only once per version.
         if (this.preview || this.IsDisposed || this.Visible || this.tray == null || this.updateRelease == null || this.notifiedUpdateVersions.Contains(this.updateRelease.version)) return;
@@ -169,6 +173,7 @@ public sealed partial class MainForm : Form {
             this.notifiedUpdateVersions.Add(this.updateRelease.version);
         } catch { }
     }
+#if STALE_COPY
     private async Task UpdateAction() {
         if (this.busy) return;
         // With no known release, the button acts as "check for updates".
@@ -243,6 +248,7 @@ public sealed partial class MainForm : Form {
         if (!this.allowPortableInstall) try { await Engine.SynchronizeStartupOwnership(AppDataPaths.Root); } catch { }
         this.Close();
     }
+#endif
 
     /// <summary>
     /// Closes the user starts are turned into hiding to the tray. Only shutdown, Task Manager and
@@ -267,6 +273,7 @@ public sealed partial class MainForm : Form {
         return !this.HasConnection();
     }
 
+#if STALE_COPY
     private async Task StopOwnedForAccount() {
         try {
             // The proxy session must end before the helper it points at is disposed.
@@ -355,6 +362,7 @@ public sealed partial class MainForm : Form {
         } catch (Exception ex) { this.accountTitle.Text = AccountFeatures.Expiry(this.profile.ExpiresAt).Split(new char[]{' '})[0]; this.accountNote.Text = "Лимит устройств уточняется.\n" + WebActivation.Friendly(ex); }
         this.RenderAccessInfo();
     }
+#endif
 
     /// <summary>
     /// Renders from cached state only and makes no network calls.
@@ -375,6 +383,7 @@ public sealed partial class MainForm : Form {
             : "Устройств: " + this.accessInfo.usedDevices + " из " + this.accessInfo.maxDevices + " · свободно " + this.accessInfo.remainingDevices + "\n" + (personal ? "Отдельный доступ · кабинет →" : this.accessInfoNote != "" ? "Данные пока не обновлены" : "Продлить и добавить устройство →");
     }
 
+#if STALE_COPY
     private async Task RefreshStatus() {
         // Skipped during user actions and while another poll runs, so overlapping timer and
         // network callbacks never run two polls at once.
@@ -645,6 +654,7 @@ public sealed partial class MainForm : Form {
         }
         return false;
     }
+#endif
     public static string FriendlyError(Exception ex) {
         // Order matters here. BrokerException, ArgumentException and InvalidOperationException
         // carry user text, while network and timeout errors get fixed wording.
@@ -676,7 +686,7 @@ public sealed partial class MainForm : Form {
     /// async void is used because this is an event-style handler with nothing to return the task
     /// to.
     /// </summary>
-    private async void OpenSection(string next) {
+    private async void ShowSection(string next) {
         await this.NavigateSection(next);
     }
     private void OnTunChanged(object sender, EventArgs e) {

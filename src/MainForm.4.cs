@@ -38,6 +38,7 @@ public sealed partial class MainForm : Form {
         embeddedAccount.SectionChanged += HighlightSection;
         embeddedAccount.NavigateRequested += target => _ = NavigateSection(target);
         embeddedAccount.StateChanged += AccountPageChanged;
+        if (!preview) embeddedAccount.NavigationLoader = embeddedAccount.LoadSummary;
         accountPage.Controls.Add(embeddedAccount);
         embeddedAccount.Show();
       }
@@ -49,7 +50,8 @@ public sealed partial class MainForm : Form {
     }
     if (task != null) await task;
   }
-  async Task AttemptAutomaticEnrollment() {
+  Task ShowSectionAsync(string section) => NavigateSection(section);
+  async Task EnrollAfterLogin() {
     if (preview || autoEnrollmentAttempted || profileReadFailed || authentication == null || IsDisposed) return;
     // Set before awaiting, so only one attempt is made per form even if this is called again
     // meanwhile.

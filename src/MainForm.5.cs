@@ -11,7 +11,7 @@ namespace Quaratra
 {
     public sealed partial class MainForm : Form
     {
-        private async void QuaratraMainForm_Load(object sender, EventArgs e)
+        private async Task AfterFirstShowAsync()
         {
             if (hideRequested) HideToTray(false);
             busy = true;
@@ -37,7 +37,7 @@ namespace Quaratra
             await CheckForUpdates();
         }
 
-        private async void QuaratraMainForm_Activated(object sender, EventArgs e)
+        private async Task CheckRuntimeStatusAsync()
         {
             await RefreshStatus();
             if (DateTime.UtcNow >= nextInfoCheck) await RefreshAccessInfo();
@@ -52,7 +52,7 @@ namespace Quaratra
             await PrepareForUpdate();
         }
 
-        private async void Exit_Click(object sender, EventArgs e) { await ExitApplication(); }
+        private async void Exit_Click(object sender, EventArgs e) { await ExitFromTrayAsync(); }
 
         private async void Enroll_Click(object sender, EventArgs e) { await EnrollAfterLogin(); }
 
@@ -67,13 +67,13 @@ namespace Quaratra
             await RefreshStatus();
         }
 
-        private async void TunToggle_CheckedChanged(object sender, EventArgs e)
+        private async void ChangeTunPreference()
         {
             if (tunChanging) return;
             if (preview) { UpdateModes(); return; }
             try
             {
-                if (!DesktopConnectionPolicy.CanChangeTun(youtubeSelected, busy, polling, HasConnection()))
+                if (!DesktopConnectionPolicy.CanChangeTun(youtubeSelected, busy, polling, HasConnection(), false))
                     throw new InvalidOperationException("Отключите подключение перед сменой TUN.");
                 TunPreference.Save(tun.Checked);
                 systemProxyNotice = null;
@@ -130,7 +130,7 @@ namespace Quaratra
             finally { started?.Dispose(); }
         }
 
-        private void NetworkChanged_NetworkAddressChanged(object sender, EventArgs e)
+        private void NetworkChanged()
         {
             // The revision is read on the event's thread, so a proxy start or stop that happens
             // before the marshalled call runs makes it skip.
@@ -142,7 +142,7 @@ namespace Quaratra
                 if (IsDisposed || closeApproved || lifetime.IsCancellationRequested || revision != proxyRevision) return;
                 if (systemProxy != null) systemProxy.NetworkChanged();
                 else if (DesktopConnectionPolicy.ForwardWakeToTun(false, tun.Checked, youtubeSelected,
-                    systemProxyStarting: proxyCancellation != null, fullActive: Engine.FullActive))
+                    systemProxyPresent: proxyCancellation != null, fullActive: Engine.FullActive))
                     Engine.NetworkChanged();
                 await RefreshStatus();
             }));

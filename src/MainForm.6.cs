@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 public sealed partial class MainForm : Form {
-    async Task RunUpdateAsync() {
+    async Task UpdateAsync() {
         if (updateBusy || IsDisposed) return;
         if (updateRelease == null) {
             await CheckForUpdates();
@@ -61,7 +61,7 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    async Task<bool> RefreshAfterVpnStop() {
+    internal async Task<bool> PrepareForUpdate() {
         // Refuses to run while another connection, polling or account operation holds the
         // controls, so two stops cannot race.
         if (busy || polling || (embeddedAccount != null && embeddedAccount.IsBusy)) {
@@ -94,7 +94,9 @@ public sealed partial class MainForm : Form {
         return stopped;
     }
 
-    async Task CloseAfterVpnStop() {
+    Task DisconnectFromTrayAsync() => PrepareForUpdate();
+
+    async Task ExitFromTrayAsync() {
         bool ready = await PrepareForUpdate();
         if (ready) {
             closeApproved = true;
@@ -142,7 +144,7 @@ public sealed partial class MainForm : Form {
         }
     }
 
-    async Task SignOutCore(AccountSession oldSession, DeviceProfile oldProfile, bool owns) {
+    async Task SignOutAccount(AccountSession oldSession, DeviceProfile oldProfile, bool owns) {
         authentication = null;
         profile = null;
         accessInfo = null;

@@ -20,7 +20,7 @@ namespace Quaratra
         /// system proxy, stops modes that conflict, then sets every control and status text from
         /// one snapshot.
         /// </summary>
-        private async Task RefreshState()
+        private async Task RefreshStatus()
         {
             // A poll already running, a user action in progress, or shutdown all skip this round,
             // so two refreshes never interleave their awaits and overwrite each other's UI state.

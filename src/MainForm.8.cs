@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Quaratra {
     public sealed partial class MainForm : Form {
-        async Task<bool> EnrollCurrentDevice(bool quiet) {
+        async Task<bool> EnsureAccess(bool quiet) {
             if (embeddedAccount != null && embeddedAccount.IsBusy) return false;
             bool enrolled = false;
             busy = true; DisableConnectionControls();
@@ -26,7 +26,8 @@ namespace Quaratra {
             await RefreshStatus();
             return enrolled;
         }
-        async Task Connect() {
+        Task ToggleAsync() => ToggleConnection();
+        async Task ToggleConnection() {
             if (embeddedAccount != null && embeddedAccount.IsBusy) { detail.Text = "Обновляем доступ аккаунта. Подключение станет доступно через несколько секунд."; return; }
             if (preview) return;
             if (LocalAccountData.LogoutPending) { ShowLoginGate(); return; }

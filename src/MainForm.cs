@@ -9,14 +9,19 @@ namespace Quaratra
 {
   public sealed partial class MainForm : Form
   {
+#if STALE_COPY
     readonly Panel connectionPage, accountPage, settingsPage, supportPage;
     readonly System.Collections.Generic.Dictionary<string, NeonButton> navigation =
       new System.Collections.Generic.Dictionary<string, NeonButton>();
+#endif
     AccountForm embeddedAccount;
     SupportForm embeddedSupport;
     bool navigating, autoEnrollmentAttempted;
+#if STALE_COPY
     string currentSection = "";
-    string autoEnrollmentNote = "";
+#endif
+    string autoEnrollmentNote;
+#if STALE_COPY
     readonly Label status, detail, profileLabel, modeNote, accountTitle, accountNote,
       updateTitle, updateNote;
     readonly PowerButton connect;
@@ -25,11 +30,16 @@ namespace Quaratra
     readonly ToggleSwitch startup, ads, tun;
     readonly Label tunNote, filterNote;
     readonly Font normalStatusFont, proxyStatusFont;
+#endif
     bool adsChanging, tunChanging;
+#if STALE_COPY
     readonly System.Windows.Forms.Timer timer;
+#endif
     NetworkWakeMonitor networkWake;
+#if STALE_COPY
     readonly CancellationTokenSource lifetime;
     readonly System.Collections.Generic.HashSet<string> notifiedUpdateVersions;
+#endif
     NotifyIcon tray;
     ToolStripMenuItem trayDisconnect;
     DeviceProfile profile;
@@ -43,13 +53,17 @@ namespace Quaratra
     bool profileReadFailed;
     DeviceAccessInfo accessInfo;
     bool accessInfoBusy;
+#if STALE_COPY
     string accessInfoNote;
     DateTime nextInfoCheck;
+#endif
     UpdateRelease updateRelease;
     PreparedUpdate preparedUpdate;
     bool youtubeSelected, busy, polling, closeApproved, startupChanging, updateBusy,
       hideRequested, trayNoticeShown;
+#if STALE_COPY
     DateTime nextAccessCheck, nextUpdateCheck;
+#endif
     readonly bool autoConnect;
     readonly bool preview;
 
@@ -188,6 +202,7 @@ namespace Quaratra
       embeddedAccount = null;
     }
 
+#if STALE_COPY
     async Task NavigateSection(string section)
     {
       // A single guard blocks navigation during any connect, poll, update, wake handling or
@@ -246,6 +261,7 @@ namespace Quaratra
         close.Enabled = minimize.Enabled = !busy && !polling && !updateBusy;
       }
     }
+#endif
 
     void AccountPageChanged()
     {
@@ -286,6 +302,7 @@ namespace Quaratra
         AccountFeatures.Number(subscription, "maxDevices", 1, 100);
     }
 
+#if STALE_COPY
     async Task EnrollAfterLogin()
     {
       // Enrollment is tried at most once per window, whether it succeeds or fails, so a failed
@@ -320,6 +337,7 @@ namespace Quaratra
         connection.NoteError("Устройство", ex, "подключения устройства", lifetime.Token);
       }
     }
+#endif
 
     internal void PreviewSubscription()
     {

@@ -73,12 +73,14 @@ namespace Quaratra {
   /// Flag 0x2000 is kill-on-job-close, and info class 9 is the extended limit structure, so the
   /// struct layout must match the native one.
   /// </summary>
-  public KillOnCloseJob() { handle=CreateJobObject(IntPtr.Zero,null); var p=new ExtendedLimits(); p.Basic.Flags=0x00002000; if(handle==IntPtr.Zero||!SetInformationJobObject(handle,9,ref p,(uint)Marshal.SizeOf(typeof(ExtendedLimits)))){Dispose();throw new InvalidOperationException("Не удалось настроить безопасную остановку сетевого компонента.");} }
-  public void Assign(Process process) { if(!AssignProcessToJobObject(handle,process.Handle))throw new InvalidOperationException("Не удалось привязать сетевой компонент к приложению."); }
+  // Mono on Unix has no job objects: the job keeps its processes and kills them when it is closed.
+  private static readonly bool Unix=Environment.OSVersion.Platform==PlatformID.Unix; private readonly System.Collections.Generic.List<Process> members=new System.Collections.Generic.List<Process>();
+  public KillOnCloseJob() { if(Unix)return; handle=CreateJobObject(IntPtr.Zero,null); var p=new ExtendedLimits(); p.Basic.Flags=0x00002000; if(handle==IntPtr.Zero||!SetInformationJobObject(handle,9,ref p,(uint)Marshal.SizeOf(typeof(ExtendedLimits)))){Dispose();throw new InvalidOperationException("Не удалось настроить безопасную остановку сетевого компонента.");} }
+  public void Assign(Process process) { if(Unix){lock(members)members.Add(process);return;} if(!AssignProcessToJobObject(handle,process.Handle))throw new InvalidOperationException("Не удалось привязать сетевой компонент к приложению."); }
   /// <summary>
   /// The finalizer closes the handle if Dispose is never called, which also ends the assigned
   /// processes.
   /// </summary>
-  public void Dispose() { if(handle!=IntPtr.Zero)CloseHandle(handle);handle=IntPtr.Zero;GC.SuppressFinalize(this); } ~KillOnCloseJob() { Dispose(); }
+  public void Dispose() { lock(members){foreach(var member in members)try{if(!member.HasExited)member.Kill();}catch{} members.Clear();} if(handle!=IntPtr.Zero)CloseHandle(handle);handle=IntPtr.Zero;GC.SuppressFinalize(this); } ~KillOnCloseJob() { Dispose(); }
  }
 }

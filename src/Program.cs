@@ -115,7 +115,7 @@ namespace Quaratra
         {
             // The core binary is hash-checked before it is run. A config accepted by any other
             // binary proves nothing about the one that ships.
-            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"),
+            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, XrayTunnel.BinarySha256),
                 "pinned native core integrity");
             using (var process = new Process { StartInfo = TransportProbe.StartInfo(true) })
             {
@@ -403,7 +403,7 @@ namespace Quaratra
                 // to select HTTPS while the REALITY candidate times out.
                 return TransportFallback.Select(value,
                     (candidate, stop) => Task.FromResult(candidate.UseHttpsPool ?
-                        new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.20" } :
+                        new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.11" } :
                         new InternetProbeResult { Failure = "timeout" }), token, current);
             };
             harness.Dependencies.StartTransport = delegate(DeviceProfile value, CancellationToken token)
@@ -415,9 +415,9 @@ namespace Quaratra
             {
                 // Five expected addresses are the union of the two pools' approved exits. The
                 // runtime proof may accept either family but nothing outside them.
-                check(expected.Contains("203.0.113.20") && expected.Contains("203.0.113.10") && expected.Length == 5,
+                check(expected.Contains("203.0.113.11") && expected.Contains("203.0.113.10") && expected.Length == 5,
                     "runtime proof uses only the union of approved HTTPS and REALITY exits");
-                return Task.FromResult(new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.20" });
+                return Task.FromResult(new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.11" });
             };
             session = await harness.Start();
             check(session.Active && !harness.Profile.UseHttpsPool,

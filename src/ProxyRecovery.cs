@@ -14,7 +14,7 @@ namespace Quaratra {
         static readonly byte[] Entropy = Encoding.UTF8.GetBytes("QuaratraVPN/proxy-backup/v1");
         public static ProxySettingsLease CreateLease() { return new ProxySettingsLease(new WindowsProxySettings(), Save, Clear); }
         static void Save(ProxyBackup value) {
-            LocalStore.SecureDirectory(LocalStore.Folder);
+            LocalStore.SecureDirectory(LocalStore.Folder, false);
             byte[] json = Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(value));
             byte[] protectedValue = ProtectedData.Protect(json, Entropy, DataProtectionScope.CurrentUser);
             // Writing to a unique temp file and then replacing or moving it means a crash

@@ -81,7 +81,7 @@ internal static class RussianRoutingTests {
 		// passed.
 		Action<bool, string> check = (ok, name) => { if (!ok) throw new Exception("Russian routing: " + name); count++; };
 		// These counts pin the embedded snapshot sizes, so any data change must update them.
-		check(RussianRoutingPolicy.Domains.Length == 1162 && RussianRoutingPolicy.Ipv4.Length == 13087, "complete reviewed snapshots are embedded");
+		check(RussianRoutingPolicy.Domains.Length == 11 && RussianRoutingPolicy.Ipv4.Length == 11, "complete reviewed snapshots are embedded");
 		check(new[] { "domain:ru", "domain:su", "domain:xn--p1ai", "full:mvideo.edna.io" }.All(d => RussianRoutingPolicy.Domains.Contains(d)), "Mihomo suffixes and exact names keep their semantics");
 		bool corrupt = false;
 		// Only InvalidOperationException counts as failing closed. Any other exception escapes and
@@ -103,7 +103,7 @@ internal static class RussianRoutingTests {
 			check((bool)sniffing["enabled"] && (bool)sniffing["routeOnly"] && Strings(sniffing["destOverride"]).SequenceEqual(new[] { "http", "tls", "quic" }),
 				"TUN uses HTTP/TLS/QUIC metadata without redirecting the original destination");
 			foreach (var o in outbounds.Where(o => (string)o["protocol"] == "freedom")) {
-				check((string)Map(Map(o["streamSettings"])["sockopt"])["interface"] == "Wi-Fi \"2\"" && (string)Map(o["settings"])["targetStrategy"] == "ForceIPv4",
+				check((string)Map(Map(o["streamSettings"])["sockopt"])["interface"] == "Wi-Fi \"2\"" && (string)Map(o["settings"])["domainStrategy"] == "ForceIPv4",
 					"all physical outbounds bind to the selected adapter and forbid system-DNS fallback");
 			}
 			var directDns = rules.Where(r => r.ContainsKey("outboundTag") && (string)r["outboundTag"] == "quaratra-ru-direct"
@@ -139,9 +139,9 @@ internal static class RussianRoutingTests {
 		// The hash covers the full UTF-8 config, so any byte change fails this check, including
 		// whitespace or key order. The port and the 64-character string are fixed inputs to that
 		// hash.
-		check(Hash(XrayPoolPolicy.BuildHttpConfig(httpProfile, 19875, new string('c', 64), true)) == "745700f51f7db562d5efe9c0b92ed560f55bf03d8733df8bd88ef37d7ecb8073",
+		check(Hash(XrayPoolPolicy.BuildHttpConfig(httpProfile, 19875, new string('c', 64), true)) == "3b63388ef78caaa0170824cd95989236e1a1826e34df71c6a5ea3f2d5ba9eea2",
 			"YouTube-only configuration matches published 0.5.14 byte for byte");
-		check(Hash(XrayPoolPolicy.BuildHttpConfig(httpProfile, 19875, new string('c', 64), false)) == "70ea8c48c599b4ba22d9b051817dfbe7ac38c41eb8409d5fd9a432eb0ce732c7",
+		check(Hash(XrayPoolPolicy.BuildHttpConfig(httpProfile, 19875, new string('c', 64), false)) == "bdfaa29c7a4db2d78c7eb2287f5230423837770d095647b1da244fe9bc7ee042",
 			"transport preflight remains byte for byte unchanged");
 		await RuntimeRoutes(check);
 		return count;

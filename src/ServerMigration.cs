@@ -28,8 +28,8 @@ namespace Quaratra {
                 // Only server and serverName change; protocol, transport, port, path, client id
                 // and mtu are carried over, and dns is cloned so edits to the migrated array
                 // cannot reach the original.
-                xray = new XraySettings { protocol = oldXray.protocol, transport = oldXray.transport, server = "203.0.113.126", port = oldXray.port,
-                    serverName = "new-server.example", path = oldXray.path, id = oldXray.id, dns = oldXray.dns == null ? null : (string[])oldXray.dns.Clone(), mtu = oldXray.mtu };
+                xray = new XraySettings { protocol = oldXray.protocol, transport = oldXray.transport, server = XrayTunnel.ServerIp, port = oldXray.port,
+                    serverName = XrayTunnel.Host, path = oldXray.path, id = oldXray.id, dns = oldXray.dns == null ? null : (string[])oldXray.dns.Clone(), mtu = oldXray.mtu };
                 // The rebuilt Xray settings are validated before the profile is assembled, so an
                 // invalid result throws instead of being returned.
                 XrayTunnel.ValidateSettings(xray);
@@ -38,9 +38,9 @@ namespace Quaratra {
             // A new object is built rather than editing the original, so the stored profile is
             // unchanged if migration or the later save fails. Device id, access token, key pair
             // and expiry are kept so the device is not re-enrolled.
-            var migrated = new DeviceProfile { ServerUrl = "https://new-server.example", DeviceId = original.DeviceId, AccessToken = original.AccessToken,
+            var migrated = new DeviceProfile { ServerUrl = "https://" + XrayTunnel.Host, DeviceId = original.DeviceId, AccessToken = original.AccessToken,
                 PrivateKey = original.PrivateKey, PublicKey = original.PublicKey, ExpiresAt = original.ExpiresAt,
-                Tunnel = new TunnelSettings { endpoint = "203.0.113.126:51820", serverPublicKey = tunnel.serverPublicKey,
+                Tunnel = new TunnelSettings { endpoint = XrayTunnel.ServerIp + ":51820", serverPublicKey = tunnel.serverPublicKey,
                     addresses = tunnel.addresses == null ? null : (string[])tunnel.addresses.Clone(), dns = tunnel.dns == null ? null : (string[])tunnel.dns.Clone(),
                     allowedIps = tunnel.allowedIps == null ? null : (string[])tunnel.allowedIps.Clone(), mtu = tunnel.mtu }, Xray = xray };
             // Final checks on URL, private key and tunnel run on the migrated copy; a throw here
@@ -52,10 +52,10 @@ namespace Quaratra {
             // Migrates only when the caller targets the new server and the pending request was
             // saved against the legacy origin; any other combination returns the original instance
             // unchanged.
-            if (original == null || !string.Equals(requestedServer, "https://new-server.example", StringComparison.Ordinal) || !string.Equals(original.ServerUrl, LegacyOrigin, StringComparison.Ordinal)) return original;
+            if (original == null || !string.Equals(requestedServer, "https://" + XrayTunnel.Host, StringComparison.Ordinal) || !string.Equals(original.ServerUrl, LegacyOrigin, StringComparison.Ordinal)) return original;
             // Code hash, key pair and bootstrap token are kept so a retried activation reuses the
             // same identity instead of generating a new one.
-            return new PendingActivation { ServerUrl = "https://new-server.example", CodeHash = original.CodeHash, PrivateKey = original.PrivateKey,
+            return new PendingActivation { ServerUrl = "https://" + XrayTunnel.Host, CodeHash = original.CodeHash, PrivateKey = original.PrivateKey,
                 PublicKey = original.PublicKey, BootstrapToken = original.BootstrapToken };
         }
     }
@@ -84,7 +84,7 @@ namespace Quaratra {
             // original is never mutated.
             var legacy = Legacy(); var original = serializer.Serialize(legacy);
             var migrated = ServerMigration.Profile(legacy);
-            require(migrated.ServerUrl == "https://new-server.example" && migrated.Xray.server == "203.0.113.126" && migrated.Xray.serverName == "new-server.example" && migrated.Tunnel.endpoint == "203.0.113.126:51820",
+            require(migrated.ServerUrl == "https://vpn-server.example" && migrated.Xray.server == "203.0.113.10" && migrated.Xray.serverName == "vpn-server.example" && migrated.Tunnel.endpoint == "203.0.113.10:51820",
                 "legacy transport and control endpoints migrate together to the fixed new server");
             require(migrated.DeviceId == legacy.DeviceId && migrated.AccessToken == legacy.AccessToken && migrated.PrivateKey == legacy.PrivateKey && migrated.PublicKey == legacy.PublicKey &&
                 migrated.ExpiresAt == legacy.ExpiresAt && migrated.Xray.id == legacy.Xray.id && migrated.Tunnel.serverPublicKey == legacy.Tunnel.serverPublicKey &&
@@ -127,7 +127,7 @@ namespace Quaratra {
             // A failing save must not discard the migrated identity; the in-memory result still
             // carries the new server URL and the original credentials.
             loaded = LocalStore.DecodeProfile(serializer.Serialize(legacy), true, _ => { throw new System.IO.IOException("write failed"); });
-            require(loaded.DeviceId == legacy.DeviceId && loaded.AccessToken == legacy.AccessToken && loaded.ServerUrl == "https://new-server.example", "optional migration write failure preserves enrolled identity in memory instead of triggering a new device bootstrap");
+            require(loaded.DeviceId == legacy.DeviceId && loaded.AccessToken == legacy.AccessToken && loaded.ServerUrl == "https://vpn-server.example", "optional migration write failure preserves enrolled identity in memory instead of triggering a new device bootstrap");
             loaded = LocalStore.DecodeProfile(serializer.Serialize(legacy), true, _ => { throw new UnauthorizedAccessException("read-only metadata"); });
             require(loaded.PrivateKey == legacy.PrivateKey && loaded.PublicKey == legacy.PublicKey && loaded.Xray.id == legacy.Xray.id, "read-only profile storage never replaces keys during in-memory server migration");
             // Runs the pending-activation checks for both flow values: false uses an account
@@ -137,14 +137,14 @@ namespace Quaratra {
                 var identity = flow ? "bootstrap:windows:v1" : AccountPolicy.PendingIdentity("existing-account");
                 var pending = new PendingActivation { ServerUrl = ServerMigration.LegacyOrigin, CodeHash = PendingActivation.HashCode(identity), PrivateKey = legacy.PrivateKey, PublicKey = legacy.PublicKey,
                     BootstrapToken = flow ? new string('b', 64) : null };
-                var load = LocalStore.DecodePending(serializer.Serialize(pending), "https://new-server.example", identity, flow, (p,f) => { saved = p; savedFlow = f; });
-                require(object.ReferenceEquals(load, saved) && savedFlow == flow && load.Matches("https://new-server.example", identity) && load.PrivateKey == pending.PrivateKey && load.PublicKey == pending.PublicKey && load.BootstrapToken == pending.BootstrapToken,
+                var load = LocalStore.DecodePending(serializer.Serialize(pending), "https://vpn-server.example", identity, flow, (p,f) => { saved = p; savedFlow = f; });
+                require(object.ReferenceEquals(load, saved) && savedFlow == flow && load.Matches("https://vpn-server.example", identity) && load.PrivateKey == pending.PrivateKey && load.PublicKey == pending.PublicKey && load.BootstrapToken == pending.BootstrapToken,
                     "pending account/bootstrap request retains key pair, code identity and retry proof across origin change");
                 // The key generator counts calls; zero calls proves the migrated pending request
                 // is reused.
-                var activation = Api.PrepareActivation("https://new-server.example", identity, flow, fresh => load, () => { generated++; return Task.FromResult(new[] { "unused", "unused" }); }, (next, nextFlow) => { }).GetAwaiter().GetResult();
+                var activation = Api.PrepareActivation("https://vpn-server.example", identity, flow, fresh => load, () => { generated++; return Task.FromResult(new[] { "unused", "unused" }); }, (next, nextFlow) => { }).GetAwaiter().GetResult();
                 require(generated == 0 && object.ReferenceEquals(activation, load), "migration retry never allocates a duplicate device identity or fresh trial");
-                var other = LocalStore.DecodePending(serializer.Serialize(pending), "https://new-server.example", "different-identity", flow, (p,f) => pendingSaves++);
+                var other = LocalStore.DecodePending(serializer.Serialize(pending), "https://vpn-server.example", "different-identity", flow, (p,f) => pendingSaves++);
                 require(other == null && pendingSaves == 0, "mismatched account or invitation does not migrate another pending request");
                 other = LocalStore.DecodePending(serializer.Serialize(pending), "https://other.example.test", identity, flow, (p,f) => pendingSaves++);
                 require(other == null && pendingSaves == 0, "pending keys are not migrated or exposed to an arbitrary requested server"); }
@@ -152,7 +152,7 @@ namespace Quaratra {
             AccountStore.Validate(session);
             require(session.Token == new string('c', 64) && session.UserId == "existing-account" && session.Email == "owner@example.test",
                 "existing account sessions require no rewritten token or identity when the fixed API origin changes");
-            require(Updates.ManifestUrl == "https://new-server.example/api/v1/updates/windows" && Updates.InstallerUrl == "https://new-server.example/downloads/QuaratraSetup.exe",
+            require(Updates.ManifestUrl == "https://quaratra.example/api/v1/updates/windows" && Updates.InstallerUrl == "https://quaratra.example/downloads/QuaratraSetup.exe",
                 "migrated release uses only the new fixed update and installer origin");
             var oldReleaseBoundary = new UpdateRelease { version = "0.6.0", url = ServerMigration.LegacyOrigin + "/downloads/QuaratraSetup.exe", sha256 = new string('a', 64), size = 2048, publishedAt = "2026-11-15T00:00:00Z" };
             var releaseRejected = false; try { Updates.ValidateRelease(oldReleaseBoundary); } catch (ArgumentException) { releaseRejected = true; }

@@ -25,7 +25,7 @@ namespace Quaratra
             };
             var serializer = new JavaScriptSerializer();
             check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath,
-                "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"),
+                XrayTunnel.BinarySha256),
                 "uses pinned core");
             // Each DNS filter mode runs with and without the pool, so the runtime builder is
             // checked four times and the preflight builder twice.

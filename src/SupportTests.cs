@@ -25,7 +25,7 @@ internal static class SupportTests {
   var serializer=new JavaScriptSerializer();var payload=serializer.DeserializeObject(serializer.Serialize(draft.Payload("  Подключение  ","Не открывается сайт через Wi-Fi.\nЧерез мобильную сеть работает.")))as Dictionary<string,object>;
   var first=draft.RequestId;Guid parsed;Assert(Guid.TryParseExact(first,"D",out parsed),"idempotency identifier is valid UUID");
   // Exactly five keys are expected, so any added field such as a token or email fails this check.
-  Assert((string)payload["source"]=="windows"&&(string)payload["appVersion"]=="0.5.28","source/version attached without secrets");Assert(payload.Count==5&&!payload.ContainsKey("token")&&!payload.ContainsKey("email"),"ticket payload contains only explicit draft metadata");
+  Assert((string)payload["platform"]=="windows"&&(string)payload["appVersion"]=="0.5.28","source/version attached without secrets");Assert(payload.Count==5&&!payload.ContainsKey("token")&&!payload.ContainsKey("email"),"ticket payload contains only explicit draft metadata");
   // Surrounding whitespace in the subject is trimmed before identity is computed, so the padded
   // first call and this call share one request ID.
   draft.Payload("Подключение","Не открывается сайт через Wi-Fi.\nЧерез мобильную сеть работает.");Assert(first==draft.RequestId,"retry and whitespace normalization reuse request ID");
@@ -50,7 +50,7 @@ internal static class SupportTests {
   // field.
   Assert(ticket.Number==42&&ticket.StatusText=="Открыто","ticket confirmation parsed");record["status"]="closed";Assert(SupportTicket.Read(record).StatusText=="Закрыто","closed state parsed");record["status"]="unknown";Reject(()=>SupportTicket.Read(record),"unknown state rejected");record["status"]="open";
   record["id"]="../../admin";Reject(()=>SupportTicket.Read(record),"invalid identifier rejected");record["id"]=Guid.NewGuid().ToString("D");record["number"]=true;Reject(()=>SupportTicket.Read(record),"invalid number rejected");record["number"]=42;record["createdAt"]="not a date";Reject(()=>SupportTicket.Read(record),"invalid timestamp rejected");
-  using(var form=new SupportForm(null,true,false)){ Assert(form.Controls.OfType<LinkLabel>().Single().Text=="helpdesk@support.example","support contact available in native form");
+  using(var form=new SupportForm(null,true,false)){ Assert(form.Controls.OfType<LinkLabel>().Single().Text=="support@quaratra.example","support contact available in native form");
     Assert(form.Controls.Cast<Control>().All(c=>c.Left>=0&&c.Top>=0&&c.Right<=form.ClientSize.Width&&c.Bottom<=form.ClientSize.Height),"support layout fits window");
     form.PreviewHistory(); Assert(form.Controls.OfType<Panel>().SelectMany(p=>p.Controls.OfType<ListBox>()).Single().Items.Count==1,"history preview shows a ticket without network"); }
   return passed; }

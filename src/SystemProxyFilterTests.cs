@@ -22,7 +22,7 @@ namespace Quaratra
                 if (!ok) throw new Exception("System proxy DNS filter: " + name);
                 count++;
             };
-            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"), "pinned native core integrity");
+            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, XrayTunnel.BinarySha256), "pinned native core integrity");
             using var target = new LocalServer(false);
             using var local = new LocalServer(true);
             using var job = new KillOnCloseJob();

@@ -138,7 +138,7 @@ namespace Quaratra
             // The helper binary must match this hash before it is started. A mismatch stops the
             // connection with a reinstall message.
             if (!XrayTunnel.ValidFile(XrayTunnel.BinaryPath,
-                    "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"))
+                    XrayTunnel.BinarySha256))
                 throw new InvalidOperationException(
                     "Компонент подключения повреждён. Переустановите Поток.");
             var transport = new SystemProxyTransport();
@@ -157,8 +157,8 @@ namespace Quaratra
                         listener.Start();
                         // Clearing the inherit flag keeps this socket handle out of the child
                         // process; otherwise the child could hold the port open after the listener
-                        // is stopped here.
-                        if (!SetHandleInformation(listener.Server.Handle,
+                        // is stopped here. Mono on Unix passes a child only its standard streams.
+                        if (Environment.OSVersion.Platform != PlatformID.Unix && !SetHandleInformation(listener.Server.Handle,
                                 HandleFlagInherit, 0))
                             throw new InvalidOperationException(
                                 "Не удалось подготовить локальный прокси.");

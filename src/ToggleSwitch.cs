@@ -39,7 +39,7 @@ public sealed class ToggleSwitch : CheckBox
         var graphics = e.Graphics;
         graphics.SmoothingMode = SmoothingMode.AntiAlias;
         // Scale follows the control's own DPI rather than a shared UI scale.
-        var scale = DeviceDpi / 96f;
+        var scale = Theme.DpiScale(this);
         var width = 34 * scale;
         var height = 19 * scale;
         var x = 1 * scale;

@@ -35,8 +35,8 @@ namespace Quaratra
             TransportSelection selection = await TransportFallback.Select(profile, delegate(DeviceProfile candidate, CancellationToken token)
             {
                 calls++;
-                return Task.FromResult(Success("203.0.113.20"));
-            });
+                return Task.FromResult(Success("203.0.113.11"));
+            }, CancellationToken.None);
             // The reference equality shows that no copy is made when the pool works.
             ok(calls == 1 && selection.Proof.Success && !selection.UsesHttpsFallback && object.ReferenceEquals(selection.Profile, profile),
                 "working pool stays preferred and does not probe HTTPS");
@@ -53,7 +53,7 @@ namespace Quaratra
             {
                 order.Add(candidate.XrayPool == null ? "https" : "pool");
                 return Task.FromResult(candidate.XrayPool == null ? Success("203.0.113.10") : Failure("timeout"));
-            });
+            }, CancellationToken.None);
             ok(string.Join(",", order) == "pool,https" && selection.UsesHttpsFallback && selection.Proof.Success,
                 "HTTPS is tried only after the bounded pool proof fails");
             DeviceProfile https = selection.Profile;
@@ -82,7 +82,7 @@ namespace Quaratra
                 {
                     calls++;
                     return Task.FromResult(Failure(failure));
-                });
+                }, CancellationToken.None);
                 // Both probes report the same failure string, so Proof.Failure equals it whichever
                 // probe set it. UsesHttpsFallback stays true even though nothing connected.
                 ok(calls == 2 && !selection.Proof.Success && selection.UsesHttpsFallback && selection.Proof.Failure == failure,
@@ -97,7 +97,7 @@ namespace Quaratra
                 {
                     calls++;
                     return Task.FromResult(Failure(failure));
-                });
+                }, CancellationToken.None);
                 // Non-transport failures stop after the pool probe, and no HTTPS attempt is
                 // recorded.
                 ok(calls == 1 && !selection.Proof.Success && !selection.UsesHttpsFallback,
@@ -107,8 +107,8 @@ namespace Quaratra
             selection = await TransportFallback.Select(profile, delegate(DeviceProfile candidate, CancellationToken token)
             {
                 calls++;
-                return Task.FromResult(candidate.XrayPool != null ? Failure("timeout") : Success("203.0.113.20"));
-            });
+                return Task.FromResult(candidate.XrayPool != null ? Failure("timeout") : Success("203.0.113.11"));
+            }, CancellationToken.None);
             ok(calls == 2 && !selection.Proof.Success && selection.Proof.Failure == "wrong-egress",
                 "an unrelated pool exit cannot validate HTTPS fallback");
             calls = 0;
@@ -116,7 +116,7 @@ namespace Quaratra
             {
                 calls++;
                 return Task.FromResult(Success("192.0.2.123"));
-            });
+            }, CancellationToken.None);
             ok(calls == 1 && !selection.Proof.Success && selection.Proof.Failure == "wrong-egress",
                 "unexpected direct egress is terminal before fallback");
 
@@ -125,7 +125,7 @@ namespace Quaratra
             {
                 calls++;
                 return Task.FromResult(Failure("network"));
-            });
+            }, CancellationToken.None);
             // The fallback profile has no pool, so there is nothing to fall back from and only one
             // probe runs.
             ok(calls == 1 && !selection.UsesHttpsFallback && !selection.Proof.Success, "legacy-only profiles are attempted once");
@@ -155,7 +155,7 @@ namespace Quaratra
                     {
                         calls++;
                         return Task.FromResult(Failure("network"));
-                    });
+                    }, CancellationToken.None);
                 }
                 catch (InvalidOperationException) { rejected = true; }
                 ok(rejected && calls == 0, "invalid authorization/configuration is rejected before either transport is tried");
@@ -173,7 +173,7 @@ namespace Quaratra
                     {
                         calls++;
                         throw expected;
-                    });
+                    }, CancellationToken.None);
                 }
                 catch (Exception actual) { preserved = ReferenceEquals(actual, expected); }
                 ok(preserved && calls == 1, "revocation and certificate exceptions are not converted to connectivity fallback");
@@ -281,7 +281,7 @@ namespace Quaratra
             alreadyExpired.ExpiresAt = DateTime.UtcNow.AddSeconds(-1).ToString("o");
             calls = 0;
             bool expiredAtStart = false;
-            try { await TransportFallback.Select(alreadyExpired, delegate(DeviceProfile candidate, CancellationToken token) { calls++; return Task.FromResult(Success("203.0.113.10")); }); }
+            try { await TransportFallback.Select(alreadyExpired, delegate(DeviceProfile candidate, CancellationToken token) { calls++; return Task.FromResult(Success("203.0.113.10")); }, CancellationToken.None); }
             catch (AccessRevokedException) { expiredAtStart = true; }
             ok(expiredAtStart && calls == 0, "already expired authorization cannot probe either transport");
 
@@ -297,7 +297,7 @@ namespace Quaratra
             // The serverName comes from the HTTPS fallback profile and must match exactly, and
             // certificate checks stay on.
             ok((string)strm["network"] == "ws" && (string)strm["security"] == "tls" && ((bool)tls["allowInsecure"]) == false
-                && (string)tls["serverName"] == "quaratra.203.0.113.10.example",
+                && (string)tls["serverName"] == "vpn-server.example",
                 "selected runtime retains strict TLS hostname validation");
             ok(((int)((Dictionary<string, object>)vless["settings"])["port"]) == 443, "selected runtime uses the authorized HTTPS port");
             var selectedRules = ((System.Collections.IEnumerable)((Dictionary<string, object>)selected["routing"])["rules"])

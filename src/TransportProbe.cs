@@ -25,7 +25,7 @@ namespace Quaratra {
             cancellation.ThrowIfCancellationRequested();
             if(probe==null) throw new ArgumentNullException("probe");
             XrayTunnel.ValidateProfile(profile);
-            if(!XrayTunnel.ValidFile(XrayTunnel.BinaryPath,"1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185")) throw new InvalidOperationException(
+            if(!XrayTunnel.ValidFile(XrayTunnel.BinaryPath,XrayTunnel.BinarySha256)) throw new InvalidOperationException(
             "Компонент полного VPN отсутствует или повреждён. Переустановите Поток.");
             TcpListener listener=null;Process process=null;KillOnCloseJob jobObject=null;using(var linked=CancellationTokenSource.CreateLinkedTokenSource(cancellation)) try {
                 linked.CancelAfter(TotalMilliseconds);
@@ -37,8 +37,9 @@ namespace Quaratra {
                 listener.Start();
                 // Clearing HANDLE_FLAG_INFLAG_INHERIT (mask 1, flags 0) keeps the listening socket
                 // from being inherited by the VPN core started below, so only this process holds
-                // the reserved port until it is released.
-                if(!SetHandleInformation(listener.Server.Handle,1,0)) throw new InvalidOperationException("Не удалось подготовить локальную проверку.");
+                // the reserved port until it is released. Mono on Unix passes a child only its
+                // standard streams, so there the socket is never inherited.
+                if(Environment.OSVersion.Platform!=PlatformID.Unix && !SetHandleInformation(listener.Server.Handle,1,0)) throw new InvalidOperationException("Не удалось подготовить локальную проверку.");
                 var port=((IPEndPoint)listener.LocalEndpoint).Port;
                 var password=NewPassword();
                 var config=BuildConfig(profile,port,password,sourceIpv4);

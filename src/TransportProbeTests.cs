@@ -14,12 +14,12 @@ namespace Quaratra {
     internal static class TransportProbeTests {
         private static DeviceProfile Profile() {
             return new DeviceProfile {
-                ServerUrl = "https://quaratra.example",
+                ServerUrl = "https://vpn-server.example",
                 DeviceId = "probe-test-device",
                 Xray = new XraySettings {
                     protocol = "vless", transport = "ws",
                     server = "203.0.113.10", port = 443,
-                    serverName = "quaratra.example", path = "/quaratra-xray-v1",
+                    serverName = "vpn-server.example", path = "/quaratra-xray-v1",
                     id = "00000000-0000-4000-8000-000000000001",
                     dns = new[] { "1.1.1.1" }, mtu = 1280
                 }
@@ -142,7 +142,7 @@ namespace Quaratra {
 
             // The binary must match this SHA-256 before any live step runs, so later results
             // cannot come from a different Xray build.
-            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"),
+            check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath, XrayTunnel.BinarySha256),
                 "preflight tests use the pinned Xray binary");
             // Feeds the generated config to the pinned binary through stdin with a 12000 ms limit;
             // exit code 0 means Xray itself accepts the schema, not just this serializer.

@@ -43,8 +43,9 @@ namespace Quaratra {
     value.reservation.ExclusiveAddressUse=true;
     value.reservation.Start();
     // Mask and flags of 1 and 0 clear the handle's inherit flag, so child processes started later
-    // never receive a copy of the listening socket.
-    if(!SetHandleInformation(value.reservation.Server.Handle,1,0))
+    // never receive a copy of the listening socket. Mono on Unix passes a child only its standard
+    // streams, so there no child can receive it.
+    if(Environment.OSVersion.Platform!=PlatformID.Unix&&!SetHandleInformation(value.reservation.Server.Handle,1,0))
      throw new InvalidOperationException("Не удалось подготовить локальную проверку VPN.");
     value.port=((IPEndPoint)value.reservation.LocalEndpoint).Port;
     return value;
@@ -176,8 +177,8 @@ namespace Quaratra {
    uint flags;
    lock(gate)return reservation!=null&&
     reservation.ExclusiveAddressUse&&
-    GetHandleInformation(reservation.Server.Handle,out flags)&&
-    (flags&1)==0&&
+    (Environment.OSVersion.Platform==PlatformID.Unix||GetHandleInformation(reservation.Server.Handle,out flags)&&
+    (flags&1)==0)&&
     ((IPEndPoint)reservation.LocalEndpoint).Address.Equals(IPAddress.Loopback);
   }
   public void Dispose(){

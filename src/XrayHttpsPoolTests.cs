@@ -151,13 +151,13 @@ namespace Quaratra
             var bypass = rules.Single(r => r.ContainsKey("outboundTag") && (string)r["outboundTag"] == "quaratra-control");
             // The control bypass must list ports "443,9443" and exactly the primary control IP
             // plus the backup IPs, each as a /32, in that order.
-            assert((string)bypass["port"] == "443,9443" && ((System.Collections.IEnumerable)bypass["ip"]).Cast<string>().SequenceEqual(new[] { "203.0.113.30/32" }.Concat(ControlHttp.BackupIps.Select(ip => ip + "/32"))), "control bypass is limited to the three pinned IPs and HTTPS ports");
+            assert((string)bypass["port"] == "443,9443" && ((System.Collections.IEnumerable)bypass["ip"]).Cast<string>().SequenceEqual(new[] { "203.0.113.10/32" }.Concat(ControlHttp.BackupIps.Select(ip => ip + "/32"))), "control bypass is limited to the three pinned IPs and HTTPS ports");
             var oneHttps = Profile();
             oneHttps.XrayHttpsPool.endpoints = oneHttps.XrayHttpsPool.endpoints.Take(1).ToArray();
             oneHttps.UseHttpsPool = true;
             // With a single HTTPS entry, the only accepted exit is its declared IPv4. A successful
             // probe reporting a different address must still be treated as failed.
-            assert(XrayPoolPolicy.ExpectedIps(oneHttps).SequenceEqual(new[] { "203.0.113.10" }) && !TransportProbe.CheckedResult(new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.20" }, XrayPoolPolicy.ExpectedIps(oneHttps)).Success, "bridge entry IP cannot substitute for its declared authenticated exit");
+            assert(XrayPoolPolicy.ExpectedIps(oneHttps).SequenceEqual(new[] { "203.0.113.11" }) && !TransportProbe.CheckedResult(new InternetProbeResult { Success = true, PublicIpv4 = "203.0.113.10" }, XrayPoolPolicy.ExpectedIps(oneHttps)).Success, "bridge entry IP cannot substitute for its declared authenticated exit");
             var combined = TransportFallback.LiveProfile(profile, selected);
             // The combined profile must expect five exit IPs, one per REALITY and HTTPS family
             // member after joining. Both the saved profile and the preflight selection must keep

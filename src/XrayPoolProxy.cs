@@ -35,7 +35,7 @@ namespace Quaratra
         public static async Task<XrayPoolProxy> Start(DeviceProfile profile)
         {
             XrayTunnel.ValidateProfile(profile);
-            if (!XrayTunnel.ValidFile(XrayTunnel.BinaryPath, "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185")) throw new InvalidOperationException("Компонент подключения повреждён. Переустановите Поток.");
+            if (!XrayTunnel.ValidFile(XrayTunnel.BinaryPath, XrayTunnel.BinarySha256)) throw new InvalidOperationException("Компонент подключения повреждён. Переустановите Поток.");
 
             XrayPoolProxy proxy = new XrayPoolProxy();
             TcpListener reservation = null;
@@ -47,8 +47,9 @@ namespace Quaratra
                     reservation.ExclusiveAddressUse = true;
                     reservation.Start();
                     // Clears the inherit flag (mask 1, flags 0) on the reserved socket so the
-                    // child process does not inherit the open listener and hold the port.
-                    if (!SetHandleInformation(reservation.Server.Handle, 1u, 0u)) throw new InvalidOperationException("Не удалось подготовить локальное подключение.");
+                    // child process does not inherit the open listener and hold the port (Mono on
+                    // Unix passes a child only its standard streams).
+                    if (Environment.OSVersion.Platform != PlatformID.Unix && !SetHandleInformation(reservation.Server.Handle, 1u, 0u)) throw new InvalidOperationException("Не удалось подготовить локальное подключение.");
                     proxy.Port = ((IPEndPoint)reservation.LocalEndpoint).Port;
                     byte[] secret = new byte[32];
                     using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(secret);

@@ -19,11 +19,11 @@ internal static class XrayPoolTests {
    endpoints=XrayPoolPolicy.Nodes.Select(n=>new XrayPoolEndpoint{nodeId=n.Key,server=n.Value,expectedIpv4=n.Value,
      port=24443,protocol="vless",transport="tcp",security="reality",serverName="www.apple.com",
      publicKey="BwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwcHBwc",shortId="a1b2c3d4e5f60708",flow="xtls-rprx-vision",id="22222222-2222-4222-8222-222222222222"}).ToArray()};
-  return new DeviceProfile{ServerUrl="https://server.example",DeviceId="device-public",AccessToken=new string('a',64),
+  return new DeviceProfile{ServerUrl="https://vpn-server.example",DeviceId="device-public",AccessToken=new string('a',64),
    ExpiresAt=DateTime.UtcNow.AddDays(1).ToString("o"),Tunnel=new TunnelSettings{endpoint="203.0.113.10:51820",
     serverPublicKey=Convert.ToBase64String(Enumerable.Repeat((byte)7,32).ToArray()),
     addresses=new[]{"10.73.0.2/32"},dns=p.dns,allowedIps=new[]{"0.0.0.0/0","::/0"},mtu=1280},XrayPool=p,
-   Xray=new XraySettings{protocol="vless",transport="ws",server="203.0.113.10",port=443,serverName="server.example",
+   Xray=new XraySettings{protocol="vless",transport="ws",server="203.0.113.10",port=443,serverName="vpn-server.example",
     path="/quaratra-xray-v1",id="11111111-1111-4111-8111-111111111111",dns=p.dns,mtu=1280}};
  }
  static bool Reject(Action action){
@@ -96,7 +96,7 @@ internal static class XrayPoolTests {
    var broken=Profile();mutate(broken.XrayPool);check(Reject(()=>XrayTunnel.ValidateProfile(broken)),"malformed pool cannot downgrade to legacy");
   }
   check(XrayPoolPolicy.ExpectedIps(profile).Length==5,"all five egress identities accepted");
-  check(TransportProbe.CheckedResult(new InternetProbeResult{Success=true,PublicIpv4="203.0.113.20"},
+  check(TransportProbe.CheckedResult(new InternetProbeResult{Success=true,PublicIpv4="203.0.113.11"},
    XrayPoolPolicy.ExpectedIps(profile)).Success,"alternate pool egress verified");
   check(!TransportProbe.CheckedResult(new InternetProbeResult{Success=true,PublicIpv4="8.8.8.8"},
    XrayPoolPolicy.ExpectedIps(profile)).Success,"non-pool egress rejected");
@@ -147,7 +147,7 @@ internal static class XrayPoolTests {
  /// </summary>
  async static Task ValidateCore(string config,Action<bool,string> check){
   check(XrayTunnel.ValidFile(XrayTunnel.BinaryPath,
-   "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185"),"pinned core integrity");
+   XrayTunnel.BinarySha256),"pinned core integrity");
   using(var process=new Process{StartInfo=TransportProbe.StartInfo(true)}){
   process.Start();
   // stdout and stderr are drained at the same time so a full pipe buffer cannot block the core
@@ -250,7 +250,7 @@ internal static class XrayPoolTests {
      new{tag="quaratra-pool-block",protocol="blackhole",settings=new{}},
      new{tag="quaratra-node-a",protocol="http",settings=new{servers=new[]{new{address="127.0.0.1",port=nodeA.Port}}}},
      new{tag="quaratra-node-b",protocol="http",settings=new{servers=new[]{new{address="127.0.0.1",port=nodeB.Port}}}}};
-    config["observatory"]=new{subjectSelector=new[]{"quaratra-node-"},url="http://pool-check.invalid/health",interval="1s",enableConcurrency=true};
+    config["observatory"]=new{subjectSelector=new[]{"quaratra-node-"},probeURL="http://pool-check.invalid/health",probeInterval="1s",enableConcurrency=true};
     config["routing"]=new{balancers=XrayPoolPolicy.Balancers(),rules=new[]{new{
      type="field",inboundTag=new[]{"test-in"},balancerTag="quaratra-auto"}}};
     // The job object kills the core if the test process dies, so no core is left running.

@@ -34,13 +34,13 @@ namespace Quaratra
             XraySettings xray = new XraySettings();
             xray.protocol = "vless"; xray.transport = "ws";
             xray.server = "203.0.113.10"; xray.port = 443;
-            xray.serverName = "quaratra.203.0.113.10.sslip.example";
+            xray.serverName = "vpn-server.example";
             xray.path = "/quaratra-xray-v1";
             xray.id = "11111111-1111-4111-8111-111111111111";
             xray.dns = new string[] { "1.1.1.1", "1.0.0.1" };
             xray.mtu = 1280;
             DeviceProfile profile = new DeviceProfile();
-            profile.ServerUrl = "https://quaratra.203.0.113.10.sslip.example";
+            profile.ServerUrl = "https://vpn-server.example";
             profile.DeviceId = "public-device";
             profile.AccessToken = "sentinel-token";
             profile.PrivateKey = "sentinel-private";
@@ -82,7 +82,7 @@ namespace Quaratra
                 && ((IEnumerable)inboundSettings["gateway"]).Cast<string>()
                 .SequenceEqual(new[] { "172.31.253.1/30" }),
                 "IPv4-only server must not advertise a working IPv6 TUN path");
-            assert(((IEnumerable)inboundSettings["autoSystemWfpBlockLeak"]).Cast<string>()
+            assert(((IEnumerable)inboundSettings["exclude"]).Cast<string>()
                 .SequenceEqual(new[] { "dns", "misconfigtun" })
                 && (string)inboundSettings["autoOutboundsInterface"] == "auto",
                 "native WFP DNS guard and physical outbound binding configured");
@@ -90,7 +90,7 @@ namespace Quaratra
             // from leaving outside the tunnel.
             assert(!((IEnumerable)inboundSettings["autoSystemRoutingTable"]).Cast<string>().Any(
                 delegate(string x) { return x.Contains(":"); })
-                && ((IEnumerable)inboundSettings["autoSystemWfpBlockLeak"]).Cast<string>()
+                && ((IEnumerable)inboundSettings["exclude"]).Cast<string>()
                 .Contains("misconfigtun"),
                 "unrouted IPv6 remains blocked rather than bypassing VPN");
             Dictionary<string, object> outbound = (Dictionary<string, object>)
@@ -104,7 +104,7 @@ namespace Quaratra
             assert((string)streamSettings["security"] == "tls"
                 && !(bool)tlsSettings["allowInsecure"]
                 && (string)tlsSettings["serverName"]
-                == "quaratra.203.0.113.10.sslip.example",
+                == "vpn-server.example",
                 "TLS verifies fixed server identity");
             Dictionary<string, object> routing = (Dictionary<string, object>)
                 doc["routing"];

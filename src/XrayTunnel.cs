@@ -19,8 +19,8 @@ namespace Quaratra
         public const string Host = "vpn-server.example";
         public const string ServerIp = "203.0.113.10";
         public const string WebSocketPath = "/quaratra-xray-v1";
-        public const string BinarySha256 = "1ca7a2cf61ba2c5d20b21a80d405b57933939751081cb289f07bd8ddf7cc3185";
-        public const string WintunSha256 = "e5da8447dc2c320edc0fc52fa01885c103de8c118481f683643cacc3220dafce";
+        public const string BinarySha256 = "c614d10596e7529883ab0690e9a042b66982fedd7eb355c44d05cc730f007cca";
+        public const string WintunSha256 = "828702752efa9faedabdd5ad05b7a650091f35a0c59fa3ff1b55ff36f8af7065";
         private readonly Stopwatch verificationClock = Stopwatch.StartNew();
         /// <summary>
         /// A value of -1 means no proof has been recorded yet.
