@@ -104,7 +104,7 @@ namespace Quaratra
             }
             try
             {
-                var data = await Send("password-reset/request", new { email = normalized, locale = "native" }, token).ConfigureAwait(false);
+                var data = await Send("password-reset/request", new { email = normalized, client = "native" }, token).ConfigureAwait(false);
                 var challengeId = AccountApi.Text(data, "challengeId");
                 // The challenge must be exactly 64 lowercase hex characters before it is stored.
                 if (!Regex.IsMatch(challengeId, "\\A[0-9a-f]{64}\\z"))
@@ -163,7 +163,7 @@ namespace Quaratra
                     challengeId = challengeId,
                     code = code,
                     password = password,
-                    locale = "native"
+                    client = "native"
                 }, token).ConfigureAwait(false);
                 // A reply without a message counts as unconfirmed, and the challenge is kept.
                 if (string.IsNullOrWhiteSpace(AccountApi.Text(data, "message")))

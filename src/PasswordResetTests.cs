@@ -46,7 +46,7 @@ namespace Quaratra {
                 assert(await Fails(()=>flow.Request("not-an-email")) && calls==0,"invalid reset email cannot send request");
                 await flow.Request(" A@Example.Test ");
                 assert(flow.Email=="a@example.test" && flow.HasChallenge,"reset preserves normalized mailbox and challenge in memory");
-                assert(AccountApi.Text(last,"email")=="a@example.test" && AccountApi.Text(last,"locale")=="native" && last.Count==2,"request contains only email and native client, no session token");
+                assert(AccountApi.Text(last,"email")=="a@example.test" && AccountApi.Text(last,"client")=="native" && last.Count==2,"request contains only email and native client, no session token");
                 assert(flow.ResendSeconds==60 && !flow.Expired,"reset obeys server cooldown and expiry");
                 assert(await Fails(()=>flow.Request("a@example.test")) && calls==1,"repeated send before cooldown cannot contact server");
                 assert(await Fails(()=>flow.Confirm("12345","12345678")) && calls==1,"short OTP rejected before server");
@@ -64,7 +64,7 @@ namespace Quaratra {
                 string bad=await flow.Confirm("001234",new string('p',128));
                 assert(bad=="a@example.test" && !flow.HasChallenge && flow.Email==null,"success clears challenge and returns only mailbox for login");
                 assert(AccountApi.Text(last,"code")=="001234" && AccountApi.Text(last,"password").Length==128 && AccountApi.Text(last,"challengeId")==new string('b',64),"confirm preserves leading-zero code, password length and new challenge");
-                assert(last.Count==4 && AccountApi.Text(last,"locale")=="native","confirm sends no bearer/session payload");
+                assert(last.Count==4 && AccountApi.Text(last,"client")=="native","confirm sends no bearer/session payload");
                 int reused=calls;
                 assert(await Fails(()=>flow.Confirm("001234","12345678")) && calls==reused,"consumed challenge cannot submit again");
                 await flow.Request("a@example.test");

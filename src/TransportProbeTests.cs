@@ -34,6 +34,18 @@ namespace Quaratra {
             return ((System.Collections.IEnumerable)value).Cast<object>().ToArray();
         }
 
+        /// <summary>
+        /// Mono lists every TCP socket, TIME_WAIT included, as an active listener, so there only
+        /// sockets in the Listen state count.
+        /// </summary>
+        private static bool Listening(int port) {
+            var properties = IPGlobalProperties.GetIPGlobalProperties();
+            var listeners = Environment.OSVersion.Platform == PlatformID.Unix
+                ? properties.GetActiveTcpConnections().Where(c => c.State == TcpState.Listen).Select(c => c.LocalEndPoint).ToArray()
+                : properties.GetActiveTcpListeners();
+            return listeners.Any(endpoint => endpoint.Port == port && endpoint.Address.Equals(IPAddress.Loopback));
+        }
+
         public static int Run() {
             int count = 0;
             // Each passing check adds to the returned count; the first failure throws with its
@@ -187,8 +199,7 @@ namespace Quaratra {
                 localProbes + ", reason=" + liveAttempt.Failure + ")");
             // Runs after Check has returned, so a listener still bound on the same loopback port
             // means the child outlived the probe.
-            check(!IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
-                .Any(endpoint => endpoint.Port == localPort && endpoint.Address.Equals(IPAddress.Loopback)),
+            check(!Listening(localPort),
                 "preflight always stops child and releases its loopback listener");
 
             int failedPort = 0;
@@ -199,8 +210,7 @@ namespace Quaratra {
                 throw new InvalidOperationException("secret-sentinel");
             }).GetAwaiter().GetResult();
             check(failedPort != 0 && !failed.Success && failed.Failure == "process" &&
-                !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
-                    .Any(endpoint => endpoint.Port == failedPort && endpoint.Address.Equals(IPAddress.Loopback)),
+                !Listening(failedPort),
                 "callback failure is sanitized and still closes the child listener");
 
             int cancelledPort = 0;
@@ -221,8 +231,7 @@ namespace Quaratra {
                 check(cancelled && cancelledPort != 0 && cancelledElapsed.Elapsed < TimeSpan.FromSeconds(5),
                     "manual cancellation interrupts an uncooperative preflight callback without waiting twenty seconds");
             }
-            check(!IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners()
-                .Any(endpoint => endpoint.Port == cancelledPort && endpoint.Address.Equals(IPAddress.Loopback)),
+            check(!Listening(cancelledPort),
                 "cancelled preflight returns only after its owned listener is stopped");
             // Released only after the listener check, so the assertion above cannot pass merely
             // because the callback finished on its own.

@@ -32,6 +32,17 @@ namespace Quaratra
             return profile;
         }
 
+        /// <summary>
+        /// The HTTPS outbounds carry the VLESS id flat in settings, the REALITY ones in
+        /// settings.vnext[0].users[0].
+        /// </summary>
+        static string Credential(Dictionary<string, object> settings)
+        {
+            if (settings.ContainsKey("id")) return (string)settings["id"];
+            var server = ((System.Collections.IEnumerable)settings["vnext"]).Cast<Dictionary<string, object>>().First();
+            return (string)((System.Collections.IEnumerable)server["users"]).Cast<Dictionary<string, object>>().First()["id"];
+        }
+
         internal static async Task<int> Run()
         {
             var count = 0;
@@ -188,7 +199,7 @@ namespace Quaratra
                 // Nine vless outbounds are expected, five REALITY and four HTTPS, with no
                 // duplicate tags, so the balancer can address each one.
                 assert(vless.Length == 9 && vless.Select(o => (string)o["tag"]).Distinct().Count() == 9, "all five REALITY and four HTTPS entries have distinct live balancer tags");
-                assert(vless.All(o => ((string)o["tag"]).StartsWith("quaratra-node-", StringComparison.Ordinal)) && vless.Select(o => (string)((Dictionary<string, object>)o["settings"])["id"]).Distinct().Count() == 1, "both live families share the one authorized native credential and monitored selector");
+                assert(vless.All(o => ((string)o["tag"]).StartsWith("quaratra-node-", StringComparison.Ordinal)) && vless.Select(o => Credential((Dictionary<string, object>)o["settings"])).Distinct().Count() == 1, "both live families share the one authorized native credential and monitored selector");
                 var balancer = ((System.Collections.IEnumerable)((Dictionary<string, object>)root["routing"])["balancers"]).Cast<Dictionary<string, object>>().Single();
                 // The balancer falls back to a blackhole-tagged outbound and selects by leastPing,
                 // so failover never leaves the core as direct traffic.

@@ -19,7 +19,7 @@ namespace Quaratra
         public const string Host = "vpn-server.example";
         public const string ServerIp = "203.0.113.10";
         public const string WebSocketPath = "/quaratra-xray-v1";
-        public const string BinarySha256 = "c614d10596e7529883ab0690e9a042b66982fedd7eb355c44d05cc730f007cca";
+        public const string BinarySha256 = "3c18587022d8115a17f4a4da4b5341d4e7c5a0038fb8d43ccb82d16e93fe802b";
         public const string WintunSha256 = "828702752efa9faedabdd5ad05b7a650091f35a0c59fa3ff1b55ff36f8af7065";
         private readonly Stopwatch verificationClock = Stopwatch.StartNew();
         /// <summary>

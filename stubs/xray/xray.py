@@ -374,6 +374,10 @@ def http_in(c, inbound):
         if not given or given[0] not in allowed:
             c.sendall(b'HTTP/1.1 407 Proxy Authentication Required\r\nProxy-Authenticate: Basic realm="proxy"\r\n'
                       b'Content-Length: 0\r\nConnection: close\r\n\r\n')
+            # The client closes first after this complete reply, so no TIME_WAIT stays on this port.
+            c.settimeout(5)
+            while c.recv(65536):
+                pass
             return
     if method == 'CONNECT':
         host, _, port = target.rpartition(':')
@@ -408,8 +412,7 @@ def handle(c, inbound):
         (http_in if inbound['protocol'] == 'http' else socks_in)(c, inbound)
     except (OSError, EOFError, ValueError, IndexError, KeyError, UnicodeError):
         pass
-    finally:
-        c.close()
+    c.close()
 
 
 def listen(inbound):
