@@ -19,7 +19,7 @@ namespace Quaratra
         public const string Host = "vpn-server.example";
         public const string ServerIp = "203.0.113.10";
         public const string WebSocketPath = "/quaratra-xray-v1";
-        public const string BinarySha256 = "3c18587022d8115a17f4a4da4b5341d4e7c5a0038fb8d43ccb82d16e93fe802b";
+        public const string BinarySha256 = "2dfc947e501e9fef7f0c4e0d2e25b5342bce138e2f5b05f149b46f5be5057ff5";
         public const string WintunSha256 = "828702752efa9faedabdd5ad05b7a650091f35a0c59fa3ff1b55ff36f8af7065";
         private readonly Stopwatch verificationClock = Stopwatch.StartNew();
         /// <summary>

@@ -102,15 +102,15 @@ def check(cfg):
         p, s = o.get('protocol'), o.get('settings') or {}
         if p not in ('freedom', 'blackhole', 'dns', 'http', 'vless'):
             raise ValueError('unknown outbound protocol %r' % p)
-        if p == 'http' and not all(x['address'] and 0 < int(x['port']) < 65536 for x in s['servers']) or \
+        if p == 'http' and not all(x['address'] and ports(x['port']) for x in s['servers']) or \
                 p == 'vless' and not (s.get('vnext') or [s])[0].get('address'):
             raise ValueError('outbound %s has no server' % o.get('tag'))
     for i in cfg.get('inbounds') or []:
         p, s = i.get('protocol'), i.get('settings') or {}
         if p not in ('http', 'socks', 'tun'):
             raise ValueError('unknown inbound protocol %r' % p)
-        if p != 'tun' and (not 0 < int(i['port']) < 65536 or ipaddress.ip_address(i.get('listen', '0.0.0.0')) is None):
-            raise ValueError('bad inbound port')
+        if p != 'tun':
+            ports(i['port']), ipaddress.ip_address(i.get('listen', '0.0.0.0'))
         if any(not (a['user'] and a['pass']) for a in s.get('accounts') or []):
             raise ValueError('bad account')
     routing = cfg.get('routing') or {}
@@ -123,8 +123,8 @@ def check(cfg):
         r = dict(r)
         if not (r.get('outboundTag') in outs or r.get('balancerTag') in balancers):
             raise ValueError('rule without a known outbound or balancer')
-        if not any(k in r for k in ('inboundTag', 'domain', 'ip', 'port', 'network', 'source', 'user', 'protocol')):
-            raise ValueError('rule has no condition')
+        if not any(k in r for k in ('inboundTag', 'domain', 'ip', 'port', 'network')):
+            raise ValueError('rule has no condition this core can match')
         if 'ip' in r:
             r['ip'] = nets(r['ip'])
         if 'port' in r:
@@ -452,6 +452,7 @@ def observe(o):
 
 
 def main(args):
+    parent = os.getppid()
     if args[:1] == ['x25519']:
         return keys(args)
     if args[:1] != ['run'] or '-c' not in args:
@@ -474,8 +475,9 @@ def main(args):
         listen(inbound)
     if 'observatory' in cfg:
         threading.Thread(target=observe, args=(cfg['observatory'],), daemon=True).start()
-    while True:
-        time.sleep(3600)
+    # Like the kill-on-close job the client puts the core in on Windows: end when the client has gone.
+    while os.getppid() == parent:
+        time.sleep(1)
 
 
 if __name__ == '__main__':
