@@ -144,7 +144,8 @@ namespace Quaratra {
         }
         void HideToTray(bool notify) {
             if (preview || tray == null) return;
-            Hide(); ShowInTaskbar=false;
+            // Mono re-maps a hidden window when ShowInTaskbar changes, so there it changes before Hide.
+            if (Environment.OSVersion.Platform==PlatformID.Unix) ShowInTaskbar=false; Hide(); ShowInTaskbar=false;
             // The balloon appears at most once per run, and only when the caller asks for it; a
             // minimise hides the window quietly.
             if (notify && !trayNoticeShown) { trayNoticeShown=true; tray.ShowBalloonTip(2500,"Поток работает в фоне","Откройте окно через значок рядом с часами. Для полного выхода используйте меню значка.",ToolTipIcon.Info); }
@@ -161,7 +162,7 @@ namespace Quaratra {
         void ShowLoginGate() {
             if (preview || IsDisposed) return;
             if (loginDialog != null) { loginDialog.Show(); loginDialog.WindowState=FormWindowState.Normal; loginDialog.Activate(); loginDialog.BringToFront(); return; }
-            Hide(); ShowInTaskbar=false;
+            if (Environment.OSVersion.Platform==PlatformID.Unix) ShowInTaskbar=false; Hide(); ShowInTaskbar=false;
             // Opening the login gate hides the main window and drops it from the taskbar, so the
             // app is reachable only through the tray icon until sign-in succeeds.
             using (AccountForm auth=new AccountForm(profile,false,CanChangeLocalProfile,true,null,StopOwnedForAccount,SignOutAccount,false)) {

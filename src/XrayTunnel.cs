@@ -19,7 +19,7 @@ namespace Quaratra
         public const string Host = "vpn-server.example";
         public const string ServerIp = "203.0.113.10";
         public const string WebSocketPath = "/quaratra-xray-v1";
-        public const string BinarySha256 = "2dfc947e501e9fef7f0c4e0d2e25b5342bce138e2f5b05f149b46f5be5057ff5";
+        public const string BinarySha256 = "b74d6b68e0354267d92a9e001bcf4447d73016b56554a7b1e551d8a189a30d4f";
         public const string WintunSha256 = "828702752efa9faedabdd5ad05b7a650091f35a0c59fa3ff1b55ff36f8af7065";
         private readonly Stopwatch verificationClock = Stopwatch.StartNew();
         /// <summary>

@@ -27,4 +27,9 @@ namespace Quaratra.Annotations
     public sealed class ItemCanBeNullAttribute : Attribute
     {
     }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public sealed class NotifyPropertyChangedInvocatorAttribute : Attribute
+    {
+    }
 }

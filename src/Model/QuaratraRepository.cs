@@ -598,6 +598,14 @@ namespace Quaratra.Model
             }
         }
        
+        public List<LegalForm> GetLegalForms()
+        {
+            using (var db = _connectionFactory.OpenDbConnection())
+            {
+                return db.Select<LegalForm>();
+            }
+        }
+
         public List<Clients> GetClients()
         {
             using (var db = _connectionFactory.OpenDbConnection())

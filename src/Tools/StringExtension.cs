@@ -13,6 +13,11 @@ namespace Quaratra.Tools
             if (!string.IsNullOrEmpty(strNew)) return Functions.CalculateMD5Hash(strNew);
             return strLast;
         }
+        /// <summary>Null for the " " marker of a new image with no stored path yet.</summary>
+        public static string CheckSpace(this string str)
+        {
+            return str == " " ? null : str;
+        }
         public static string GetNonNull(this string strLast)
         {
             return strLast??"";

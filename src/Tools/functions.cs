@@ -230,7 +230,7 @@ namespace Quaratra.Tools
             }
         }
 
-        public static int SetBit(int dig, int position, bool value)
+        public static int SetBit(this int dig, int position, bool value = true)
         {
             var count = (int) Math.Pow(2, position);
             if (value)
@@ -239,7 +239,7 @@ namespace Quaratra.Tools
             return dig & count;
         }
 
-        public static bool CheckBit(int dig, int position)
+        public static bool CheckBit(this int dig, int position)
         {
             var count = (int) Math.Pow(2, position);
             return ((dig & count) > 0);

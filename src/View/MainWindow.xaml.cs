@@ -9,7 +9,6 @@ using Converters;
 using Model;
 using Quaratra.Model;
 using Quaratra.Tools;
-using Quaratra.Tools.FormTools;
 using Quaratra.ViewModel;
 using ServiceStack;
 using Button = System.Windows.Controls.Button;

@@ -1839,7 +1839,7 @@ namespace Quaratra.ViewModel
         /// Locking copies the typed INN and OGRN into the edited requisites; unlocking changes only
         /// the flag.
         /// </summary>
-        public void SetReadOnly(bool value)
+        public void SetReadOnly(bool value = true)
         {
             InnReadOnly = value;
             if (!value) return;

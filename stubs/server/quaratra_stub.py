@@ -527,7 +527,11 @@ class Server(ThreadingHTTPServer):
         # TLS is set up in the connection's own thread, so a slow handshake never blocks accept().
         if self.context is not None:
             request.settimeout(30)
-            request = self.context.wrap_socket(request, server_side=True)
+            try:
+                request = self.context.wrap_socket(request, server_side=True)
+            except OSError as error:
+                print("TLS handshake from %s failed: %s" % (client_address[0], error), flush=True)
+                return
         super().finish_request(request, client_address)
 
 

@@ -1,4 +1,3 @@
-using Quaratra.Model.DBView.TruckReportType;
 using ServiceStack.DataAnnotations;
 using System;
 
