@@ -665,7 +665,8 @@ public sealed partial class MainForm : Form {
         return "Операция не завершена. Проверьте доступ к серверу и настройки сети.";
     }
     protected override void Dispose(bool disposing) {
-        if (disposing) {
+        // Closing the window already disposes it, so the using in Program.Main disposes it a second time.
+        if (disposing && !IsDisposed) {
             // Cancelling lifetime first stops pending downloads and waits before the objects they
             // use are disposed.
             this.lifetime.Cancel();

@@ -114,7 +114,7 @@ namespace Quaratra
       NeonButton profileSettings = new NeonButton { Text = "Данные аккаунта и выход",
         Location = new Point(24, 536), Size = new Size(716, 48),
         Font = new Font("Segoe UI", 11f, FontStyle.Bold) };
-      profileSettings.Click += async (s, e) => await NavigateSection("account");
+      profileSettings.Click += async (s, e) => await NavigateSection("profile");
       settingsPage.Controls.Add(profileSettings);
       settingsPage.Controls.Add(SupportContact.Link(30, 610, 700));
       RoundedCard help = new RoundedCard { Location = new Point(476, 294), Size = new Size(264, 104) };

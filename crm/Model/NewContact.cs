@@ -12,12 +12,13 @@ namespace Quaratra.Model
     public class NewContact : IViewItem, INotifyPropertyChanged
     {
         private bool _checkShow, _checked;
-        private string _userName;
+        private string _userName, _phone, _fullName;
         private Brush _bg;
 
         public int Id { get; set; }
-        public string Phone { get; set; }
-        public string FullName { get; set; }
+        /// <summary>Phone and FullName are typed in the list: a change marks the contact for saving.</summary>
+        public string Phone { get => _phone; set { _phone = value; Update = true; OnPropertyChanged(); } }
+        public string FullName { get => _fullName; set { _fullName = value; Update = true; OnPropertyChanged(); } }
         public DateTime Date { get; set; }
         public CallInfo LastCall { get; set; }
         public string Sending { get; set; }

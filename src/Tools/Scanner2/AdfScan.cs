@@ -97,6 +97,27 @@ namespace Quaratra.Tools.Scanner2
             }
         }
 
+        /// <summary>
+        /// Scans one page, or with multipage every page in the feeder until it reports empty,
+        /// raising Scanning for each page and then ScanComplete.
+        /// </summary>
+        public void Scan(bool multipage)
+        {
+            var item = _scannerItem ?? _scanDevice.Items[1];
+            try
+            {
+                do
+                {
+                    var file = (WIA.ImageFile)item.Transfer("{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}");
+                    Scanning?.Invoke(this, new WiaImageEventArgs(new Bitmap(new MemoryStream((byte[])file.FileData.get_BinaryData()))));
+                } while (multipage);
+            }
+            catch (System.Runtime.InteropServices.COMException x) when (x.ErrorCode == unchecked((int)0x80210003))
+            {
+            }
+            ScanComplete?.Invoke(this, EventArgs.Empty);
+        }
+
         private void SaveConfig()
         {
             var confs = new List<string> {_scanDevice.DeviceID};
