@@ -200,7 +200,9 @@ namespace Quaratra
                 return 0;
             }
             string mutexName = InstallerCleanup.UserMutexName;
-            Engine.UseBroker = true;
+            // Mono on Unix has no service manager to host the broker service, so there the desktop
+            // takes Engine's local path for the privileged steps.
+            Engine.UseBroker = !UnixMutex.Unix;
             using (var mutex = new Mutex(false, mutexName))
             {
                 // With --connect-ui the new process waits up to 10 s for the earlier instance to

@@ -68,7 +68,7 @@ namespace Quaratra.Tests
                 Requisites = new Requisites
                 {
                     Inn = "77" + phone, LegalForm = 1, FirmFullName = "Индивидуальные предприниматели " + firm, FirmShortName = "ИП " + firm,
-                    ChifName = firm, ChifPost = "Индивидуальный предприниматель", ChifInn = "77" + phone, Ogrn = "3" + phone + "1234",
+                    ChifName = firm, ChifPost = "Индивидуальный предприниматель", ChifInn = "77" + phone, Ogrn = "3" + phone + "1234", Kpp = "", Okpo = "", Okato = "", Oktmo = "",
                     ZipCode = "350000", Region = "Краснодарский край", Town = "Краснодар", Street = "ул. Красная", House = "д. 1",
                     ZipCodeF = "350000", RegionF = "Краснодарский край", TownF = "Краснодар", StreetF = "ул. Красная", HouseF = "д. 1",
                     Bik = "040349602", BankName = "Банк", CorrAccaunt = "30101810100000000602", Accaunt = "40802810000000000001",
