@@ -27,10 +27,10 @@ namespace Quaratra.Model
             SignSteps = new ClientsSignSteps(c.SignSteps);
         }
 
+        /// <summary>The saved parts are equal (comments are saved on their own).</summary>
         public bool Equals(ClientQuaratra c)
         {
-            return Client.Equals(c.Client) && Requisites.Equals(c.Requisites) && Contract.Equals(c.Contract) &&
-                   SignSteps.Equals(c.SignSteps) && Comments.Count == c.Comments.Count;
+            return Client.Equals(c.Client) && Requisites.Equals(c.Requisites) && Contract.Equals(c.Contract) && SignSteps.Equals(c.SignSteps);
         }
     }
 

@@ -193,6 +193,15 @@ namespace Quaratra.Tests
             stored.Name = "Лидов Лид Лидович";
             stored.Status = 3;
             check(Repo.SaveNewContactAsync(stored).Result == id && Repo.GetNewContactsAsync().Result.Count(x => x.Phone == "+79002000001") == 1, "an edited lead is updated");
+
+            // A lead made a client (Main.ExportToClient, then SaveNewClient) takes its scans along.
+            Repo.SetContactStatusAsync(id, 2).Wait();
+            var client = NewClient("9002000001", "Лидов");
+            Repo.SaveScansAsync(client, new Dictionary<int, string> { { (int)ScanTypes.Inn, "inn-photo" }, { (int)ScanTypes.PassportHose, "home-photo" } }).Wait();
+            check(Repo.GetNewContactsAsync(2).Result.Any(x => x.Id == id), "the lead became a client");
+            check(Repo.LoadImageAsyncV2(client, 1).Result.PhotoName == "inn-photo" && Repo.LoadImageAsyncV2(client, 5).Result.PhotoName == "home-photo", "its scans are the client's documents");
+            var steps = Repo.GetClientSignSteps(client);
+            check(Repo.GetRequisitesAsync(client).Result.DocumentScan == 54 && steps.Step == 3 && steps.Date1.Date == DateTime.Today, "and mark the documents and passport steps");
             return count();
         }
 

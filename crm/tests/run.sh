@@ -1,7 +1,7 @@
 #!/bin/bash
 # The CRM's database tests: starts MariaDB if it is not running, makes the databases and the user
 # of crm/App.config's connection strings anew (dropping what was there), loads crm/schema.sql,
-# builds crm/tests and runs them under Mono. Needs the apt packages mariadb-server and mono-complete.
+# builds crm/tests and runs them under Mono. Installs the apt packages mariadb-server and mono-complete if missing.
 set -euo pipefail
 cd "$(dirname "$0")/../.."
 out="${CRM_TESTS_OUT:-crm/tests/bin}"
@@ -10,6 +10,9 @@ out="${CRM_TESTS_OUT:-crm/tests/bin}"
 value() { sed -n "s/.*name=\"$2\" connectionString=\"\([^\"]*\)\".*/\1/p" crm/App.config | tr ';' '\n' | sed -n "s/^$1=//p"; }
 db=$(value Database CrmQuaratra); tdb=$(value Database Zernovoz); user=$(value Uid CrmQuaratra); pass=$(value Pwd CrmQuaratra)
 
+for tool in mariadb-admin:mariadb-server mono:mono-complete; do
+    command -v "${tool%%:*}" >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${tool##*:}" >/dev/null; }
+done
 if ! mariadb-admin ping >/dev/null 2>&1; then
     service mariadb start >/dev/null 2>&1 || (mysqld_safe >/dev/null 2>&1 &)
     for _ in $(seq 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done

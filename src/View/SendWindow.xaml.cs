@@ -420,8 +420,8 @@ namespace Quaratra.View
 
         private async void LoadClick(object sender, RoutedEventArgs e)
         {
-            // Each button's Tag is the ScanTypes value as a string: 0 for ИНН, 1 for ОГРН, 2 for
-            // the passport face page and 3 for the registration page. GetFile and SaveScan throw
+            // Each button's Tag is the ScanTypes value as a string: 1 for ИНН, 2 for ОГРН, 4 for
+            // the passport face page and 5 for the registration page. GetFile and SaveScan throw
             // for any other value.
             var enumType = (ScanTypes)int.Parse((string)((FrameworkElement)sender).Tag);
             // The current stored name is handed to the repository as the save target, so a new

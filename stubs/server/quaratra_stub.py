@@ -7,7 +7,8 @@ answer with the address they see), www.gstatic.com/generate_204 and the pay.plat
 
 State (accounts, sessions, e-mail challenges, devices, access expiry, orders, tickets) lives in
 memory. Codes a real server would e-mail are printed to stdout as "OUTBOX ..." lines. Billing
-stand-in: orders stay unpaid; only a test's own call POST /__stub__/orders/<id>/paid marks one paid.
+stand-in: orders stay unpaid; only a test's own call POST /__stub__/orders/<id>/paid marks one paid
+(POST /__stub__/release {"version": "0.5.29"} re-announces the served installer, also test-only).
 Started by stubs/setup-hosts.sh (hosts entries, local CA, TLS on 127.0.0.1:443).
 """
 import argparse, base64, hashlib, hmac, html, json, math, os, re, secrets, ssl, threading, time, uuid
@@ -144,8 +145,8 @@ def account(token):
     return user
 
 
-def challenge_reply(key):
-    return {"challengeId": key, "resendAfterSeconds": 60, "expiresInSeconds": 900}
+def challenge_reply(key, expires):
+    return {"challengeId": key, "resendAfterSeconds": 60, "expiresInSeconds": expires}
 
 
 # ---- account API: /api/v1/account/<path> ----
@@ -163,7 +164,7 @@ def register(m, q, body, token, host):
     key = secrets.token_hex(16)
     challenges[key] = {"user": user["id"], "code": six_digits(), "expires": now() + 900, "resendAt": now() + 60, "attempts": 0}
     outbox(email, "код подтверждения регистрации", challenges[key]["code"])
-    return 200, challenge_reply(key)
+    return 200, challenge_reply(key, 900)
 
 
 def verify(m, q, body, token, host):
@@ -210,9 +211,9 @@ def reset_request(m, q, body, token, host):
     user = users.get(emails.get(email))
     # The reply is the same whether or not the account exists; only a real account gets a code.
     if user is not None and user["verified"]:
-        resets[key] = {"user": user["id"], "code": six_digits(), "expires": now() + 900, "attempts": 0}
+        resets[key] = {"user": user["id"], "code": six_digits(), "expires": now() + 600, "attempts": 0}
         outbox(email, "код восстановления пароля", resets[key]["code"])
-    return 200, challenge_reply(key)
+    return 200, challenge_reply(key, 600)
 
 
 def reset_confirm(m, q, body, token, host):
@@ -424,6 +425,12 @@ def mark_paid(m, q, body, token, host):
     return 200, {"order": order_json(order)}
 
 
+def publish(m, q, body, token, host):
+    # Test-only: announce the served file under another version, e.g. a newer one, without a restart.
+    release["version"] = text(body, "version", 5, 14)
+    return 200, {"version": release["version"]}
+
+
 A = "/api/v1/account/"
 ROUTES = [(method, re.compile(pattern + r"\Z"), fn) for method, pattern, fn in [
     ("POST", A + "register", register), ("POST", A + "verify", verify), ("POST", A + "resend", resend),
@@ -436,7 +443,7 @@ ROUTES = [(method, re.compile(pattern + r"\Z"), fn) for method, pattern, fn in [
     ("POST", "/api/v1/devices", activate), ("GET", "/api/v1/devices/current", current_device),
     ("DELETE", "/api/v1/devices/current", revoke_current), ("GET", "/api/v1/devices/current/access", device_access),
     ("GET", "/api/v1/proxy", proxy), ("GET", "/api/v1/status", status), ("GET", "/api/v1/updates/windows", manifest),
-    ("POST", "/__stub__/orders/([0-9a-f-]{36})/paid", mark_paid)]]
+    ("POST", "/__stub__/orders/([0-9a-f-]{36})/paid", mark_paid), ("POST", "/__stub__/release", publish)]]
 
 
 def payment_page(path):
