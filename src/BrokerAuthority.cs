@@ -65,7 +65,7 @@ namespace Quaratra {
         using (HttpClient client = new HttpClient(handler)) {
           client.Timeout = TimeSpan.FromSeconds(20);
           using (HttpRequestMessage message = new HttpRequestMessage(HttpMethod.Get,
-            "https://control.example/api/v1/account/me")) {
+            AccountApi.RequestUri("me"))) {
             message.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
               "Bearer", token);
             using (HttpResponseMessage response = await ControlHttp.SendAsync(

@@ -83,7 +83,7 @@ def check_code(store, key, code, what):
     if entry is None or entry["expires"] <= now():
         store.pop(key, None)
         raise Fail(400, "Код устарел. Запросите новый код.")
-    if not hmac.compare_digest(entry["code"], str(code)):
+    if not hmac.compare_digest(entry["code"].encode(), str(code).encode()):
         entry["attempts"] += 1
         if entry["attempts"] >= 5:
             del store[key]
@@ -521,7 +521,7 @@ class Handler(BaseHTTPRequestHandler):
                 code, data = route[0](route[1], parse_qs(url.query), body, token, host)
         except Fail as failure:
             code, data = failure.status, {"error": failure.error}
-        except (ValueError, KeyError) as error:
+        except (ValueError, KeyError, TypeError) as error:
             code, data = 400, {"error": "Некорректный запрос: %s" % error}
         self.reply(code, json.dumps(data, ensure_ascii=False), "application/json; charset=utf-8")
 
