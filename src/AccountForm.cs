@@ -94,15 +94,14 @@ namespace Quaratra
             resetTimer.Tick += OnResetControlsChanged;
             if (!previewOnly && !embedded) Shown += async (s, e) =>
             {
-#if STALE_COPY
                 // A login-only window that resumes a valid session closes at once without showing
                 // login controls.
                 await ResumeSession();
-#endif
                 if (loginOnly && Authentication != null) { Close(); return; }
                 if (loginOnly) {
                     await LoadConfig();
                     if (session == null) ShowLogin();
+                    if (config != null) message.Text = "";
                 }
                 else await LoadConfig();
             };
@@ -197,6 +196,21 @@ namespace Quaratra
                 return;
             registrationEnabled = true;
             if (loginOnly) AcceptButton = null;
+        }
+        /// <summary>
+        /// Resumes the saved session the way --background does: a session the server accepts is
+        /// bound and completes the login; an expired one is cleared by Run and the login page stays.
+        /// </summary>
+        async Task ResumeSession()
+        {
+            await Run(async () =>
+            {
+                session = AccountStore.Load();
+                if (session == null) return;
+                await ApplySummary(await AuthenticatedAccount.Refresh(session));
+                completedResult = DialogResult.OK;
+            });
+            if (Authentication == null) session = null;
         }
 #if STALE_COPY
         async Task ResumeSession()

@@ -342,6 +342,14 @@ namespace Quaratra
                 bool rejectedPrivileged=false;try{BrokerInstaller.TrustedInstallation(false);}catch(UnauthorizedAccessException){rejectedPrivileged=true;}
                 check(rejectedPrivileged,"temporary/portable helper cannot claim to be the installed privileged service executable");
             }
+            // Mono on Unix: the desktop's presence lock is seen by an installer mode run with another temp folder.
+            if(UnixMutex.Unix)
+            {
+                UnixMutex.Take(InstallerCleanup.PresenceName,0);
+                var start=new ProcessStartInfo("mono","\""+Assembly.GetExecutingAssembly().Location+"\" --prepare-broker-update"){UseShellExecute=false};
+                start.EnvironmentVariables["TMPDIR"]=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),Guid.NewGuid().ToString("N"))).FullName;
+                using(var child=Process.Start(start)){child.WaitForExit();check(child.ExitCode==10,"installer modes see the running desktop app across temp folders");}
+            }
             return passed;
         }
     }

@@ -241,6 +241,7 @@ namespace Quaratra
                     // and the service can see that the desktop app is running.
                     using (var inspectionOwner = new Mutex(false, @"Global\QuaratraVPN.Desktop.Running"))
                     {
+                        if (UnixMutex.Unix) UnixMutex.Take(InstallerCleanup.PresenceName, 0);
                         // Background and --connect-ui only apply to the first pass. After a
                         // sign-out the loop always goes back to the interactive login.
                         bool startSilently = true;

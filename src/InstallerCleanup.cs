@@ -7,15 +7,21 @@ using System.Threading;
 
 namespace Quaratra {
     /// <summary>
-    /// Mono on Unix keeps named mutexes inside one process. There a locked file in the temp folder
-    /// carries the mutex name across processes: Take holds it for the rest of the process, Present
-    /// tells whether another process holds it.
+    /// Mono on Unix keeps named mutexes inside one process. There a locked file in one folder that
+    /// every user's process sees carries the mutex name across processes: Take holds it for the
+    /// rest of the process, Present tells whether another process holds it.
     /// </summary>
     internal static class UnixMutex {
         internal static bool Unix { get { return Environment.OSVersion.Platform == PlatformID.Unix; } }
         static readonly List<FileStream> held = new List<FileStream>();
+        const string Folder = "/tmp/QuaratraVPN.locks";
         static FileStream Open(string name) {
-            return new FileStream(Path.Combine(Path.GetTempPath(), name.Replace('\\', '.') + ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            // The folder and its lock files are open to every user, like a Global\ mutex.
+            if (!Directory.Exists(Folder)) { Directory.CreateDirectory(Folder); LocalStore.chmod(Folder, 0x1FF); }
+            string path = Path.Combine(Folder, name.Replace('\\', '.') + ".lock");
+            var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+            LocalStore.chmod(path, 0x1B6);
+            return file;
         }
         internal static bool Take(string name, int timeout) {
             var file = Open(name);

@@ -178,11 +178,15 @@ namespace Quaratra
             // A new folder gets the ACL atomically at creation. An existing one has its ACL
             // replaced.
             if (!Directory.Exists(path)) Directory.CreateDirectory(path, security);
-            // Mono on Unix keeps no Windows ACLs, so there the existing folder keeps its mode.
             else try { Directory.SetAccessControl(path, security); } catch (PlatformNotSupportedException) { }
+            // Mono on Unix keeps no Windows ACLs, so there the folder, its files and what the
+            // process creates later get the owner-only mode instead.
+            if (UnixMutex.Unix) { umask(0x3F); chmod(path, 0x1C0); foreach (string file in Directory.GetFiles(path)) chmod(file, 0x180); }
         }
 
         [DllImport("libc")] private static extern uint getuid();
+        [DllImport("libc")] private static extern uint umask(uint mask);
+        [DllImport("libc")] internal static extern int chmod(string path, int mode);
         /// <summary>
         /// The current user's SID. Mono on Unix has no Windows SID for the user, so there the uid
         /// stands in under the Unix-user authority S-1-22-1.

@@ -41,6 +41,8 @@ public sealed class MessageDialog : Form
             BackColor = Color.Transparent,
             AccessibleName = "Описание ошибки"
         };
+        // Mono does not wrap an AutoSize label at its MaximumSize, so there the wrapped height is measured.
+        if (UnixMutex.Unix) { body.AutoSize = false; body.Size = TextRenderer.MeasureText(body.Text, body.Font, new Size(445, 0), TextFormatFlags.WordBreak); body.Width = 445; }
         surface.Controls.Add(body);
         Controls.Add(surface);
         // The copy button appears only for non-empty diagnostics of at most 1024 characters;

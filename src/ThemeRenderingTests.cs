@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -114,6 +115,14 @@ public static class ThemeRenderingTests
                     checks++;
                 }
             }
+        }
+
+        using (var dialog = new MessageDialog("Служба подключения VPN не установлена. Переустановите Поток, чтобы вернуть службу подключения.", "Не удалось подключиться"))
+        {
+            // A long message wraps inside the card instead of being cut after one line.
+            var body = dialog.Controls.OfType<RoundedCard>().Single().Controls.OfType<Label>().Single();
+            if (body.Width > 445 || body.Height < 2 * body.Font.Height) throw new Exception("long error message wraps in its dialog");
+            checks++;
         }
         return checks;
     }
