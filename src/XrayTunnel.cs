@@ -19,7 +19,7 @@ namespace Quaratra
         public const string Host = "vpn-server.example";
         public const string ServerIp = "203.0.113.10";
         public const string WebSocketPath = "/quaratra-xray-v1";
-        public const string BinarySha256 = "b74d6b68e0354267d92a9e001bcf4447d73016b56554a7b1e551d8a189a30d4f";
+        public const string BinarySha256 = "87d8d1d52a615c6ce610659133067e2431dc32abefb63ad1f62ff45ab0793af1";
         public const string WintunSha256 = "828702752efa9faedabdd5ad05b7a650091f35a0c59fa3ff1b55ff36f8af7065";
         private readonly Stopwatch verificationClock = Stopwatch.StartNew();
         /// <summary>

@@ -1,8 +1,10 @@
 #!/bin/sh
 # Points the client's host names at this machine so nothing reaches a real outside host (run as root):
 # /etc/hosts entries -> 127.0.0.1, a local CA and server certificate for those names (kept outside git
-# in $QUARATRA_STUB_DIR, default /tmp/quaratra-stub), the CA trusted system-wide and by Mono, then the
-# stub control server (stubs/server/quaratra_stub.py) started on 127.0.0.1:443 unless it already runs.
+# in $QUARATRA_STUB_DIR, default /tmp/quaratra-stub), the CA trusted system-wide and by Mono, the VPN
+# server address the stub hands out (203.0.113.10) on the loopback interface as the server's exit (the
+# core stand-in's vless connections leave from it), then the stub control server
+# (stubs/server/quaratra_stub.py) started on 127.0.0.1:443 unless it already runs.
 # Its console (e-mail outbox: verification and reset codes) is $QUARATRA_STUB_DIR/stub.log.
 # Extra arguments go to the stub, e.g. --release-version 0.5.29 to announce its installer as newer.
 set -e
@@ -10,11 +12,12 @@ DIR=${QUARATRA_STUB_DIR:-/tmp/quaratra-stub}
 STUB=$(cd "$(dirname "$0")" && pwd)/server/quaratra_stub.py
 HOSTS="quaratra.example vpn-server.example control.example api.quaratra.example api1.quaratra.example
  ru.quaratra.example backup1.quaratra.example backup2.quaratra.example
- api.ipify.org ipv4.icanhazip.com www.gstatic.com pay.platega.io"
+ api.ipify.org ipv4.icanhazip.com www.gstatic.com www.youtube.com pay.platega.io"
 mkdir -p "$DIR"
 for h in $HOSTS; do
   grep -qE "^127\.0\.0\.1[[:space:]]+$h([[:space:]]|\$)" /etc/hosts || echo "127.0.0.1 $h" >> /etc/hosts
 done
+ip -4 addr show dev lo | grep -q ' 203\.0\.113\.10/' || ip addr add 203.0.113.10/32 dev lo
 if [ ! -s "$DIR/ca.crt" ]; then
   openssl req -x509 -newkey rsa:2048 -nodes -sha256 -days 3650 -subj "/CN=Quaratra stub CA" \
     -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \

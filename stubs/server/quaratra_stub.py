@@ -1,9 +1,10 @@
 #!/usr/bin/env python3
 """Stand-in for the Quaratra control server, which can't be had here: the account API
 (https://quaratra.example/api/v1/account/...), the device API at the profile's server
-(https://vpn-server.example/api/v1/devices..., /proxy), the status preflight, the update manifest
-and installer download; also for the public-IP services api.ipify.org / ipv4.icanhazip.com (they
-answer with the address they see), www.gstatic.com/generate_204 and the pay.platega.io payment page.
+(https://vpn-server.example/api/v1/devices..., /proxy) and the device proxy that /proxy grants (CONNECT
+on this port), the status preflight, the update manifest and installer download; also for the
+public-IP services api.ipify.org / ipv4.icanhazip.com (they answer with the address they see),
+www.gstatic.com and www.youtube.com /generate_204 and the pay.platega.io payment page.
 
 State (accounts, sessions, e-mail challenges, devices, access expiry, orders, tickets) lives in
 memory. Codes a real server would e-mail are printed to stdout as "OUTBOX ..." lines. Billing
@@ -11,7 +12,7 @@ stand-in: orders stay unpaid; only a test's own call POST /__stub__/orders/<id>/
 (POST /__stub__/release {"version": "0.5.29"} re-announces the served installer, also test-only).
 Started by stubs/setup-hosts.sh (hosts entries, local CA, TLS on 127.0.0.1:443).
 """
-import argparse, base64, hashlib, hmac, html, json, math, os, re, secrets, ssl, threading, time, uuid
+import argparse, base64, hashlib, hmac, html, json, math, os, re, secrets, select, socket, ssl, threading, time, uuid
 from datetime import datetime, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs
@@ -501,7 +502,7 @@ class Handler(BaseHTTPRequestHandler):
             body = self.body()
             if host in ("api.ipify.org", "ipv4.icanhazip.com"):
                 return self.reply(200, self.client_address[0] + ("\n" if host != "api.ipify.org" else ""), "text/plain")
-            if host == "www.gstatic.com" and url.path == "/generate_204":
+            if host in ("www.gstatic.com", "www.youtube.com") and url.path == "/generate_204":
                 return self.reply(204, b"", "text/plain")
             if host == "pay.platega.io":
                 with lock:
@@ -524,6 +525,43 @@ class Handler(BaseHTTPRequestHandler):
         except (ValueError, KeyError, TypeError) as error:
             code, data = 400, {"error": "Некорректный запрос: %s" % error}
         self.reply(code, json.dumps(data, ensure_ascii=False), "application/json; charset=utf-8")
+
+    def do_CONNECT(self):
+        # The device proxy: Basic deviceId:accessToken of a device with access, else 407; the tunnel
+        # goes to the requested host when it is on this machine (setup-hosts points the names there).
+        auth, self.close_connection = self.headers.get("Proxy-Authorization", ""), True
+        try:
+            name, _, token = base64.b64decode(auth[6:] if auth.startswith("Basic ") else "").decode().partition(":")
+            with lock:
+                if device_of(token)["id"] != name:
+                    raise Fail(407, "")
+        except (Fail, ValueError):
+            self.send_response(407)
+            self.send_header("Proxy-Authenticate", 'Basic realm="proxy"')
+            self.send_header("Content-Length", "0")
+            return self.end_headers()
+        try:
+            host, _, port = self.path.rpartition(":")
+            address = socket.gethostbyname(host.strip("[]"))
+            if not address.startswith("127."):
+                raise OSError("not on this machine")
+            upstream = socket.create_connection((address, int(port)), 10)
+        except (OSError, ValueError):
+            return self.reply(502, b"", "text/plain")
+        self.send_response(200, "Connection Established")
+        self.end_headers()
+        ends = [self.connection, upstream]
+        with upstream:
+            try:
+                while True:
+                    ready = ends[:1] if getattr(self.connection, "pending", int)() else select.select(ends, [], [])[0]
+                    for end in ready:
+                        data = end.recv(65536)
+                        if not data:
+                            return
+                        ends[end is self.connection].sendall(data)
+            except OSError:
+                pass
 
 
 class Server(ThreadingHTTPServer):

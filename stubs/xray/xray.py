@@ -8,7 +8,9 @@
 #       rules (inboundTag, domain, ip, port, network; first match) through its dns settings to
 #       freedom, blackhole, dns and http outbounds, with observatory and leastPing balancers.
 # A vless (REALITY, WebSocket/TLS) server cannot be had: a vless outbound is a direct connection
-# from this machine to the requested destination, never to the server the configuration names.
+# from this machine to the requested destination, never to the server the configuration names; it
+# leaves from that server's address (the server's exit) when this machine holds it, see
+# stubs/setup-hosts.sh.
 # DNS-over-HTTPS servers are answered by this machine's resolver. TUN inbounds pass -test only.
 import base64, hashlib, ipaddress, json, os, random, re, socket, ssl, struct, sys, threading, time
 from urllib.parse import urlsplit
@@ -270,6 +272,16 @@ def route(inbound, host, port, domain):
     return CFG['outbounds'][0].get('tag', '')
 
 
+def held(address):
+    # The address itself when it is an IPv4 address a socket can be bound to here, else None.
+    try:
+        with socket.socket() as s:
+            s.bind((str(ipaddress.IPv4Address(address)), 0))
+        return address
+    except (OSError, ValueError):
+        return None
+
+
 def dial(tag, host, port):
     o = OUTS[tag]
     s = o.get('settings') or {}
@@ -288,8 +300,9 @@ def dial(tag, host, port):
             u.close()
             raise OSError('upstream refused CONNECT')
         return u
-    # freedom, and vless as a direct connection from this machine (see the top of this file).
-    source = o.get('sendThrough')
+    # freedom, and vless as a direct connection from this machine (see the top of this file) that
+    # leaves from the server's address, its exit, when this machine holds it (else from sendThrough).
+    source = o['protocol'] == 'vless' and held((s.get('vnext') or [s])[0]['address']) or o.get('sendThrough')
     return socket.create_connection((host, port), 10, (source, 0) if source else None)
 
 
