@@ -13,7 +13,7 @@ namespace Quaratra
     /// <summary>
     /// The service-manager and pipe calls of the broker, its installer and its client. Mono on Unix
     /// has no service manager and no pipe ACLs: there a pipe is a Unix socket whose peer process and
-    /// uid come from SO_PEERCRED, and the broker counts as running while the pipe exists.
+    /// uid come from SO_PEERCRED, and no broker service is installed.
     /// </summary>
     internal static class BrokerNative
     {
@@ -62,7 +62,8 @@ namespace Quaratra
         /// </summary>
         internal static uint ServiceProcessId()
         {
-            if(Unix)return File.Exists(UnixPipe("QuaratraVPN.Broker.v1"))?(uint)Process.GetCurrentProcess().Id:0;
+            // No service manager on Unix, so no broker is installed there.
+            if(Unix)return 0;
             // Connect access to the manager; query config and status on the service, which the
             // service ACL grants to authenticated users.
             IntPtr manager=OpenSCManager(null,null,1);

@@ -131,6 +131,7 @@ namespace Quaratra {
             return ConnectLocal(profile,CancellationToken.None,false);
         }
         internal static Task Connect(DeviceProfile profile,AccountSession session,bool filterAds){
+            if(!UseBroker) { profile.FilterAds=filterAds; return ConnectLocal(profile,CancellationToken.None,false); }
             return BrokerClient.Connect(profile,session,filterAds);
         }
         internal static async Task ConnectLocal(DeviceProfile profile,CancellationToken external,bool authorized) {
