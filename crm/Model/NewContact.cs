@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows.Media;
 using Model;
@@ -14,21 +15,37 @@ namespace Quaratra.Model
         private bool _checkShow, _checked;
         private string _userName, _phone, _fullName;
         private Brush _bg;
+        private int _id;
+        private Dictionary<ScanTypes, string> _folders;
 
-        public int Id { get; set; }
+        /// <summary>A new lead's Id is set when it is first saved; its row's buttons carry it as their Tag.</summary>
+        public int Id { get => _id; set { _id = value; OnPropertyChanged(); } }
         /// <summary>Phone and FullName are typed in the list: a change marks the contact for saving.</summary>
         public string Phone { get => _phone; set { _phone = value; Update = true; OnPropertyChanged(); } }
         public string FullName { get => _fullName; set { _fullName = value; Update = true; OnPropertyChanged(); } }
         public DateTime Date { get; set; }
-        public CallInfo LastCall { get; set; }
+        /// <summary>A new lead starts with no calls, for PhoneCall and LastCallWindow to read.</summary>
+        public CallInfo LastCall { get; set; } = new CallInfo();
         public string Sending { get; set; }
         /// <summary>The "send" text that is stored; the same as Sending.</summary>
         public string SendText => Sending;
         public string NameIp { get; set; }
         public ContactsDocs IpRequest { get; set; }
+        /// <summary>
+        /// The "Получено" column: the documents whose scans SendWindow has recorded in IpRequest. Its
+        /// read-only TextBox binds two-way (TextBox.Text's default), which needs a public setter; it writes nothing.
+        /// </summary>
+        public string Resiever
+        {
+            get => IpRequest == null ? "" : string.Join(", ",
+                new[] { ("ИНН", IpRequest.InnScan), ("ОГРН", IpRequest.OgrnScan), ("паспорт", IpRequest.PassportFaceScan), ("прописка", IpRequest.PassportHoseScan) }
+                    .Where(d => !d.Item2.IsClear()).Select(d => d.Item1));
+            set { }
+        }
         public bool Attantion { get; set; }
         public int Status { get; set; }
-        public Dictionary<ScanTypes, string> Folders { get; set; }
+        /// <summary>Set last when SendWindow's record is taken over, so the "Получено" column is reread then.</summary>
+        public Dictionary<ScanTypes, string> Folders { get => _folders; set { _folders = value; OnPropertyChanged(nameof(Resiever)); } }
         public int User { get; set; }
         public DateTime WorkDate { get; set; }
         /// <summary>Marks a contact changed since loading, to be saved by SaveUpdateNewContact.</summary>
