@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Threading;
+using DocumentFormat.OpenXml.Packaging;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Model;
 using Newtonsoft.Json;
 using Quaratra.Model;
@@ -32,7 +35,9 @@ namespace Quaratra.Tests
                 { "users", UsersAdmin },
                 { "plans", Plans },
                 { "contracts", Contracts },
-                { "drivers and trucks", DriversAndTrucks }
+                { "drivers and trucks", DriversAndTrucks },
+                { "scans on the photo server", Scans },
+                { "contract printed", ContractPrint }
             };
             int passed = 0, failed = 0;
             foreach (var test in tests)
@@ -310,6 +315,35 @@ namespace Quaratra.Tests
             Repo.DeleteCar(trucks[0].Id).Wait();
             Repo.DeleteDriver(driver.Id).Wait();
             check(Repo.LoadCars(id, true).Result.Count == 0 && Repo.LoadCars(id, false).Result.Count == 1 && Repo.LoadDrivers(id).Result.Count == 0, "deleted ones are gone");
+            return count();
+        }
+
+        private static int Scans()
+        {
+            var check = Checker(out var count);
+            var id = NewClient("9001000011", "Сканов");
+            check(Repo.Save(new ImageStorage { ClientId = id, Type = 4, Content = new byte[] { 1, 2, 3 } }).Result == "", "a scan saves");
+            check(Repo.LoadImageStorageAsync(id, 4).Result.Content.SequenceEqual(new byte[] { 1, 2, 3 }), "it loads back from the photo server");
+            new PhotoRepository().Delete(Repo.LoadImageAsyncV2(id, 4).Result.PhotoName);
+            for (var i = 0; i < 50 && Repo.LoadImageStorageAsync(id, 4).Result != null; i++) Thread.Sleep(100);
+            check(Repo.LoadImageStorageAsync(id, 4).Result == null, "a deleted scan is gone");
+            return count();
+        }
+
+        private static int ContractPrint()
+        {
+            var check = Checker(out var count);
+            Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+            File.Delete("1.docx");
+            new DocProcessor { NumContract = "17", Address = "\n350000 Краснодар", Passport = "\nПаспорт 03 12 345678" }.CreateContract(DateTime.Today);
+            using (var doc = WordprocessingDocument.Open("1.docx", false))
+            {
+                var parts = doc.MainDocumentPart.Document.Body.Descendants().ToList();
+                var text = string.Concat(parts.Select(e => e is W.Text t ? t.Text : e is W.Break || e is W.Paragraph ? "\n" : ""));
+                check(!text.Contains("%") && text.Contains("Договор № 17\n"), "every placeholder is replaced");
+                check(text.Contains(": \nПаспорт 03 12 345678") && text.Contains(": \n350000") && parts.OfType<W.Text>().All(t => !t.Text.Contains("\n")),
+                    "the multi-line blocks are on lines of their own");
+            }
             return count();
         }
     }

@@ -1,6 +1,6 @@
 // Test-only: the System.Windows members that the compiled repository code calls, defined here so
 // that they bind to these (not to WPF, which Mono lacks). A message box prints its text; a shutdown
-// throws.
+// throws; DocProcessor's preview window is declined, so nothing goes to the printer.
 namespace System.Windows
 {
     public enum MessageBoxButton { OK, OKCancel, YesNoCancel = 3, YesNo }
@@ -23,5 +23,15 @@ namespace System.Windows
         public static Application Current { get; } = new Application();
 
         public void Shutdown(int exitCode) => throw new InvalidOperationException("Application.Shutdown(" + exitCode + ")");
+    }
+}
+
+namespace Quaratra.View
+{
+    public class DocumentsTools
+    {
+        public void LoadFile(string fileName) { }
+
+        public bool? ShowDialog() => false;
     }
 }

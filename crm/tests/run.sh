@@ -1,7 +1,8 @@
 #!/bin/bash
 # The CRM's database tests: starts MariaDB if it is not running, makes the databases and the user
 # of crm/App.config's connection strings anew (dropping what was there), loads crm/schema.sql,
-# builds crm/tests and runs them under Mono. Installs the apt packages mariadb-server and mono-complete if missing.
+# builds crm/tests and runs them under Mono, with the stand-in update and photo servers (stubs/crm/crm_servers.py)
+# on App.config's addresses. Installs the apt packages mariadb-server, mono-complete and python3 if missing.
 set -euo pipefail
 cd "$(dirname "$0")/../.."
 out="${CRM_TESTS_OUT:-crm/tests/bin}"
@@ -10,7 +11,7 @@ out="${CRM_TESTS_OUT:-crm/tests/bin}"
 value() { sed -n "s/.*name=\"$2\" connectionString=\"\([^\"]*\)\".*/\1/p" crm/App.config | tr ';' '\n' | sed -n "s/^$1=//p"; }
 db=$(value Database CrmQuaratra); tdb=$(value Database Zernovoz); user=$(value Uid CrmQuaratra); pass=$(value Pwd CrmQuaratra)
 
-for tool in mariadb-admin:mariadb-server mono:mono-complete; do
+for tool in mariadb-admin:mariadb-server mono:mono-complete python3:python3; do
     command -v "${tool%%:*}" >/dev/null || { apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${tool##*:}" >/dev/null; }
 done
 if ! mariadb-admin ping >/dev/null 2>&1; then
@@ -25,4 +26,7 @@ SQL
 mariadb -uroot "$db" < crm/schema.sql
 
 dotnet build crm/tests/CrmTests.csproj -o "$out" -nologo -v q
+python3 stubs/crm/crm_servers.py --photos "$out/photos" >"$out/crm_servers.log" 2>&1 &
+srv=$!; trap 'kill $srv 2>/dev/null || true' EXIT
+for _ in $(seq 50); do (: </dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
 mono "$out/CrmTests.exe"

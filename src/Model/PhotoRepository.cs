@@ -98,7 +98,8 @@ namespace Quaratra.Model
                     jsonStream.Flush();
                     jsonStream.Close();
 
-                    var httpResponse = (HttpWebResponse) webrequest.GetResponse();
+                    // Disposed at the end of the call, which frees the connection (Mono keeps it until then).
+                    using var httpResponse = (HttpWebResponse) webrequest.GetResponse();
                     var streamReader = new StreamReader(httpResponse.GetResponseStream());
                     var result = streamReader.ReadToEnd();
 
@@ -191,7 +192,7 @@ namespace Quaratra.Model
                     jsonStream.Flush();
                     jsonStream.Close();
 
-                    var httpResponse = (HttpWebResponse) webrequest.GetResponse();
+                    using var httpResponse = (HttpWebResponse) webrequest.GetResponse();
                     var streamRredaer = new StreamReader(httpResponse.GetResponseStream());
                     return streamRredaer.ReadToEnd();
                 }
@@ -247,7 +248,7 @@ namespace Quaratra.Model
                 jsonStream.Flush();
                 jsonStream.Close();
 
-                var httpResponse = (HttpWebResponse) webrequest.GetResponse();
+                using var httpResponse = (HttpWebResponse) webrequest.GetResponse();
                 var streamRredaer = new StreamReader(httpResponse.GetResponseStream());
                 streamRredaer.ReadToEnd();
             });

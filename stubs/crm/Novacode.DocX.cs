@@ -1,8 +1,8 @@
 // Stand-in for Novacode DocX (not served here), on the served DocumentFormat.OpenXml: only the
 // members DocProcessor and DocumentsTools call. A document is worked on in memory and written by
 // SaveAs; ReplaceText joins each paragraph's runs, so a placeholder split over runs is found (the
-// paragraph then keeps the first run's formatting). Paragraph.Alignment is given as WPF's
-// TextAlignment, the type DocumentsTools shows it with.
+// paragraph then keeps the first run's formatting), and writes a newline as a line break, as DocX
+// does. Paragraph.Alignment is given as WPF's TextAlignment, the type DocumentsTools shows it with.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -56,14 +56,18 @@ namespace Novacode
 
         public void ReplaceText(string searchValue, string newValue)
         {
-            foreach (var p in Body.Descendants<W.Paragraph>())
+            foreach (var p in Body.Descendants<W.Paragraph>().ToList())
             {
-                var texts = p.Descendants<Text>().ToList();
-                var all = string.Concat(texts.Select(t => t.Text));
+                var parts = p.Descendants().Where(e => e is Text || e is Break b && b.Type == null).ToList();
+                var texts = parts.OfType<Text>().ToList();
+                var all = string.Concat(parts.Select(e => (e as Text)?.Text ?? "\n"));
                 if (texts.Count == 0 || !all.Contains(searchValue)) continue;
-                texts[0].Text = all.Replace(searchValue, newValue ?? "");
+                var lines = all.Replace(searchValue, newValue ?? "").Split('\n');
+                foreach (var e in parts) if (e is Break) e.Remove(); else ((Text)e).Text = "";
+                texts[0].Text = lines[0];
                 texts[0].Space = SpaceProcessingModeValues.Preserve;
-                foreach (var t in texts.Skip(1)) t.Text = "";
+                for (var i = lines.Length - 1; i > 0; i--)
+                    texts[0].InsertAfterSelf(new Text(lines[i]) { Space = SpaceProcessingModeValues.Preserve }).InsertBeforeSelf(new Break());
             }
         }
 
