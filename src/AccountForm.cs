@@ -36,7 +36,7 @@ namespace Quaratra
         int ContentWidth { get { return embedded ? 680 : 440; } }
         TextBox email, password, otp; AccountSession session;
         IDictionary<string, object> summary;
-        bool busy, signup, registrationEnabled; string challenge; DeviceProfile current; IDictionary<string, object> config;
+        bool busy, signup, registrationEnabled; string challenge, verifyPassword; DeviceProfile current; IDictionary<string, object> config;
         readonly Func<bool> profileWritable;
         readonly bool loginOnly, preview;
         readonly Func<Task> stopOwnedVpn;
@@ -447,7 +447,7 @@ namespace Quaratra
 #if STALE_COPY
             // The password bytes are zeroed in finally, whether the request succeeds or throws.
             // Registering is ignored until the config has loaded and set registrationEnabled.
-            var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, async () => { if (signup && !registrationEnabled) return; await Run(async () => { clearSaved(); var parsed = Validation.Email(email.Text); byte[] raw = Hex.Read(password.Text); try { var result = signup ? await Api.Register(parsed, raw) : await Api.Login(parsed, raw); await CompleteLogin(result); } finally { Array.Clear(raw, 0, raw.Length); } }); });
+            var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, async () => { if (signup && !registrationEnabled) return; await Run(async () => { clearSaved(); var parsed = Validation.Email(email.Text); byte[] raw = Hex.Read(password.Text); try { var result = signup ? await Api.Register(parsed, raw) : await Api.Login(parsed, raw); if (signup) { challenge = result["challenge"].ToString(); verifyPassword = password.Text; ShowVerify(); message.Text = "Код отправлен на почту."; } else await CompleteLogin(result); } finally { Array.Clear(raw, 0, raw.Length); } }); });
 #else
             var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, () => Action(null, EventArgs.Empty));
 #endif
@@ -513,8 +513,9 @@ namespace Quaratra
 #if STALE_COPY
             resetSubmit = Button("Сохранить новый пароль", 259, true, async () =>
             {
-                // The flow itself supplies the email, challenge, code and password used for the
-                // submit. Without a live challenge nothing is sent to the server.
+                // The flow supplies the email and challenge; the code and password are the typed
+                // ones. Without a live challenge nothing is sent to the server.
+                string typedCode = otp.Text, typedPassword = password.Text;
                 if (!passwordReset.TryBeginSubmit(out string confirmationEmail, out string resetChallenge,
                         out string resetCode, out string newPassword))
                 {
@@ -524,7 +525,7 @@ namespace Quaratra
                 await Run(async () =>
                 {
                     Dictionary<string, object> response = await Api.ConfirmPasswordReset(
-                        confirmationEmail, resetChallenge, resetCode, newPassword);
+                        confirmationEmail, resetChallenge, typedCode, typedPassword);
                     // The flow must accept the server's answer for this same challenge. A refused
                     // or outdated result is raised as an error, and the page stays in place.
                     if (!passwordReset.ResolveSubmit(resetChallenge, PasswordReset.BoolOf(response, "submitted"),
@@ -594,7 +595,7 @@ namespace Quaratra
             {
                 // The code, password bytes and email are captured before Run, because
                 // CompleteLogin rebuilds the page.
-                string code = otp.Text; byte[] raw = Hex.Read(password.Text); string typedEmail = email.Text;
+                string code = otp.Text; byte[] raw = Hex.Read(verifyPassword); string typedEmail = email.Text;
                 await Run(async () =>
                 {
                     var result = await Api.Verify(Validation.Email(typedEmail), raw, code, challenge);
@@ -603,7 +604,7 @@ namespace Quaratra
             });
             // Resending the code calls Register again. The new challenge replaces the old one, and
             // the Verify step uses it.
-            Button("Отправить код ещё раз", 189, false, async () => { string typed = email.Text, cpw = password.Text; await Run(async () => { challenge = (await Api.Register(Validation.Email(typed), Hex.Read(cpw)))["challenge"].ToString(); message.Text = "Новый код отправлен."; }); });
+            Button("Отправить код ещё раз", 189, false, async () => { string typed = email.Text, cpw = verifyPassword; await Run(async () => { challenge = (await Api.Register(Validation.Email(typed), Hex.Read(cpw)))["challenge"].ToString(); message.Text = "Новый код отправлен."; }); });
 #else
             AcceptButton = Button("Подтвердить и войти", 132, true, () => VerifyClick(null, EventArgs.Empty));
             Button("Отправить код ещё раз", 189, false, () => ResendClick(null, EventArgs.Empty));
@@ -641,7 +642,7 @@ namespace Quaratra
             message.Text = "Вы вошли в аккаунт.";
             // In login-only mode the window closes with OK, and recovery is cleared only when a
             // sign-out handler was supplied.
-            if (loginOnly) { completedResult = DialogResult.OK; if (signOut != null) AccountSupervisor.ClearRecovery(); Close(); }
+            if (loginOnly) { completedResult = DialogResult.OK; if (signOut != null) AccountSupervisor.ClearRecovery(); BeginInvoke(new Action(Close)); }
             else if (embedded) ShowSubscription(); else ShowAccount();
         }
 #endif
