@@ -171,7 +171,7 @@ namespace Quaratra
             {
                 // Asks the service control manager for 20000 ms more, because the controller is
                 // stopped synchronously here.
-                RequestAdditionalTime(20000);
+                try { RequestAdditionalTime(20000); } catch (InvalidOperationException) { }
                 controller.Stop().GetAwaiter().GetResult();
             }
             finally { Engine.StopForExit(); }
