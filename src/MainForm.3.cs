@@ -399,7 +399,8 @@ public sealed partial class MainForm : Form {
             this.tun.Checked = DesktopPreferences.StartsWithTun();
             var settings = VpnDnsPolicy.Read();
             // The ad filter does not apply in YouTube mode, so the box is shown unchecked there.
-            this.ads.Checked = settings.BlockAds && !this.youtubeSelected;
+            this.adsChanging = true;
+            try { this.ads.Checked = settings.BlockAds && !this.youtubeSelected; } finally { this.adsChanging = false; }
             if (settings.Changed || settings.BlockAds != VpnDnsPolicy.DesiredBlockAds) this.SetStatus(settings.BlockAds != VpnDnsPolicy.DesiredBlockAds ? "VPN-профиль ещё не получил фильтр рекламы" : "Изменение фильтра применится при следующем запуске VPN");
             // Polling may throw from here. The finally block still clears polling, but connect
             // stays as it was.
