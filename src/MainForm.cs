@@ -218,6 +218,7 @@ namespace Quaratra
         close.Enabled = minimize.Enabled = false;
         // The previous embedded page is always disposed first, so at most one AccountForm or
         // SupportForm is ever hosted.
+        InvalidateAccountPage();
         ResetAccountPages();
         if (section == "devices" || section == "subscription" || section == "account")
         {
@@ -250,6 +251,11 @@ namespace Quaratra
           supportPage.Controls.Add(embeddedSupport);
           RevealPage(supportPage, "support");
           embeddedSupport.RefreshInfo();
+          return;
+        }
+        if (section == "settings")
+        {
+          RevealPage(settingsPage, "settings");
           return;
         }
         RevealPage(connectionPage, "connection");
