@@ -42,7 +42,7 @@ namespace Quaratra.Model.DataBaseTables
 					Status == yClient.Status &&
 					LegalForm == yClient.LegalForm &&
 					IsContract == yClient.IsContract &&
-					Phone.Equals(yClient.Phone));
+					string.Equals(Phone, yClient.Phone));
 		}
 	}
 }
