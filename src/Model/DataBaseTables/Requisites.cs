@@ -222,20 +222,20 @@ namespace Quaratra.Model.DataBaseTables
         /// <summary>
         /// Compares field by field. Where only the left side goes through GetNonNull, a null there
         /// still compares unequal with a null on the right. Inn, ChifInn, Name, SurName, Patron,
-        /// Plate and Email are used without GetNonNull, so a null in any of them on this side
-        /// throws. ChifPhone and DocumentScan are not compared.
+        /// Plate and Email are compared with string.Equals, so a null in any of them matches only
+        /// a null. ChifPhone and DocumentScan are not compared.
         /// </summary>
         public bool Equals(Requisites yRequisites)
         {
             if (Id == yRequisites.Id &&
                 ClientId == yRequisites.ClientId &&
-                Inn.Equals(yRequisites.Inn) &&
+                string.Equals(Inn, yRequisites.Inn) &&
                 LegalForm == yRequisites.LegalForm &&
                 FirmFullName.GetNonNull().Equals(yRequisites.FirmFullName) &&
                 FirmShortName.GetNonNull().Equals(yRequisites.FirmShortName) &&
                 ChifName.GetNonNull().Equals(yRequisites.ChifName) &&
                 ChifPost.GetNonNull().Equals(yRequisites.ChifPost) &&
-                ChifInn.Equals(yRequisites.ChifInn) &&
+                string.Equals(ChifInn, yRequisites.ChifInn) &&
                 Ogrn.GetNonNull().GetNonNull().Equals(yRequisites.Ogrn) &&
                 Kpp.GetNonNull().Equals(yRequisites.Kpp) &&
                 Okpo.GetNonNull().Equals(yRequisites.Okpo) &&
@@ -260,11 +260,11 @@ namespace Quaratra.Model.DataBaseTables
                 PaspWho.GetNonNull().Equals(yRequisites.PaspWho) &&
                 PaspDate.Equals(yRequisites.PaspDate) &&
                 IsIp == yRequisites.IsIp &&
-                Name.Equals(yRequisites.Name) &&
-                SurName.Equals(yRequisites.SurName) &&
-                Patron.Equals(yRequisites.Patron) &&
-                Plate.Equals(yRequisites.Plate) &&
-                Email.Equals(yRequisites.Email) &&
+                string.Equals(Name, yRequisites.Name) &&
+                string.Equals(SurName, yRequisites.SurName) &&
+                string.Equals(Patron, yRequisites.Patron) &&
+                string.Equals(Plate, yRequisites.Plate) &&
+                string.Equals(Email, yRequisites.Email) &&
                 Type == yRequisites.Type)
                 return true;
             return false;
