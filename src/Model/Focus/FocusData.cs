@@ -324,10 +324,16 @@ namespace Quaratra.Model.Focus
 				                     " " + clients[0].UL.legalAddress.parsedAddressRF.city.topoValue;
 			}
 
-			focus.Address.Street = clients[0].UL.legalAddress.parsedAddressRF.street.topoShortName +
-			                       " " + clients[0].UL.legalAddress.parsedAddressRF.street.topoValue;
-			focus.Address.House = clients[0].UL.legalAddress.parsedAddressRF.house.topoShortName +
-			                      " " + clients[0].UL.legalAddress.parsedAddressRF.house.topoValue;
+			if (clients[0].UL.legalAddress.parsedAddressRF.street != null)
+			{
+				focus.Address.Street = clients[0].UL.legalAddress.parsedAddressRF.street.topoShortName +
+				                       " " + clients[0].UL.legalAddress.parsedAddressRF.street.topoValue;
+			}
+			if (clients[0].UL.legalAddress.parsedAddressRF.house != null)
+			{
+				focus.Address.House = clients[0].UL.legalAddress.parsedAddressRF.house.topoShortName +
+				                      " " + clients[0].UL.legalAddress.parsedAddressRF.house.topoValue;
+			}
 			return focus;
 		}
 	}
