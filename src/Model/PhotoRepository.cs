@@ -37,6 +37,8 @@ namespace Quaratra.Model
             if (name.IsNullOrEmpty())
                 return new Bitmap(1, 1);
             var loaded = await Load(name);
+            if (loaded == null || loaded.Length == 0)
+                return new Bitmap(1, 1);
 
             byte[] photoBytes;
 
@@ -224,10 +226,8 @@ namespace Quaratra.Model
         private static Bitmap ByteArrayConverter(byte[] bt)
         {
             // GDI+ needs the source stream to stay open for the bitmap's lifetime.
-            using (var ms = new MemoryStream(bt))
-            {
-                return new Bitmap(ms);
-            }
+            var ms = new MemoryStream(bt);
+            return new Bitmap(ms);
         }
 
         /// <summary>
