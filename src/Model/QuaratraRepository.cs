@@ -328,7 +328,8 @@ namespace Quaratra.Model
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
-                var l = db.Select<Clients>();
+                var exp = db.From<Clients>().Join<Requisites>((x, y) => x.Id == y.ClientId).Where<Requisites>(r => r.Inn == clientInn);
+                var l = db.Select(exp);
                 return l.Count == 0 ? 0 : l.First().Id;
             }
         }
@@ -338,6 +339,8 @@ namespace Quaratra.Model
             using (var db = _connectionFactory.OpenDbConnection())
             {
                 var exp = db.From<Clients>();
+                exp.Join<Requisites>((x, y) => x.Id == y.ClientId);
+                exp.Where<Requisites>(r => r.Inn == text);
                 return db.Select(exp).ToList();
             }
 
@@ -495,7 +498,7 @@ namespace Quaratra.Model
         {
             try
             {
-                var l = CheckLogin(user.Name, user.Password);
+                var l = GetUsers(user.Name);
                 if (l != null)
                 {
                     user.Id = l.Id;
