@@ -22,7 +22,16 @@ namespace Quaratra.Model
 
 		public async void CheckNewVersion()
 		{
-			var numberFromServer = await GetCurrentNumberFromServer();
+			int numberFromServer;
+			try
+			{
+				numberFromServer = await GetCurrentNumberFromServer();
+			}
+			catch (Exception)
+			{
+				EndLoad?.Invoke(this, 0);
+				return;
+			}
 			if (numberFromServer > _currentVersion)
 			{
 				var res = MessageBox.Show("На сервере имеется обновление для этой программы. Загрузить и установить его?",
