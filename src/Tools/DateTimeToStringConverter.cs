@@ -27,9 +27,9 @@ namespace Quaratra.Tools
             {
                 n = 10;
             }
-            // Relies on the current culture putting the date first, so 10 characters keep only the
-            // date and 16 keep date plus hours and minutes.
-            return d.ToString(CultureInfo.CurrentCulture).Substring(0, n);
+            // Uses the current culture's patterns, so 10 selects only the
+            // date and 16 selects date plus hours and minutes.
+            return d.ToString(n == 10 ? "d" : "g", CultureInfo.CurrentCulture);
         }
         public object ConvertBack(object value, Type targetType, object  parameter, CultureInfo culture)
         {
