@@ -26,7 +26,8 @@ namespace Quaratra.Tools
 			if (printerName.IsNullOrEmpty())
 			{
 				var printDialog = new System.Windows.Forms.PrintDialog();
-				printDialog.ShowDialog();
+				if (printDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+					return;
 				printerName = printDialog.PrinterSettings.PrinterName;
 
 				if (printerName.IsNullOrEmpty())
