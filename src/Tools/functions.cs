@@ -56,7 +56,8 @@ namespace Quaratra.Tools
                         }
                     };
                     encoder.Save(stream);
-                    bitmap = new Bitmap(stream);
+                    using (var source = new Bitmap(stream))
+                        bitmap = new Bitmap(source);
                 }
                 return bitmap;
             }
@@ -120,7 +121,7 @@ namespace Quaratra.Tools
             if (name.Trim().IsNullOrEmpty())
                 return "";
             // разбиваем строку на три слова
-            string[] parts = name.Split(' ');
+            string[] parts = name.Split(new[] {' '}, StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length == 3)
             {
                 // вставляем точки
@@ -293,7 +294,7 @@ namespace Quaratra.Tools
         ///     Строка номера
         public static string GetStringPhone(string phone)
         {
-            if (phone == null) return "";
+            if (phone == null || phone.Length < 10) return phone ?? "";
             return "+7(" + phone.Substring(0, 3) +
                    ")" + phone.Substring(3, 3) + "-" + phone.Substring(6, 2) + "-" + phone.Substring(8);
         }
