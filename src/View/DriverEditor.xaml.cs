@@ -53,6 +53,7 @@ namespace Quaratra.View
 				ImageInClip = Functions.CheckClipboard("Bitmap");
 			};
 			timer.Start();
+			Closed += (s, e) => timer.Dispose();
 		}
 		public bool ImageInClip
 		{
@@ -88,6 +89,7 @@ namespace Quaratra.View
 				ImageInClip = Functions.CheckClipboard("Bitmap");
 			};
 			timer.Start();
+			Closed += (s, e) => timer.Dispose();
 		}
 
 		public int ClientId { get; set; }
