@@ -563,6 +563,10 @@ namespace Quaratra.View
             {
                 size2 = ContentImage.Height - (int)beginY;
             }
+            if (size <= 0 || size2 <= 0)
+            {
+                return;
+            }
             var image = ContentImage.Clone(new Rectangle((int)beginX, (int)beginY, size, size2), ContentImage.PixelFormat);
             ContentImage = new Bitmap(image);
             MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
