@@ -68,14 +68,17 @@ namespace Quaratra.View
 
 		/// <summary>
 		/// SummInvoice is parsed with the current culture, so the decimal separator follows the
-		/// user's locale; empty or non-numeric text throws here and the dialog stays open.
+		/// user's locale; empty or non-numeric text is rejected here and the dialog stays open.
 		/// </summary>
 		private void OkClick(object sender, RoutedEventArgs e)
 		{
+			float amount;
+			if (!float.TryParse(SummInvoice, out amount))
+				return;
 			NewInvoice = new InvoiceObmeto()
 			{
 				DateCreate = DateTime.Now,
-				Amount = float.Parse(SummInvoice),
+				Amount = amount,
 				Number = NumInvoice,
 				Status = false,
 				Date = DateTime.Now.Date,
