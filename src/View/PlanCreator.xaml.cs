@@ -43,16 +43,17 @@ namespace Quaratra.View
             if (t != null)
             {
                 int val;
-                // Text that does not parse leaves the previous value in place, so clearing a box
-                // does not zero its part.
-                if (int.TryParse(t.Text, out val))
+                // Text that does not parse counts as zero, so clearing a box
+                // zeroes its part.
+                if (!int.TryParse(t.Text, out val))
                 {
-                    // Takes the index from the name after "Part", so any new box must follow the
-                    // PartN naming with N below 4.
-                    var e2 = int.Parse(t.Name.Substring(4));
-                    _values[e2] = val;
-                    Calc();
+                    val = 0;
                 }
+                // Takes the index from the name after "Part", so any new box must follow the
+                // PartN naming with N below 4.
+                var e2 = int.Parse(t.Name.Substring(4));
+                _values[e2] = val;
+                Calc();
             }
         }
 
