@@ -392,20 +392,21 @@ namespace Quaratra.View
             StreetFNew = Docs.FactAddress.Street;
             HouseFNew = Docs.FactAddress.House;
             // The fact-address box starts enabled only when the two addresses differ. The next
-            // line sets the check box, and its Checked handler copies the legal address over the
-            // fact one and disables the box, so the comparison here is overridden at open time.
+            // line checks the box only when they match; its Checked handler then copies the legal
+            // address over the fact one and disables the box.
             FactAddressBox.IsEnabled = !Docs.LegalAddress.Equals(Docs.FactAddress);
             // Setting IsChecked from code raises Checked, so AddressCheckBox_Checked runs during
             // construction, after both addresses have been loaded.
-            AddressCheckBox.IsChecked = true;
+            AddressCheckBox.IsChecked = Docs.LegalAddress.Equals(Docs.FactAddress);
 
             Folders = contact.Folders ?? new Dictionary<ScanTypes, string>();
-            // The timer polls the clipboard once a second for the whole life of the window, and
-            // nothing here stops it. Elapsed fires on a thread-pool thread. The value reaches the
+            // The timer polls the clipboard once a second while the window is open, and is stopped
+            // when it closes. Elapsed fires on a thread-pool thread. The value reaches the
             // "Из буфера" buttons through PropertyChanged on ImageInClip.
             var clipTimer = new Timer {Interval = 1000, AutoReset = true};
             clipTimer.Elapsed += delegate { ImageInClip = Functions.CheckClipboard("Bitmap"); };
             clipTimer.Start();
+            Closed += delegate { clipTimer.Stop(); clipTimer.Dispose(); };
         }
 
         /// <summary>
@@ -440,9 +441,8 @@ namespace Quaratra.View
                 // The folder is recorded as soon as a file is picked, even if the viewer is later
                 // cancelled.
                 Folders[enumType] = Path.GetDirectoryName(file.FileName);
-                // The match is case-sensitive, so a file named ".PDF" falls through to the Bitmap
-                // branch.
-                if (file.FileName.EndsWith("pdf"))
+                // The match ignores case, so a file named ".PDF" also takes the PDF branch.
+                if (file.FileName.EndsWith("pdf", StringComparison.OrdinalIgnoreCase))
                 {
                     // PDFs skip the viewer and are stored as raw bytes.
                     lasName = await SavePdf(file.FileName, lasName);
@@ -642,34 +642,34 @@ namespace Quaratra.View
                         DateResieved = fView.PaspDate;
                     }
 
-                    // Only a change in pixel area counts as an edit; if the viewer returns an
-                    // image with the same height times width (say 800x600 against 600x800, both
-                    // 480000), nothing is saved. When the area differs, the bytes saved are the
-                    // ones first loaded, not the viewer's image.
-                    if (fist.Height*fist.Width == fView.ContentImage.Height*fView.ContentImage.Width)
+                    // Only a change in height or width counts as an edit; if the viewer returns an
+                    // image with the same dimensions, nothing is saved. Otherwise the viewer's
+                    // image is saved.
+                    if (fist.Height == fView.ContentImage.Height && fist.Width == fView.ContentImage.Width)
                     {
                         return;
                     }
-                    await phRepo.SaveBytes(image, file);
+                    await phRepo.Save(fView.ContentImage, file);
                 }
             }
             catch
             {
                 // Reached when the bytes are not a bitmap, which is how PDF scans get opened. The
-                // temp name is only the current millisecond (0 to 999) plus ".pdf", relative to
-                // the working directory, so the file is deleted only after the external viewer
-                // process exits.
-                string fileTemp = DateTime.Now.Millisecond + ".pdf";
+                // bytes go to a uniquely named file in the temp folder, which is deleted only after
+                // the external viewer process started for it exits.
+                string fileTemp = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pdf");
                 File.WriteAllBytes(fileTemp, image);
                 var p = new System.Diagnostics.Process
                 {
                     StartInfo = {FileName = fileTemp, UseShellExecute = true}
                 };
-                p.Start();
-                // WaitForExit blocks the UI thread until the program the shell started for the PDF
-                // has closed.
-                p.WaitForExit();
-                File.Delete(fileTemp);
+                // The wait for the viewer runs off the UI thread. When the shell hands the file to
+                // an already running viewer, no process is started and the file is left in place.
+                if (p.Start())
+                {
+                    await Task.Run(() => p.WaitForExit());
+                    File.Delete(fileTemp);
+                }
             }
         }
 
