@@ -18,6 +18,7 @@ namespace Quaratra.View
         private string _password;
         private string _address;
         private SoftPhone _softPhone;
+        private bool _isTestPhone;
 
         public SoftPhoneProperty(SoftPhone softPhone)
         {
@@ -101,6 +102,7 @@ namespace Quaratra.View
                 User = Phone,
                 Password = Password
             };
+            _isTestPhone = true;
             _softPhone.NewLineState += SoftPhoneOnNewLineState;
             _softPhone.SoftPhoneCreate();
             Cursor = Cursors.Arrow;
@@ -141,13 +143,17 @@ namespace Quaratra.View
 
         /// <summary>
         /// The handler is detached from whichever SoftPhone is current, so no further state
-        /// messages reach this closed window.
+        /// messages reach this closed window. A test SoftPhone created here is closed as well.
         /// </summary>
         private void SoftPhonePropertyClosed(object sender, EventArgs e)
         {
             if (_softPhone != null)
             {
                 _softPhone.NewLineState -= SoftPhoneOnNewLineState;
+                if (_isTestPhone)
+                {
+                    _softPhone.Close();
+                }
             }
         }
     }
