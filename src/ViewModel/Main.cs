@@ -113,6 +113,7 @@ namespace Quaratra.ViewModel {
             ShowListPanel2 = true;
             string fData = MailFilterIndex + "-" + AppFilterIndex;
             List<Clients> list = await _quaratraRepository.GetClientsAsync(grp, sz, fData);
+            UpStepEnable = list.Count == sz;
             List<Requisites> requisites = await _quaratraRepository.GetRequisitesAsync(list.Select(x => x.Id));
             List<Contract> contracts = await _quaratraRepository.GetContractAsync(list.Select(x => x.Id));
             List<Transports> transports = await _quaratraRepository.LoadCarsAsync(list.Select(x => x.Id));
@@ -843,6 +844,10 @@ namespace Quaratra.ViewModel {
             ShowInfoPanel("Загрузка информации");
             ClientTypes cl = new ClientTypes();
             ClientList = await cl.GetListClientsAsync(group, _groupe, PageSize);
+            if (ClientList.Count == 0 && _groupe > 0) {
+                _groupe--;
+                UpStepEnable = false;
+            }
             _allClientsCou = cl.CountAll;
             SetPageInfo();
             OnPropertyChanged(nameof(AllClientsCou));
@@ -1687,6 +1692,7 @@ namespace Quaratra.ViewModel {
                 contact.LastCall = win.Info;
                 contact.Attantion = win.Attantion;
                 contact.NameIp = win.IpName;
+                if (win.Info.Calls[win.Info.Calls.Count - 1].Result == CallResults.Denied) contact.Status = 3;
                 contact.Update = true;
                 SaveUpdateNewContact();
                 if (win.Info.Calls[win.Info.Calls.Count - 1].Result == CallResults.Denied) {
@@ -1787,7 +1793,7 @@ namespace Quaratra.ViewModel {
             Bitmap bmp = CreateBack((int)imageDiagrammWidth, (int)(imageDiagrammWidth / 2));
             Point max = GetMax(diagrommData);
             double xCof = (double)bmp.Width / max.X;
-            double yCof = (double)bmp.Height / max.Y;
+            double yCof = max.Y > 0 ? (double)bmp.Height / max.Y : 0;
             bmp = MakeGrid(bmp);
             for (int i = 0; i < diagrommData.Count; i++) {
                 if (diagrommData[i].Count == 0 || !DiagrammEnable[i]) continue;
