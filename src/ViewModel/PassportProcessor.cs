@@ -146,7 +146,7 @@ namespace Quaratra.ViewModel
         {
             var editor = new DriverEditor
             {
-                User = _currentUser.Id,
+                User = CurrentUser.Id,
                 ClientId = (int) Client.Client.Id
             };
             editor.UpdateDriversList += async (obj, arg) => { DriversList = await LoadDrivers(); };
@@ -157,7 +157,7 @@ namespace Quaratra.ViewModel
         {
             var editor = new TruckEditor(car)
             {
-                User = _currentUser.Id,
+                User = CurrentUser.Id,
                 ClientId = (int) Client.Client.Id
             };
             editor.UpdateCarsList += async (obj, arg) =>
@@ -172,7 +172,7 @@ namespace Quaratra.ViewModel
         {
             var editor = new DriverEditor(_drivers.First(x => x.Id == index))
             {
-                User = _currentUser.Id,
+                User = CurrentUser.Id,
                 ClientId = (int) Client.Client.Id
             };
             editor.UpdateDriversList += async (obj, arg) => { DriversList = await LoadDrivers(); };
@@ -204,7 +204,7 @@ namespace Quaratra.ViewModel
                 ? _trucks.First(x => x.Id == index)
                 : _trailers.First(x => x.Id == index))
             {
-                User = _currentUser.Id,
+                User = CurrentUser.Id,
                 ClientId = (int) Client.Client.Id
             };
             editor.UpdateCarsList += async (obj, arg) =>
@@ -1471,8 +1471,8 @@ namespace Quaratra.ViewModel
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Desktop)
             };
             if (ofd.ShowDialog() != true) return;
-            // The check is case-sensitive, so a file ending in "PDF" goes the Bitmap path.
-            if (ofd.FileName.EndsWith("pdf"))
+            // The check ignores case, so a file ending in "PDF" is also saved as a PDF.
+            if (ofd.FileName.EndsWith("pdf", StringComparison.OrdinalIgnoreCase))
             {
                 SavePdf(ofd.FileName, index);
                 return;
