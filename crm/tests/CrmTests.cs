@@ -109,6 +109,8 @@ namespace Quaratra.Tests
             edited.Requisites.Town = "Сочи";
             edited.SignSteps.Step = edited.SignSteps.Step.SetBit(9);
             check(!edited.Equals(card), "an edit makes the copy differ");
+            check(!new Clients(card.Client) { Phone = null }.Equals(card.Client) && !new Requisites(new Address()) { Id = card.Requisites.Id, ClientId = id }.Equals(card.Requisites),
+                "a record with empty fields differs");
             check(Repo.SaveClient(edited) == "", "the edited card saves");
             card = Repo.GetClientQuaratra(id);
             check(card.Requisites.Town == "Сочи" && card.SignSteps.Step.CheckBit(9) && card.SignSteps.Step.CheckBit(1), "the edits come back");
@@ -253,6 +255,11 @@ namespace Quaratra.Tests
             check(Repo.Save(user) == "" && Repo.CheckLogin("ivanov", Functions.CalculateMD5Hash("newsecret")) != null, "the password changes");
             check(Repo.GetUserNamesAsync().Result[user.Id] == "ivanov", "user names by id");
             check(Repo.DeleteUser("ivanov") == "" && Repo.GetUsers("ivanov") == null, "a deleted user is gone");
+            // The built-in admin is edited twice in one session, as SaveChangeUser does, each time with a new password.
+            admin.Password = admin.Password.GetNonEmptyMD5("first");
+            Repo.Save(admin);
+            admin.Password = admin.Password.GetNonEmptyMD5("second");
+            check(Repo.Save(admin) == "" && Repo.GetAllUsers().Count(x => x == "admin") == 1, "an edited admin stays one user");
             return count();
         }
 
@@ -327,6 +334,7 @@ namespace Quaratra.Tests
             new PhotoRepository().Delete(Repo.LoadImageAsyncV2(id, 4).Result.PhotoName);
             for (var i = 0; i < 50 && Repo.LoadImageStorageAsync(id, 4).Result != null; i++) Thread.Sleep(100);
             check(Repo.LoadImageStorageAsync(id, 4).Result == null, "a deleted scan is gone");
+            check(new PhotoRepository().LoadPhoto("no-such-photo").Result.Width == 1, "a missing photo loads as a blank");
             return count();
         }
 
