@@ -46,7 +46,7 @@ namespace Quaratra.Model
             // are used as they arrived.
             try
             {
-                photoBytes = Decompdess(loaded);
+                photoBytes = Decompress(loaded);
             }
             catch
             {
@@ -62,14 +62,14 @@ namespace Quaratra.Model
             return bmp;
         }
 
-        public async Task<byte[]> LoadBytesFromSrver(string name)
+        public async Task<byte[]> LoadBytesFromServer(string name)
         {
             var loaded = await Load(name);
             byte[] photoBytes;
 
             try
             {
-                photoBytes = Decompdess(loaded);
+                photoBytes = Decompress(loaded);
             }
             catch
             {
@@ -95,7 +95,7 @@ namespace Quaratra.Model
                     webrequest.Method = "POST";
 
                     var jsonStream = new StreamWriter(webrequest.GetRequestStream());
-                    var json = JsonConvert.SerializeObject((object) new LoadFileDto {Name = name});
+                    var json = JsonConvert.SerializeObject(new LoadFileDto {Name = name});
                     jsonStream.Write(json);
                     jsonStream.Flush();
                     jsonStream.Close();
@@ -110,7 +110,7 @@ namespace Quaratra.Model
                     // as Base64 into a byte array; this only works when the server returns bare
                     // Base64 with no quotes or other JSON around it.
                     return
-                        JsonConvert.DeserializeObject<Foo>("{\"file\":\"" + result + "\"}")
+                        JsonConvert.DeserializeObject<LoadedFileDto>("{\"file\":\"" + result + "\"}")
                             .File;
                 }
                 catch (Exception e)
@@ -166,7 +166,7 @@ namespace Quaratra.Model
         }
 
 
-        private byte[] Decompdess(byte[] bytes)
+        private byte[] Decompress(byte[] bytes)
         {
             using (var msi = new MemoryStream(bytes))
             using (var mso = new MemoryStream())
@@ -195,8 +195,8 @@ namespace Quaratra.Model
                     jsonStream.Close();
 
                     using var httpResponse = (HttpWebResponse) webrequest.GetResponse();
-                    var streamRredaer = new StreamReader(httpResponse.GetResponseStream());
-                    return streamRredaer.ReadToEnd();
+                    var streamReader = new StreamReader(httpResponse.GetResponseStream());
+                    return streamReader.ReadToEnd();
                 }
                 catch (Exception e)
                 {
@@ -249,8 +249,8 @@ namespace Quaratra.Model
                 jsonStream.Close();
 
                 using var httpResponse = (HttpWebResponse) webrequest.GetResponse();
-                var streamRredaer = new StreamReader(httpResponse.GetResponseStream());
-                streamRredaer.ReadToEnd();
+                var streamReader = new StreamReader(httpResponse.GetResponseStream());
+                streamReader.ReadToEnd();
             });
         }
 
@@ -280,8 +280,8 @@ namespace Quaratra.Model
                     jsonStream.Close();
 
                     var httpResponse = (HttpWebResponse) webrequest.GetResponse();
-                    var streamRredaer = new StreamReader(httpResponse.GetResponseStream());
-                    var result = streamRredaer.ReadToEnd();
+                    var streamReader = new StreamReader(httpResponse.GetResponseStream());
+                    var result = streamReader.ReadToEnd();
 
                     // A missing file, like any exception, gives a blank 10x10 bitmap rather than
                     // null.
@@ -324,7 +324,7 @@ namespace Quaratra.Model
     /// <summary>
     /// Wrapper used only to let Json.NET decode the Base64 body in Load.
     /// </summary>
-    public class Foo
+    public class LoadedFileDto
     {
         public byte[] File { get; set; }
     }

@@ -1139,7 +1139,7 @@ namespace Quaratra.Model
 
 
                                 var phRepo=new PhotoRepository();
-                                var content=await phRepo.LoadBytesFromSrver(i2.PhotoName);
+                                var content=await phRepo.LoadBytesFromServer(i2.PhotoName);
                                 if (content == null)
                                     return null;
                                 return new ImageStorage

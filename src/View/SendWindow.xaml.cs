@@ -603,7 +603,7 @@ namespace Quaratra.View
             var file = GetFile(enumType);
             
             var phRepo = new PhotoRepository();
-            var image = await phRepo.LoadBytesFromSrver(file);
+            var image = await phRepo.LoadBytesFromServer(file);
             if (image == null)
             {
                 MessageBox.Show(
@@ -615,11 +615,11 @@ namespace Quaratra.View
             {
                 using (var ms = new MemoryStream(image))
                 {
-                    var fist = new System.Drawing.Bitmap(ms);
+                    var first = new System.Drawing.Bitmap(ms);
 
                     // Passing false here, while the load paths pass true, opens the viewer for an
                     // existing scan.
-                    var fView = new ImageViewer(false) { ContentImage = fist, DateCreate = DateTime.Now };
+                    var fView = new ImageViewer(false) { ContentImage = first, DateCreate = DateTime.Now };
                     if (enumType == ScanTypes.PaspFace)
                     {
                         fView.ShowPassport = true;
@@ -645,7 +645,7 @@ namespace Quaratra.View
                     // Only a change in height or width counts as an edit; if the viewer returns an
                     // image with the same dimensions, nothing is saved. Otherwise the viewer's
                     // image is saved.
-                    if (fist.Height == fView.ContentImage.Height && fist.Width == fView.ContentImage.Width)
+                    if (first.Height == fView.ContentImage.Height && first.Width == fView.ContentImage.Width)
                     {
                         return;
                     }
