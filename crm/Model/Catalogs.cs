@@ -59,7 +59,7 @@ namespace Quaratra.Model
                     if (user == null) return;
                     var link = db.Select<QuaratraUser>(q => q.UserId == user.Id).FirstOrDefault() ?? new QuaratraUser { UserId = (int)user.Id };
                     link.QuaratraId = clientId;
-                    link.Stutus = status;
+                    link.Status = status;
                     db.Save(link, false);
                 }
             });

@@ -57,7 +57,7 @@ namespace Quaratra.ViewModel
                         break;
                     default:
                         clients = _repository.GetClientsAsync(page, size, "0-0").Result;
-                        CountAll = _repository.GetClientsCou();
+                        CountAll = _repository.GetClientsCount();
                         break;
                 }
                 return ToItems(_repository, clients, group);

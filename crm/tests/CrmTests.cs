@@ -118,15 +118,15 @@ namespace Quaratra.Tests
                   Repo.GetStepsAsync(new[] { id }).Result.Count == 1, "saving again updates the rows");
 
             var link = (Model.Zernovoz.QuaratraUser)null;
-            for (var i = 0; i < 50 && (link == null || link.Stutus != 3); i++)
+            for (var i = 0; i < 50 && (link == null || link.Status != 3); i++)
             {
                 Thread.Sleep(100);
                 using (var db = new OrmLiteConnectionFactory(System.Configuration.ConfigurationManager.ConnectionStrings["Zernovoz"].ConnectionString, MySqlDialect.Provider).OpenDbConnection())
                     link = db.Select<Model.Zernovoz.QuaratraUser>().FirstOrDefault(q => q.QuaratraId == id);
             }
-            check(link != null && link.Stutus == 3, "the telematics subsystem gets status 3 (contract signed)");
+            check(link != null && link.Status == 3, "the telematics subsystem gets status 3 (contract signed)");
 
-            check(Repo.RemoveClieentAsync(id).Result == "Ok" && Repo.GetClient(id) == null, "a removed client is gone");
+            check(Repo.RemoveClientAsync(id).Result == "Ok" && Repo.GetClient(id) == null, "a removed client is gone");
             return count();
         }
 
@@ -293,8 +293,8 @@ namespace Quaratra.Tests
             check(listed("1-0") && !listed("2-0"), "ready to be sent");
             Repo.SetSendContractAsync(new[] { id }).Wait();
             check(!listed("1-0") && listed("2-0") && !listed("3-0"), "sent, not received");
-            Repo.SetRecievedContractAsync(new[] { id }).Wait();
-            check(listed("3-0") && Repo.GetContract(id).DateRecieved == DateTime.Today, "received");
+            Repo.SetReceivedContractAsync(new[] { id }).Wait();
+            check(listed("3-0") && Repo.GetContract(id).DateReceived == DateTime.Today, "received");
             Repo.SetSignContract(new[] { id }).Wait();
             check(Repo.GetContract(id).Type == 1 && Repo.GetClientSignSteps(id).Step.CheckBit(9) && !listed("3-0"), "signed: step 9 is set");
             check(Repo.GetClients(new List<int> { id }).Single().Key.EndsWith("; Договор № " + number), "the contract number is shown");

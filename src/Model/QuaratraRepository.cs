@@ -109,7 +109,7 @@ namespace Quaratra.Model
         }
 
 
-        internal Task SetRecievedContractAsync(IEnumerable<int> ids)
+        internal Task SetReceivedContractAsync(IEnumerable<int> ids)
         {
             return Task.Run(() =>
             {
@@ -117,7 +117,7 @@ namespace Quaratra.Model
                 {
                     foreach (var id in ids)
                     {
-                        db.UpdateOnly(new Contract { DateRecieved = DateTime.Today }, p => p.DateRecieved, w => w.ClientId == id);
+                        db.UpdateOnly(new Contract { DateReceived = DateTime.Today }, p => p.DateReceived, w => w.ClientId == id);
                     }
                 }
             });
@@ -417,7 +417,7 @@ namespace Quaratra.Model
             }
         }
 
-        internal Task<string> RemoveClieentAsync(int index)
+        internal Task<string> RemoveClientAsync(int index)
         {
             return Task.Run(() =>
             {
@@ -680,7 +680,7 @@ namespace Quaratra.Model
             }
         }
 
-        public Task<List<Clients>> GetClientsAsync(int groupe, int pageSize, string filter)
+        public Task<List<Clients>> GetClientsAsync(int page, int pageSize, string filter)
         {
             return Task.Run(() =>
                                 {
@@ -697,15 +697,15 @@ namespace Quaratra.Model
                                                     exp.Where<Contract>(t => t.DateSend == null && t.Type<0);
                                                     break;
                                                 case '2':
-                                                    exp.Where<Contract>(t => t.DateSend != null && t.DateRecieved == null && t.Type < 0);
+                                                    exp.Where<Contract>(t => t.DateSend != null && t.DateReceived == null && t.Type < 0);
                                                     break;
                                                 case '3':
-                                                    exp.Where<Contract>(t => t.DateSend != null && t.DateRecieved != null && t.Type < 0);
+                                                    exp.Where<Contract>(t => t.DateSend != null && t.DateReceived != null && t.Type < 0);
                                                     break;
                                             }
                                         }
 
-                                        exp.Skip(groupe * pageSize);
+                                        exp.Skip(page * pageSize);
                                         exp.Take(pageSize);
                                         return db.Select(exp);
                                         
@@ -726,7 +726,7 @@ namespace Quaratra.Model
                                 });
         }
 
-        internal List<Clients> GetNonPlate(int groupe, int pageSize)
+        internal List<Clients> GetNonPlate(int page, int pageSize)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -734,7 +734,7 @@ namespace Quaratra.Model
                 exp.LeftJoin<Clients, Requisites>((x, y) => x.Id == y.ClientId);
                 exp.And<Requisites>(cn => cn.Plate == ""|| cn.Plate==null);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 return db.Select(exp).ToList();
             }
@@ -753,7 +753,7 @@ namespace Quaratra.Model
         }
 
 
-        internal List<Clients> GetClients(int groupe, int pageSize, List<string> onTerminal)
+        internal List<Clients> GetClients(int page, int pageSize, List<string> onTerminal)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -762,14 +762,14 @@ namespace Quaratra.Model
                 foreach (string plate in onTerminal)
                      exp.Or<Requisites>(c=>c.Plate==plate);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 return db.Select(exp).ToList();
 
             }
         }
 
-        internal List<Clients> GetClientsStep1(int groupe, int pageSize)
+        internal List<Clients> GetClientsStep1(int page, int pageSize)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -777,7 +777,7 @@ namespace Quaratra.Model
                 exp.LeftJoin<Clients, ClientsSignSteps>((x, y) => x.Id == y.ClientId);
                 exp.Or<ClientsSignSteps>(c => c.Step > 63 && c.Step < 128);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 var l = db.Select(exp).ToList();
                 return l;
@@ -798,7 +798,7 @@ namespace Quaratra.Model
             }
         }
 
-        internal List<Clients> GetClientsStep3(int groupe, int pageSize)
+        internal List<Clients> GetClientsStep3(int page, int pageSize)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -806,7 +806,7 @@ namespace Quaratra.Model
                 exp.LeftJoin<Clients, ClientsSignSteps>((x, y) => x.Id == y.ClientId);
                 exp.Or<ClientsSignSteps>(c => c.Step - 512 >= 128 && c.Step - 512 < 256);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 var l = db.Select(exp).ToList();
                 return l;
@@ -814,7 +814,7 @@ namespace Quaratra.Model
             }
         }
 
-        internal List<Clients> GetClientsStep2(int groupe, int pageSize)
+        internal List<Clients> GetClientsStep2(int page, int pageSize)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -822,7 +822,7 @@ namespace Quaratra.Model
                 exp.LeftJoin<Clients, ClientsSignSteps>((x, y) => x.Id == y.ClientId);
                 exp.Or<ClientsSignSteps>(c => c.Step - 512 >= 64 && c.Step - 512 < 128);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 var l = db.Select(exp).ToList();
                 return l;
@@ -843,7 +843,7 @@ namespace Quaratra.Model
             }
         }
 
-        internal List<Clients> GetClientsStepAll(int groupe, int pageSize)
+        internal List<Clients> GetClientsStepAll(int page, int pageSize)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -851,7 +851,7 @@ namespace Quaratra.Model
                 exp.LeftJoin<Clients, ClientsSignSteps>((x, y) => x.Id == y.ClientId);
                 exp.Or<ClientsSignSteps>(c => c.Step==1023);
                 exp.OrderByDescending(c => c.Id);
-                exp.Skip(groupe * pageSize);
+                exp.Skip(page * pageSize);
                 exp.Take(pageSize);
                 var l = db.Select(exp).ToList();
                 return l;
@@ -872,7 +872,7 @@ namespace Quaratra.Model
             }
         }
 
-        public int GetClientsCou()
+        public int GetClientsCount()
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {
@@ -1183,7 +1183,7 @@ namespace Quaratra.Model
             }
         }
 
-        public void SaveRequisit(Requisites requisites)
+        public void SaveRequisites(Requisites requisites)
         {
             using (var db = _connectionFactory.OpenDbConnection())
             {

@@ -72,7 +72,7 @@ namespace Quaratra.Tools
             return (t == "Bitmap" && System.Windows.Clipboard.ContainsImage());
         }
 
-        public static bool CheckVaidBik(string bik)
+        public static bool CheckValidBik(string bik)
         {
             var r = new Regex(@"^[0][4]\d{7}$");
             return r.IsMatch(bik);
@@ -151,10 +151,10 @@ namespace Quaratra.Tools
             return sb.ToString();
         }
 
-        public static async Task<BankDetails> CheckBick(string bik)
+        public static async Task<BankDetails> CheckBik(string bik)
         {
             var rep = new BankRepository();
-            BankDetailResponce detail = await rep.CheckBik(bik);
+            BankDetailResponse detail = await rep.CheckBik(bik);
             if (detail == null)
             {
                 MessageBox.Show("Бака с БИК " + bik + " не найдено.", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -183,9 +183,9 @@ namespace Quaratra.Tools
             return rep.GetClientQuaratra(index);
         }
 
-        public static string StepText(int stepStepId)
+        public static string StepText(int stepId)
         {
-            switch (stepStepId)
+            switch (stepId)
             {
                 case (int) DataBaseStep.Step.GetPass:
                     return "Сканирование паспорта, лицевая";
@@ -432,7 +432,7 @@ namespace Quaratra.Tools
                 MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
-        public static ImageSource ConvertBitmapToSourse(Bitmap bitmap)
+        public static ImageSource ConvertBitmapToSource(Bitmap bitmap)
         {
             if (bitmap == null)
                 return null;
@@ -514,7 +514,7 @@ namespace Quaratra.Tools
         /// Сканирует 1 лист через стандартную реализацию(получение сканированного листа в виде потока)
         /// </summary>
         /// <returns></returns>
-        public static Bitmap GetScann()
+        public static Bitmap GetScan()
         {
             var s = new Scanner();
             var stream = s.MemScan();

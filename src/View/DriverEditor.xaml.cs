@@ -106,7 +106,7 @@ namespace Quaratra.View
 			{
 				// Any exception from the scanner or from building the Bitmap falls to the catch
 				// below, so nothing is assigned on failure.
-				Bitmap bm = new Bitmap(Functions.GetScann());
+				Bitmap bm = new Bitmap(Functions.GetScan());
 			
 				switch (tag)
 				{

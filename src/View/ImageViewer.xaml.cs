@@ -125,7 +125,7 @@ namespace Quaratra.View
         {
             try
             {
-                MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+                MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
                 EditBorder.Visibility = Visibility.Hidden;
                 // Keeps an independent copy of the loaded image so Reset can restore it after
                 // crops, rotations or rescans.
@@ -228,7 +228,7 @@ namespace Quaratra.View
         {
             var autoCut = new AutoCut();
             ContentImage = autoCut.CutEmpty(ContentImage);
-            MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+            MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = true;
         }
 
@@ -237,7 +237,7 @@ namespace Quaratra.View
             // Copies the cache rather than assigning it, so later edits never alter the saved
             // original.
             ContentImage = new Bitmap(_cach);
-            MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+            MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = false;
         }
         private Cursor _windowCursor;
@@ -270,15 +270,15 @@ namespace Quaratra.View
                 }
             }
             ContentImage = b;
-            MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+            MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = true;
             WindowCursor = Cursors.Arrow;
         }
 
         private void RescanClick(object sender, RoutedEventArgs e)
         {
-            ContentImage = new Bitmap(Functions.GetScann());
-            MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+            ContentImage = new Bitmap(Functions.GetScan());
+            MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = true;
         }
 
@@ -569,7 +569,7 @@ namespace Quaratra.View
             }
             var image = ContentImage.Clone(new Rectangle((int)beginX, (int)beginY, size, size2), ContentImage.PixelFormat);
             ContentImage = new Bitmap(image);
-            MainImage.Source = Functions.ConvertBitmapToSourse(ContentImage);
+            MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = true;
         }
 

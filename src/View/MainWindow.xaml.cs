@@ -289,9 +289,9 @@ namespace Quaratra.View {
             }
         }
         
-        private void BikBoxTextChanged (object sender, TextChangedEventArgs e) => CheckBikButton.IsEnabled = Functions.CheckVaidBik (BikBox.Text);
+        private void BikBoxTextChanged (object sender, TextChangedEventArgs e) => CheckBikButton.IsEnabled = Functions.CheckValidBik (BikBox.Text);
 
-        private void CheckBikButtonClick (object sender, RoutedEventArgs e) => _main.CheckBick (BikBox.Text);
+        private void CheckBikButtonClick (object sender, RoutedEventArgs e) => _main.CheckBik (BikBox.Text);
 
         private void SaveNewClick (object sender, RoutedEventArgs e) {
             _main.SaveNewClient ();

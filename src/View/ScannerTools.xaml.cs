@@ -29,7 +29,7 @@ namespace Quaratra.View
             var ms = _scanner.MemScan();
             if (ms == null) return;
             var bm = new Bitmap(ms);
-            ScanImage.Source = Functions.ConvertBitmapToSourse(bm);
+            ScanImage.Source = Functions.ConvertBitmapToSource(bm);
             ModeChange?.Invoke(this, 1);
         }
 

@@ -565,7 +565,7 @@ namespace Quaratra.View
             var enumType = (ScanTypes) int.Parse((string) ((FrameworkElement) sender).Tag);
             var lasName = GetFile(enumType);
             // The scanner call runs on the UI thread before the viewer opens.
-            System.Drawing.Bitmap myImage = Functions.GetScann();
+            System.Drawing.Bitmap myImage = Functions.GetScan();
             var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
             if (enumType == ScanTypes.PaspFace)
             {
@@ -726,7 +726,7 @@ namespace Quaratra.View
         {
             // A null bank leaves every field unchanged. On success the BIK is rewritten with the
             // returned value, and the account number is left as it was.
-            var bank = await Functions.CheckBick(BikNew);
+            var bank = await Functions.CheckBik(BikNew);
             if (bank == null)
             {
                 return;

@@ -73,7 +73,7 @@ namespace Quaratra.ViewModel {
                 }
                     break;
                 case 1: {
-                    await _quaratraRepository.SetRecievedContractAsync(ClientViewList.Where(x => x.IsChecked).Select(x => x.ClientId));
+                    await _quaratraRepository.SetReceivedContractAsync(ClientViewList.Where(x => x.IsChecked).Select(x => x.ClientId));
                     SetClientFilter();
                 }
                     break;
@@ -135,7 +135,7 @@ namespace Quaratra.ViewModel {
                     ContractSigned = step?.Date9.Date ?? DateTime.MinValue,
                     NumTrucks = tr != null ? tr.Count() : 0,
                     DateMailSend = cn?.DateSend.Date ?? DateTime.MinValue,
-                    DateMailRecieved = cn?.DateRecieved.Date ?? DateTime.MinValue
+                    DateMailRecieved = cn?.DateReceived.Date ?? DateTime.MinValue
                 });
             }
             PaintLines(ClientViewList);
@@ -169,7 +169,7 @@ namespace Quaratra.ViewModel {
                     ContractSigned = step?.Date9.Date ?? DateTime.MinValue,
                     NumTrucks = tr != null ? tr.Count() : 0,
                     DateMailSend = cn?.DateSend.Date ?? DateTime.MinValue,
-                    DateMailRecieved = cn?.DateRecieved.Date ?? DateTime.MinValue
+                    DateMailRecieved = cn?.DateReceived.Date ?? DateTime.MinValue
                 });
             }
             PaintLines(ClientViewList);
@@ -622,9 +622,9 @@ namespace Quaratra.ViewModel {
         public void ClearNewClient() {
         }
 
-        public async void CheckBick(string bik) {
+        public async void CheckBik(string bik) {
             ShowInfoPanel("Проверка БИК");
-            BankDetails bank = await Functions.CheckBick(bik);
+            BankDetails bank = await Functions.CheckBik(bik);
             ShowInfoPanel(null);
             if(bank == null) return;
             BikNew = bank.Bik;
@@ -871,7 +871,7 @@ namespace Quaratra.ViewModel {
         }
 
         public void ScanProxy() {
-            Bitmap btm = Functions.GetScann();
+            Bitmap btm = Functions.GetScan();
             View.ImageViewer v = new View.ImageViewer(true) {ContentImage = btm, DateCreate = DateTime.Now};
             var res = v.ShowDialog();
             if (res != true) return;
@@ -1139,7 +1139,7 @@ namespace Quaratra.ViewModel {
             var item = ClientList.Find(x => x.Index == index);
             if (System.Windows.MessageBox.Show("Вы уверены, что хотите удалить клиента " + item.ListClientName + "?", "Внимание!",
                 MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No) return;
-            string b = await _quaratraRepository.RemoveClieentAsync(index);
+            string b = await _quaratraRepository.RemoveClientAsync(index);
             if (b != "Ok") {
                 System.Windows.MessageBox.Show("Возникла ошибка при удалении этого клиента: \n" + b, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
                 return;
@@ -1806,7 +1806,7 @@ namespace Quaratra.ViewModel {
                 bmp = CreateLine(bmp, points, LineColors[i]);
             }
             bmp = WritePoints(bmp, diagrommData, dateBegin);
-            Diagramm = Functions.ConvertBitmapToSourse(bmp);
+            Diagramm = Functions.ConvertBitmapToSource(bmp);
         }
 
         private Bitmap CreateBack(int w, int h) {

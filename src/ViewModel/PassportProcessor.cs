@@ -819,7 +819,7 @@ namespace Quaratra.ViewModel
             // well.
             NewVersionClient.Requisites.DocumentScan =
                 Functions.SetBit(NewVersionClient.Requisites.DocumentScan, index);
-            SaveRequisit();
+            SaveRequisites();
             var ind = Functions.DocumentIndexToStep(index);
             if (ind >= 0)
             {
@@ -1212,7 +1212,7 @@ namespace Quaratra.ViewModel
                 return;
             }
 
-            var content = Functions.GetScann();
+            var content = Functions.GetScan();
             var ive = new ImageViewer(true)
             {
                 ContentImage = content,
@@ -1257,7 +1257,7 @@ namespace Quaratra.ViewModel
             if (!result.IsNullOrEmpty()) return;
             NewVersionClient.Requisites.DocumentScan =
                 Functions.SetBit(NewVersionClient.Requisites.DocumentScan, index);
-            SaveRequisit();
+            SaveRequisites();
             var ind = Functions.DocumentIndexToStep(index);
             if (ind >= 0)
             {
@@ -1277,7 +1277,7 @@ namespace Quaratra.ViewModel
         {
             try
             {
-                var scanMany = new Tools.Scanner2.MultyScan();
+                var scanMany = new Tools.Scanner2.MultiScan();
                 var scFile = scanMany.ScanMany();
                 var nps = new ImageStorage
                 {
@@ -1293,7 +1293,7 @@ namespace Quaratra.ViewModel
                 if (!result.IsNullOrEmpty()) return;
                 NewVersionClient.Requisites.DocumentScan =
                     Functions.SetBit(NewVersionClient.Requisites.DocumentScan, 6);
-                SaveRequisit();
+                SaveRequisites();
                 var ind = Functions.DocumentIndexToStep(6);
                 if (ind >= 0)
                 {
@@ -1314,10 +1314,10 @@ namespace Quaratra.ViewModel
         /// Writes the requisites only when the scan mask has changed, then syncs the saved copy's
         /// mask. Otherwise a later CheckChange would still report a difference.
         /// </summary>
-        private void SaveRequisit()
+        private void SaveRequisites()
         {
             if (NewVersionClient.Requisites.DocumentScan == Client.Requisites.DocumentScan) return;
-            _quaratra.SaveRequisit(NewVersionClient.Requisites);
+            _quaratra.SaveRequisites(NewVersionClient.Requisites);
             Client.Requisites.DocumentScan = NewVersionClient.Requisites.DocumentScan;
         }
 
@@ -1520,7 +1520,7 @@ namespace Quaratra.ViewModel
             if (!result.IsNullOrEmpty()) return;
             NewVersionClient.Requisites.DocumentScan =
                 Functions.SetBit(NewVersionClient.Requisites.DocumentScan, index);
-            SaveRequisit();
+            SaveRequisites();
             var ind = Functions.DocumentIndexToStep(index);
             if (ind >= 0)
             {
@@ -1554,7 +1554,7 @@ namespace Quaratra.ViewModel
                 if (!result.IsNullOrEmpty()) return;
                 NewVersionClient.Requisites.DocumentScan =
                     Functions.SetBit(NewVersionClient.Requisites.DocumentScan, index);
-                SaveRequisit();
+                SaveRequisites();
                 var ind = Functions.DocumentIndexToStep(index);
                 if (ind >= 0)
                 {

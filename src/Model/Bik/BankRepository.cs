@@ -24,11 +24,11 @@ namespace Quaratra.Model.Bik
         /// Runs the request on a thread-pool task. It returns null when the reply is shorter than
         /// 50 characters, and an empty object on any error, so callers have to handle both.
         /// </summary>
-        public Task<BankDetailResponce> CheckBik(string bik)
+        public Task<BankDetailResponse> CheckBik(string bik)
         {
             return Task.Run(() =>
             {
-                var bank = new BankDetailResponce();
+                var bank = new BankDetailResponse();
                  try
                  {
                      var response = _client.Get<string>("api.html?type=json&bik=" + bik);
@@ -40,12 +40,12 @@ namespace Quaratra.Model.Bik
                      // stays valid JSON.
                      response = response.Replace("&quot;", "\\\"");
                      var stream = new MemoryStream(Encoding.UTF8.GetBytes(response));
-                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(BankDetailResponce));
-                     return serializer.ReadObject(stream) as BankDetailResponce;
+                     DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(BankDetailResponse));
+                     return serializer.ReadObject(stream) as BankDetailResponse;
                  }
                  catch
                  {
-                     return new BankDetailResponce();
+                     return new BankDetailResponse();
                  }
             });
         }

@@ -26,7 +26,7 @@ namespace Quaratra.Model.DataBaseTables
 
 
 		[Alias("date_recieved")]
-		public DateTime DateRecieved { get; set; }
+		public DateTime DateReceived { get; set; }
 
 
 		public Contract()

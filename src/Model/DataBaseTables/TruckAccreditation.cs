@@ -54,7 +54,7 @@ namespace Quaratra.Model.DataBaseTables
         /// Гос. номер транспорта, вынесен отдельным полем для ускорения поиска в базе.
         /// </summary>
         [Alias("plate")]
-        public string TrackPlate { get; set; }
+        public string TruckPlate { get; set; }
 
         /// <summary>
         /// Defaults the string fields to empty so later comparisons and writes do not meet null;
@@ -63,7 +63,7 @@ namespace Quaratra.Model.DataBaseTables
         public TruckAccreditation()
         {
             TagTid = string.Empty;
-            TrackPlate = string.Empty;
+            TruckPlate = string.Empty;
             OwnerInn = string.Empty;
             DriverId = 0;
             Delete = false;
@@ -90,7 +90,7 @@ namespace Quaratra.Model.DataBaseTables
             DriverId = truck.DriverId;
             Nfc = truck.Nfc;
             OwnerInn = truck.OwnerInn;
-            TrackPlate = truck.TrackPlate;
+            TruckPlate = truck.TruckPlate;
             TagTid = truck.TagTid;
             StsFace = truck.StsFace;
             StsBack = truck.StsBack;

@@ -15,6 +15,6 @@ namespace Quaratra.Model.Zernovoz
 		public int QuaratraId { get; set; }
 
 		[Alias("quaratra_status")]
-		public int Stutus { get; set; }
+		public int Status { get; set; }
 	}
 }

@@ -10,20 +10,20 @@ using iTextSharp.text.pdf;
 
 namespace Quaratra.Tools.Scanner2
 {
-    public class MultyScan
+    public class MultiScan
     {
         private List<string> _scn;
         private int _index;
-        private string _sessionindex;
+        private string _sessionIndex;
         private AdfScan _scanner;
 
         public string ScanMany()
         {
-            var scaned = ScanPagesByOne();
-            for (var i = 0; i < scaned.Length; i++)
-                scaned[i] = scaned[i].Replace(".jpg", ".pdf");
-            var f = scaned.First();
-            JpgToPdf(scaned);
+            var scanned = ScanPagesByOne();
+            for (var i = 0; i < scanned.Length; i++)
+                scanned[i] = scanned[i].Replace(".jpg", ".pdf");
+            var f = scanned.First();
+            JpgToPdf(scanned);
             return f;
         }
 
@@ -65,7 +65,7 @@ namespace Quaratra.Tools.Scanner2
                 _scanner.Scanning += ScannerScanning;
                 _scanner.ScanComplete += ScannerScanComplete;
 
-                _sessionindex = System.DateTime.Now.Ticks.ToString().Substring(14);
+                _sessionIndex = System.DateTime.Now.Ticks.ToString().Substring(14);
                 _index = 0;
                 _scanner.Scan(multipage);
                 return _scn.ToArray();
@@ -85,7 +85,7 @@ namespace Quaratra.Tools.Scanner2
             do
             {
                 Bitmap bmp;
-                var f = Functions.GetScann();
+                var f = Functions.GetScan();
                 if (f != null)
                 {
                     var fName = string.Format("files\\image{0}.jpg", index);
@@ -94,11 +94,11 @@ namespace Quaratra.Tools.Scanner2
                     bmp.Save(fName, ImageFormat.Jpeg);
                     res.Add(fName);
                 }
-            } while (RequstRepit());
+            } while (RequestRepeat());
             return res.ToArray();
         }
 
-        private bool RequstRepit()
+        private bool RequestRepeat()
         {
             return MessageBox.Show("Сканировать еще один лист?", "что дальше?",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
@@ -131,7 +131,7 @@ namespace Quaratra.Tools.Scanner2
         private void ScannerScanning(object sender, WiaImageEventArgs e)
         {
             // add scanned file name to list
-            var fname = string.Format("files\\{0}image{1}.jpg", _sessionindex, _index);
+            var fname = string.Format("files\\{0}image{1}.jpg", _sessionIndex, _index);
             _scn.Add(fname);
             // save jpg to file
             e.ScannedImage.Save(fname, ImageFormat.Jpeg);

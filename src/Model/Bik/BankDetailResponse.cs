@@ -4,7 +4,7 @@ namespace Quaratra.Model.Bik
     /// The property names are lower case to match the keys of the bank-code service's JSON, since
     /// the serializer matches names exactly.
     /// </summary>
-    public class BankDetailResponce
+    public class BankDetailResponse
     {
         public string bik { get; set; }
         public string ks { get; set; }
