@@ -12,7 +12,7 @@ namespace Quaratra.View
     /// </summary>
     public partial class CommentEditor : Window, INotifyPropertyChanged
     {
-        private string _canselText;
+        private string _cancelText;
 
         private string _userName;
         private Comment _comment;
@@ -22,10 +22,10 @@ namespace Quaratra.View
 
         public string CanselText
         {
-            get { return _canselText; }
+            get { return _cancelText; }
             set
             {
-                _canselText = value;
+                _cancelText = value;
                 OnPropertyChanged(nameof(CanselText));
             }
         }

@@ -29,7 +29,7 @@ namespace Quaratra.View
         private string _contactSurName;
 
         private string _contactPatron;
-        private bool _innheck;
+        private bool _innCheck;
 
         private string _contactInn;
 
@@ -172,9 +172,9 @@ namespace Quaratra.View
                     // stays at the same spot when separators are inserted or removed. Example:
                     // caret 4 in a 4-char text that becomes 5 chars moves to 5.
                     var start = box.SelectionStart;
-                    var lenth = box.Text.Length;
+                    var length = box.Text.Length;
                     FirmChifPaspCod = Functions.EditPaspCod(box.Text);
-                    box.SelectionStart = start + box.Text.Length - lenth;
+                    box.SelectionStart = start + box.Text.Length - length;
                     // For short text (under 5 chars) the caret is simply placed at the end.
                     if (box.Text.Length < 5)
                     {
@@ -212,9 +212,9 @@ namespace Quaratra.View
                 {
                     _flag = false;
                     var start = box.SelectionStart;
-                    var lenth = box.Text.Length;
+                    var length = box.Text.Length;
                     FirmChifPaspNum = Functions.EditPaspNum(box.Text);
-                    box.SelectionStart = start + box.Text.Length - lenth;
+                    box.SelectionStart = start + box.Text.Length - length;
                     if (box.Text.Length < 5)
                     {
                         box.SelectionStart = box.Text.Length;
@@ -243,9 +243,9 @@ namespace Quaratra.View
                 {
                     _flag = false;
                     var start = box.SelectionStart;
-                    var lenth = box.Text.Length;
+                    var length = box.Text.Length;
                     FirmChifPhoneNew = Functions.EditPhone(box.Text);
-                    box.SelectionStart = start + box.Text.Length - lenth;
+                    box.SelectionStart = start + box.Text.Length - length;
                     if (box.Text.Length < 5)
                     {
                         box.SelectionStart = box.Text.Length;
@@ -297,10 +297,10 @@ namespace Quaratra.View
 
         public bool Innheck
         {
-            get { return _innheck; }
+            get { return _innCheck; }
             set
             {
-                _innheck = value; 
+                _innCheck = value; 
                 OnPropertyChanged(nameof(Innheck));
             }
         }
@@ -333,9 +333,9 @@ namespace Quaratra.View
                 {
                     _flag = false;
                     var start = box.SelectionStart;
-                    var lenth = box.Text.Length;
+                    var length = box.Text.Length;
                     ContactPhone = Functions.EditPhone(box.Text);
-                    box.SelectionStart = start + box.Text.Length - lenth;
+                    box.SelectionStart = start + box.Text.Length - length;
                     if (box.Text.Length < 5)
                     {
                         box.SelectionStart = box.Text.Length;
@@ -378,7 +378,7 @@ namespace Quaratra.View
                 {
                     _flag = false;
                     var start = box.SelectionStart;
-                    var lenth = box.Text.Length;
+                    var length = box.Text.Length;
                     // This box has no string property behind it, so the formatted text is written
                     // straight into the box, which re-raises TextChanged with the guard off.
                     box.Text = Functions.EditDateString(box.Text);
@@ -388,7 +388,7 @@ namespace Quaratra.View
                     {
                         return;
                     }
-                    box.SelectionStart = start + box.Text.Length - lenth;
+                    box.SelectionStart = start + box.Text.Length - length;
                     if (box.Text.Length < 5)
                     {
                         box.SelectionStart = box.Text.Length;

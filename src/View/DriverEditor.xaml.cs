@@ -412,12 +412,12 @@ namespace Quaratra.View
 			if (_paspFace == null)
 			{
 				PhotoRepository rep = new PhotoRepository();
-				rep.EndLoading += FrOnEndLoading;
+				rep.EndLoading += ShowPassportFace;
 				// The viewer opens from the EndLoading handler, not after this await.
 				await rep.LoadPhoto(_driver.Face);
 			}
 		else
-				FrOnEndLoading(null, _paspFace);
+				ShowPassportFace(null, _paspFace);
 		}
 
 		private async void ViewFaceLic(object sender, RoutedEventArgs e)
@@ -426,18 +426,18 @@ namespace Quaratra.View
 			if (_licFace == null)
 			{
 				PhotoRepository rep = new PhotoRepository();
-				rep.EndLoading += FrOnEndLoading3;
+				rep.EndLoading += ShowLicenseFace;
 				await rep.LoadPhoto(_driver.LicenseFace);
 			}
 			else
-				FrOnEndLoading3(null, _licFace);
+				ShowLicenseFace(null, _licFace);
 		}
 
 		/// <summary>
 		/// Shows the passport face page read-only; a confirmed result replaces the in-memory image,
 		/// which Save will then write again.
 		/// </summary>
-		private void FrOnEndLoading(object sender, object o)
+		private void ShowPassportFace(object sender, object o)
 		{
 			Bitmap bitmap = (Bitmap) o;
 			ImageViewer iv = new ImageViewer(false)
@@ -454,7 +454,7 @@ namespace Quaratra.View
 		/// <summary>
 		/// Same as above for the licence face page.
 		/// </summary>
-		private void FrOnEndLoading3(object sender, object o)
+		private void ShowLicenseFace(object sender, object o)
 		{
 			Bitmap bitmap = (Bitmap) o;
 			ImageViewer iv = new ImageViewer(false)
@@ -471,7 +471,7 @@ namespace Quaratra.View
 		/// <summary>
 		/// Same as above for the licence back page.
 		/// </summary>
-		private void FrOnEndLoading4(object sender, object o)
+		private void ShowLicenseBack(object sender, object o)
 		{
 			Bitmap bitmap = (Bitmap) o;
 			ImageViewer iv = new ImageViewer(false)
@@ -488,7 +488,7 @@ namespace Quaratra.View
 		/// <summary>
 		/// Same as above for the passport registration page.
 		/// </summary>
-		private void FrOnEndLoading2(object sender, object o)
+		private void ShowPassportHome(object sender, object o)
 		{
 			Bitmap bitmap = (Bitmap) o;
 			ImageViewer iv = new ImageViewer(false)
@@ -509,11 +509,11 @@ namespace Quaratra.View
 			if (_paspHome == null)
 			{
 				PhotoRepository rep = new PhotoRepository();
-				rep.EndLoading += FrOnEndLoading2;
+				rep.EndLoading += ShowPassportHome;
 				await rep.LoadPhoto(_driver.Home);
 			}
 			else
-				FrOnEndLoading2(null, _paspHome);
+				ShowPassportHome(null, _paspHome);
 		}
 		private async void ViewBackLic(object sender, RoutedEventArgs e)
 		{
@@ -521,11 +521,11 @@ namespace Quaratra.View
 			if (_licBack == null)
 			{
 				PhotoRepository rep = new PhotoRepository();
-				rep.EndLoading += FrOnEndLoading4;
+				rep.EndLoading += ShowLicenseBack;
 				await rep.LoadPhoto(_driver.LicenseBack);
 			}
 			else
-				FrOnEndLoading4(null, _licBack);
+				ShowLicenseBack(null, _licBack);
 		}
 	}
 }

@@ -129,7 +129,7 @@ namespace Quaratra.View
                 EditBorder.Visibility = Visibility.Hidden;
                 // Keeps an independent copy of the loaded image so Reset can restore it after
                 // crops, rotations or rescans.
-                _cach = new Bitmap(ContentImage);
+                _original = new Bitmap(ContentImage);
                 // DateTime.MinValue means no scan date is known, so the label is left blank.
                 DateCreateLabel.Content = DateCreate > DateTime.MinValue
                         ? "Дата сканирования: " + DateCreate.ToString("dd.MM.yyyy HH:mm", CultureInfo.CurrentCulture)
@@ -236,7 +236,7 @@ namespace Quaratra.View
         {
             // Copies the cache rather than assigning it, so later edits never alter the saved
             // original.
-            ContentImage = new Bitmap(_cach);
+            ContentImage = new Bitmap(_original);
             MainImage.Source = Functions.ConvertBitmapToSource(ContentImage);
             SaveEditEnable = false;
         }
@@ -297,7 +297,7 @@ namespace Quaratra.View
         private int _resize;
         private bool _inBorder;
         private bool _borderMove;
-        private Bitmap _cach;
+        private Bitmap _original;
 
         /// <summary>
         /// Works out the drag handle once, when the pointer enters the border, from a 3-pixel band

@@ -40,7 +40,7 @@ namespace Quaratra.View {
         /// Index of the tab that was current when the last SelectionChanged was handled. It starts
         /// at 0, so switching back to the first tab does nothing.
         /// </summary>
-        private int _cutTab;
+        private int _currentTab;
 
         public MainWindow () {                        
            InitializeComponent ();
@@ -167,11 +167,11 @@ namespace Quaratra.View {
                        
             Show ();
 
-            UpDateClient (clientId);
+            UpdateClient (clientId);
         }
 
-        private void UpDateClient (int clientId) {
-            _main.RloadClient (clientId);
+        private void UpdateClient (int clientId) {
+            _main.ReloadClient (clientId);
         }
 
         #endregion
@@ -209,13 +209,13 @@ namespace Quaratra.View {
             if (textBox != null && _flag) {
                 _flag = false;
                 var pos = textBox.SelectionStart;
-                var prevLenght = textBox.Text.Length;
-                CheckPhoneButton.IsEnabled = _main.CkeckValidPhone(PhoneBox.Text);
+                var prevLength = textBox.Text.Length;
+                CheckPhoneButton.IsEnabled = _main.CheckValidPhone(PhoneBox.Text);
                 
 
                 // Example: with the caret at 3 and the text growing from 3 to 5 characters, the
                 // caret moves to 3 + 5 - 3 = 5.
-                textBox.SelectionStart = pos + textBox.Text.Length - prevLenght;
+                textBox.SelectionStart = pos + textBox.Text.Length - prevLength;
                 
                 if (textBox.Text.Length < 5) textBox.SelectionStart = textBox.Text.Length;
 
@@ -320,14 +320,14 @@ namespace Quaratra.View {
 
         /// <summary>
         /// Runs on every SelectionChanged of MainTabControl, including events that bubble up from
-        /// the nested Tab2 or from list boxes. Comparing against _cutTab ignores those when the
+        /// the nested Tab2 or from list boxes. Comparing against _currentTab ignores those when the
         /// main tab has not changed.
         /// </summary>
         private void AdminTabGotFocus (object sender, RoutedEventArgs e) {
             var tab = sender as TabControl;
             if (tab == null) return;
 
-            if (tab.SelectedIndex == _cutTab) return;
+            if (tab.SelectedIndex == _currentTab) return;
             
             switch (tab?.SelectedIndex) {
                 case 5:
@@ -354,7 +354,7 @@ namespace Quaratra.View {
                     _main.LoadTab8();
                     break;
             }
-            _cutTab = tab.SelectedIndex;
+            _currentTab = tab.SelectedIndex;
         }
 
         private void SaveUpdateUserButtonClick (object sender, RoutedEventArgs e) => _main.SaveChangeUser ();
@@ -375,7 +375,7 @@ namespace Quaratra.View {
         /// </summary>
         async private void SearchButtonClick(object sender, RoutedEventArgs e) {
 
-            _main.ShowSpnr = true;
+            _main.ShowSpinner = true;
 
             if (MainTabControl.SelectedIndex == 7) {
                 _main.ListNewContacts = await _main.SelectContact(SearchBox.Text);
@@ -389,7 +389,7 @@ namespace Quaratra.View {
                 RB_3.IsChecked = false;
                 RB_4.IsChecked = false;
 
-                _main.ShowSpnr = false;
+                _main.ShowSpinner = false;
 
                 return;
             }
@@ -399,22 +399,22 @@ namespace Quaratra.View {
                 // client search
                 _main.ClientList = new List<ListItemClient>();
 
-                var searhWindow = new SearchResult(_main.CurrentUser) { SearchText = SearchBox.Text };
-                await searhWindow.SearchResultLoaded();                
+                var searchWindow = new SearchResult(_main.CurrentUser) { SearchText = SearchBox.Text };
+                await searchWindow.SearchResultLoaded();                
 
-                List<int> IdsResult = searhWindow.IdsResult;
+                List<int> IdsResult = searchWindow.IdsResult;
 
             if (MainTabControl.SelectedIndex == 1) {
                 _main.ClientList = await ClientTypes.GetFound(IdsResult);
             }
             else {
-                _main.LaadFromIds(IdsResult);
+                _main.LoadFromIds(IdsResult);
                 _main.ShowListPanel2 = false;
             }
 
             _main.ShowListPanel = false;
 
-            _main.ShowSpnr = false;
+            _main.ShowSpinner = false;
         }
 
         private void AddressCheckBoxUnchecked (object sender, RoutedEventArgs e) {
@@ -457,10 +457,10 @@ namespace Quaratra.View {
             if (textBox != null && _flag) {
                 _flag = false;
                 var pos = textBox.SelectionStart;
-                var prevLenght = textBox.Text.Length;
-                _main.CkeckValidPhoneChif (textBox.Text);                
+                var prevLength = textBox.Text.Length;
+                _main.CheckValidPhoneChif (textBox.Text);                
 
-                textBox.SelectionStart = pos + textBox.Text.Length - prevLenght;
+                textBox.SelectionStart = pos + textBox.Text.Length - prevLength;
 
                 if (textBox.Text.Length < 5) textBox.SelectionStart = textBox.Text.Length;
             }
@@ -474,10 +474,10 @@ namespace Quaratra.View {
             if (textBox != null && _flag) {
                 _flag = false;
                 var pos = textBox.SelectionStart;
-                var prevLenght = textBox.Text.Length;
-                _main.CkeckValidPaspNum(textBox.Text);
+                var prevLength = textBox.Text.Length;
+                _main.CheckValidPaspNum(textBox.Text);
 
-                textBox.SelectionStart = pos + textBox.Text.Length - prevLenght;
+                textBox.SelectionStart = pos + textBox.Text.Length - prevLength;
 
                 if (textBox.Text.Length < 5) textBox.SelectionStart = textBox.Text.Length;
             }
@@ -536,10 +536,10 @@ namespace Quaratra.View {
             if (textBox != null && _flag) {
                 _flag = false;
                 var pos = textBox.SelectionStart;
-                var prevLenght = textBox.Text.Length;
-                _main.CkeckValidPaspCod(textBox.Text);
+                var prevLength = textBox.Text.Length;
+                _main.CheckValidPaspCod(textBox.Text);
 
-                textBox.SelectionStart = pos + textBox.Text.Length - prevLenght;
+                textBox.SelectionStart = pos + textBox.Text.Length - prevLength;
 
                 if (textBox.Text.Length < 5) textBox.SelectionStart = textBox.Text.Length;
             }
@@ -586,12 +586,12 @@ namespace Quaratra.View {
             if (textBox != null && _flag) {
                 _flag = false;
                 var pos = textBox.SelectionStart;
-                var prevLenght = textBox.Text.Length;
+                var prevLength = textBox.Text.Length;
                 // Unlike the other masked boxes, the reformatted text is written back here. _flag
                 // keeps that write from going through the masking again.
                 textBox.Text = _main.CheckValidDataText(textBox.Text);
 
-                textBox.SelectionStart = pos + textBox.Text.Length - prevLenght;
+                textBox.SelectionStart = pos + textBox.Text.Length - prevLength;
 
                 if (textBox.Text.Length < 5) textBox.SelectionStart = textBox.Text.Length;
             }

@@ -222,7 +222,7 @@ namespace Quaratra.View
 
         private void EmailClick(object sender, RoutedEventArgs e)
         {
-            _processor.SendEmailDidoc();
+            _processor.SendEmailDiadoc();
         }
 
         private void FirmFullNameBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -318,13 +318,13 @@ namespace Quaratra.View
         private void ShowFace(object sender, RoutedEventArgs e)
         {
             var iId = (int)((Button)sender).Tag;
-            _processor.ShowFasePassport(iId);
+            _processor.ShowFacePassport(iId);
         }
 
         private void ShowFaceLic(object sender, RoutedEventArgs e)
         {
             var iId = (int)((Button)sender).Tag;
-            _processor.ShowFaseLicense(iId);
+            _processor.ShowFaceLicense(iId);
         }
 
         private void ShowBackLic(object sender, RoutedEventArgs e)

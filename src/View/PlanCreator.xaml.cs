@@ -51,8 +51,8 @@ namespace Quaratra.View
                 }
                 // Takes the index from the name after "Part", so any new box must follow the
                 // PartN naming with N below 4.
-                var e2 = int.Parse(t.Name.Substring(4));
-                _values[e2] = val;
+                var index = int.Parse(t.Name.Substring(4));
+                _values[index] = val;
                 Calc();
             }
         }

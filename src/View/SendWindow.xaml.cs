@@ -28,15 +28,15 @@ namespace Quaratra.View
         private string _patronContact;
         private string _inn;
         private string _ogrn;
-        private string _pn;
-        private string _cd;
-        private string _d;
-        private DateTime _dr;
+        private string _passportNumber;
+        private string _codeDepartment;
+        private string _department;
+        private DateTime _dateReceived;
 
         private string _bik;
         private string _bankName;
-        private string _corr;
-        private string _acc;
+        private string _corrAccount;
+        private string _account;
 
         private string _zipCodeNew;
         private string _houseFNew;
@@ -52,8 +52,8 @@ namespace Quaratra.View
         private bool _imageInClip;
         private string _innScan;
         private string _ogrnScan;
-        private string _pfScan;
-        private string _prScan;
+        private string _passportFaceScan;
+        private string _passportHomeScan;
 
         [NotifyPropertyChangedInvocator]
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
@@ -113,40 +113,40 @@ namespace Quaratra.View
 
         public string PassportNumber
         {
-            get => _pn;
+            get => _passportNumber;
             set
             {
-                _pn = value;
+                _passportNumber = value;
                 OnPropertyChanged();
             }
         }
 
         public string CodDepartmen
         {
-            get => _cd;
+            get => _codeDepartment;
             set
             {
-                _cd = value;
+                _codeDepartment = value;
                 OnPropertyChanged();
             }
         }
 
         public string Departmen
         {
-            get => _d;
+            get => _department;
             set
             {
-                _d = value;
+                _department = value;
                 OnPropertyChanged();
             }
         }
 
         public DateTime DateResieved
         {
-            get => _dr;
+            get => _dateReceived;
             set
             {
-                _dr = value;
+                _dateReceived = value;
                 OnPropertyChanged();
             }
         }
@@ -173,20 +173,20 @@ namespace Quaratra.View
 
         public string CorrAccauntNew
         {
-            get => _corr;
+            get => _corrAccount;
             set
             {
-                _corr = value;
+                _corrAccount = value;
                 OnPropertyChanged();
             }
         }
 
         public string AccauntNew
         {
-            get => _acc;
+            get => _account;
             set
             {
-                _acc = value;
+                _account = value;
                 OnPropertyChanged();
             }
         }
@@ -316,20 +316,20 @@ namespace Quaratra.View
 
         public string PassportFaceScan
         {
-            get => _pfScan;
+            get => _passportFaceScan;
             set
             {
-                _pfScan = value;
+                _passportFaceScan = value;
                 OnPropertyChanged();
             }
         }
 
         public string PassportHoseScan
         {
-            get => _prScan;
+            get => _passportHomeScan;
             set
             {
-                _prScan = value;
+                _passportHomeScan = value;
                 OnPropertyChanged();
             }
         }
@@ -428,7 +428,7 @@ namespace Quaratra.View
             // The current stored name is handed to the repository as the save target, so a new
             // scan is saved under the name this document already has. It is null when no scan
             // exists yet.
-            var lasName = GetFile(enumType);
+            var storedName = GetFile(enumType);
             // The last folder used for each scan type is remembered in Folders; the Desktop is
             // used until one is chosen.
             string folder = Folders.ContainsKey(enumType)
@@ -445,8 +445,8 @@ namespace Quaratra.View
                 if (file.FileName.EndsWith("pdf", StringComparison.OrdinalIgnoreCase))
                 {
                     // PDFs skip the viewer and are stored as raw bytes.
-                    lasName = await SavePdf(file.FileName, lasName);
-                    SaveScan(enumType, lasName);
+                    storedName = await SavePdf(file.FileName, storedName);
+                    SaveScan(enumType, storedName);
                 }
                 else
                 {
@@ -479,8 +479,8 @@ namespace Quaratra.View
                     }
                     var ph = new PhotoRepository();
                     // The repository's returned name replaces the stored one. This may differ from
-                    // lasName, for example when lasName was null.
-                    string result = await ph.Save(myImage, lasName);
+                    // storedName, for example when storedName was null.
+                    string result = await ph.Save(myImage, storedName);
                     SaveScan(enumType, result);
                 }
             }
@@ -493,7 +493,7 @@ namespace Quaratra.View
         public async void GetImegeFromClipboard(object sender, RoutedEventArgs e)
         {
             var enumType = (ScanTypes) int.Parse((string) ((FrameworkElement) sender).Tag);
-            var lasName = GetFile(enumType);
+            var storedName = GetFile(enumType);
             var myImage = Functions.GetImageFromClipboard();
             var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
             if (enumType == ScanTypes.PaspFace)
@@ -518,7 +518,7 @@ namespace Quaratra.View
                 DateResieved = fView.PaspDate;
             }
             var ph = new PhotoRepository();
-            string result = await ph.Save(myImage, lasName);
+            string result = await ph.Save(myImage, storedName);
             SaveScan(enumType, result);
         }
 
@@ -563,7 +563,7 @@ namespace Quaratra.View
         private async void ScanClick(object sender, RoutedEventArgs e)
         {
             var enumType = (ScanTypes) int.Parse((string) ((FrameworkElement) sender).Tag);
-            var lasName = GetFile(enumType);
+            var storedName = GetFile(enumType);
             // The scanner call runs on the UI thread before the viewer opens.
             System.Drawing.Bitmap myImage = Functions.GetScan();
             var fView = new ImageViewer(true) {ContentImage = myImage, DateCreate = DateTime.Now};
@@ -589,7 +589,7 @@ namespace Quaratra.View
                 DateResieved = fView.PaspDate;
             }
             var ph = new PhotoRepository();
-            string result = await ph.Save(myImage, lasName);
+            string result = await ph.Save(myImage, storedName);
             SaveScan(enumType, result);
         }
 

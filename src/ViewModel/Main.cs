@@ -108,7 +108,7 @@ namespace Quaratra.ViewModel {
         }
 
         public async void LoadClientViewList(int grp = 0, int sz = 50) {
-            ShowSpnr = true;
+            ShowSpinner = true;
             ShowSearchClose = false;
             ShowListPanel2 = true;
             string fData = MailFilterIndex + "-" + AppFilterIndex;
@@ -139,12 +139,12 @@ namespace Quaratra.ViewModel {
                 });
             }
             PaintLines(ClientViewList);
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
 
-        public async void LaadFromIds(List<int> ids) {
-            ShowSpnr = true;
+        public async void LoadFromIds(List<int> ids) {
+            ShowSpinner = true;
             ShowListPanel2 = true;
             string fData = MailFilterIndex + "-" + AppFilterIndex;
             List<Clients> list = _quaratraRepository.GetClientsByIds(ids);
@@ -173,11 +173,11 @@ namespace Quaratra.ViewModel {
                 });
             }
             PaintLines(ClientViewList);
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
         private async void UpdateView(int clientId) {
-            ShowSpnr = true;
+            ShowSpinner = true;
             List<Clients> list = await _quaratraRepository.GetClientsAsync(clientId);
             Clients c = list.FirstOrDefault();
             if (c != null) {
@@ -193,7 +193,7 @@ namespace Quaratra.ViewModel {
                 v.ContractSigned = step?.Date9.Date ?? DateTime.MinValue;
                 v.NumTrucks = tr.Count();
             }
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
         #region internal properties
@@ -545,12 +545,12 @@ namespace Quaratra.ViewModel {
             FirmChifPaspDate = client.Requisites.PaspDate;
         }
 
-        public bool CkeckValidPhone(string phone) {
+        public bool CheckValidPhone(string phone) {
             PhoneNew = Functions.EditPhone(phone);
             return Functions.CheckValidPhone(phone);
         }
 
-        public bool CkeckValidPhoneChif(string phone) {
+        public bool CheckValidPhoneChif(string phone) {
             FirmChifPhoneNew = Functions.EditPhone(phone);
             return Functions.CheckValidPhone(phone);
         }
@@ -716,7 +716,7 @@ namespace Quaratra.ViewModel {
             if (_groupe == 0) return;
             _groupe --;
             LoadClientList(SelectedClientType);
-            OnPropertyChanged(nameof(AllClientsCou));
+            OnPropertyChanged(nameof(AllClientsCount));
             if (_groupe == 0) DownStepEnable = false;
             UpStepEnable = true;
             SetPageInfo();
@@ -725,7 +725,7 @@ namespace Quaratra.ViewModel {
         public void UpListClick() {
             _groupe ++;
             LoadClientList(SelectedClientType);
-            OnPropertyChanged(nameof(AllClientsCou));
+            OnPropertyChanged(nameof(AllClientsCount));
             if (ClientList.Count == 0) {
                 _groupe--;
                 UpStepEnable = false;
@@ -735,7 +735,7 @@ namespace Quaratra.ViewModel {
         }
 
         private void SetPageInfo() {
-            PageInfo = string.Format("Показано {0} клиентов, начиная с {1}. Всего клиентов в этой категории {2}", PageSize, _groupe * PageSize + 1, AllClientsCou);
+            PageInfo = string.Format("Показано {0} клиентов, начиная с {1}. Всего клиентов в этой категории {2}", PageSize, _groupe * PageSize + 1, AllClientsCount);
         }
 
         public void LoadPlans() {
@@ -793,16 +793,16 @@ namespace Quaratra.ViewModel {
             double pa = ((double) al/int.Parse(plan.All))*100.0;
             StringBuilder sb = new StringBuilder();
             sb.Append("Показатель |  1...7  | 8...14  | 15...21 |  22...  | Итого\n");
-            sb.Append("План       |" + GetStingFixLenght(plan.Part0) + "|" + GetStingFixLenght(plan.Part1)+
-                "|" + GetStingFixLenght(plan.Part2) + "|" + GetStingFixLenght(plan.Part3) + "|" + GetStingFixLenght(plan.All) + "\n");
-            sb.Append("Факт       |" + GetStingFixLenght(l.ToString()) + "|" + GetStingFixLenght(l1.ToString()) +
-                "|" + GetStingFixLenght(l2.ToString()) + "|" + GetStingFixLenght(l3.ToString()) + "|" + GetStingFixLenght(al.ToString()) + "\n");
-            sb.Append("%          |" + GetStingFixLenght(p1.ToString()) + "|" + GetStingFixLenght(p2.ToString()) +
-                "|" + GetStingFixLenght(p3.ToString()) + "|" + GetStingFixLenght(p4.ToString()) + "|" + GetStingFixLenght(pa.ToString()));
+            sb.Append("План       |" + GetStringFixLength(plan.Part0) + "|" + GetStringFixLength(plan.Part1)+
+                "|" + GetStringFixLength(plan.Part2) + "|" + GetStringFixLength(plan.Part3) + "|" + GetStringFixLength(plan.All) + "\n");
+            sb.Append("Факт       |" + GetStringFixLength(l.ToString()) + "|" + GetStringFixLength(l1.ToString()) +
+                "|" + GetStringFixLength(l2.ToString()) + "|" + GetStringFixLength(l3.ToString()) + "|" + GetStringFixLength(al.ToString()) + "\n");
+            sb.Append("%          |" + GetStringFixLength(p1.ToString()) + "|" + GetStringFixLength(p2.ToString()) +
+                "|" + GetStringFixLength(p3.ToString()) + "|" + GetStringFixLength(p4.ToString()) + "|" + GetStringFixLength(pa.ToString()));
             PlanResult = sb.ToString();
         }
 
-        private string GetStingFixLenght(string text) {
+        private string GetStringFixLength(string text) {
             if (text.Length > 5) text = text.Substring(0, 5);
             return (" " + text + "          ").Substring(0, 9);
         }
@@ -821,14 +821,14 @@ namespace Quaratra.ViewModel {
                 Level2 = level2.Count + " - " + GetPercent(level2.Count, level1.Count) + "%"; // и тут тоже все
                 var level3 = level1.Where(c => c.Date8 >= dt1 && c.Date8 <= dt2).ToList();
                 Level3 = level3.Count + " - " + GetPercent(level3.Count, level1.Count) + "% / " + GetPercent(level3.Count, level2.Count) + "%";
-                List<List<Point>> diagrommData = new List<List<Point>>();
-                diagrommData.Add(GetPoints(dt1, dt2, level0.Select(d => d.Date9).ToList()));
-                diagrommData.Add(GetPoints(dt1, dt2, level1.Select(d => d.Date6).ToList()));
-                diagrommData.Add(GetPoints(dt1, dt2, level2.Select(d => d.Date7).ToList()));
-                diagrommData.Add(GetPoints(dt1, dt2, level3.Select(d => d.Date8).ToList()));
-                diagrommData.Add(new List<Point>());
-                diagrommData.Add(new List<Point>());
-                PaintDiagramm(diagrommData, imageDiagrammWidth, dt1);
+                List<List<Point>> diagramData = new List<List<Point>>();
+                diagramData.Add(GetPoints(dt1, dt2, level0.Select(d => d.Date9).ToList()));
+                diagramData.Add(GetPoints(dt1, dt2, level1.Select(d => d.Date6).ToList()));
+                diagramData.Add(GetPoints(dt1, dt2, level2.Select(d => d.Date7).ToList()));
+                diagramData.Add(GetPoints(dt1, dt2, level3.Select(d => d.Date8).ToList()));
+                diagramData.Add(new List<Point>());
+                diagramData.Add(new List<Point>());
+                PaintDiagramm(diagramData, imageDiagrammWidth, dt1);
             }
             catch {
                 System.Windows.MessageBox.Show("Не указаны даты", "Ошибка", MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -840,7 +840,7 @@ namespace Quaratra.ViewModel {
         }
 
         private async void LoadClientList(string group) {
-            ShowSpnr = true;
+            ShowSpinner = true;
             ShowInfoPanel("Загрузка информации");
             ClientTypes cl = new ClientTypes();
             ClientList = await cl.GetListClientsAsync(group, _groupe, PageSize);
@@ -848,19 +848,19 @@ namespace Quaratra.ViewModel {
                 _groupe--;
                 UpStepEnable = false;
             }
-            _allClientsCou = cl.CountAll;
+            _allClientsCount = cl.CountAll;
             SetPageInfo();
-            OnPropertyChanged(nameof(AllClientsCou));
+            OnPropertyChanged(nameof(AllClientsCount));
             OnPropertyChanged(nameof(SelectedClientType));
             ShowInfoPanel(null);
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
-        public void CkeckValidPaspNum(string text) {
+        public void CheckValidPaspNum(string text) {
             FirmChifPaspNum = Functions.EditPaspNum(text);
         }
 
-        public void CkeckValidPaspCod(string text) {
+        public void CheckValidPaspCod(string text) {
             FirmChifPaspCod = Functions.EditPaspCod(text);
         }
 
@@ -918,7 +918,7 @@ namespace Quaratra.ViewModel {
             }
         }
 
-        public async void RloadClient(int clientId) {
+        public async void ReloadClient(int clientId) {
             if (ClientList == null || ClientList.Count == 0) {
                 UpdateView(clientId);
                 return;
@@ -1452,7 +1452,7 @@ namespace Quaratra.ViewModel {
         }
 
         internal async void LoadNewContacts(int status = 0) {
-            ShowSpnr = true;
+            ShowSpinner = true;
             _showContactStatus = status;
             WindowWidth = _width;
             Dictionary<int, string> users = await _quaratraRepository.GetUserNamesAsync();
@@ -1480,7 +1480,7 @@ namespace Quaratra.ViewModel {
                                    (contact.WorkDate.Year > 2000 ? " c " + contact.WorkDate.ToString("dd.MM.yyyy") : "");
             }
             PaintLines(ListNewContacts);
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
         internal Task<ObservableCollection<NewContact>> SelectContact(string text) {
@@ -1538,11 +1538,11 @@ namespace Quaratra.ViewModel {
             if (System.Windows.MessageBox.Show("Вы действительно хотите удалить контакт\n " + name + "?", "Внимание",
                 MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.No)
                 return;
-            ShowSpnr = true;
+            ShowSpinner = true;
             await _quaratraRepository.SetContactStatusAsync(index, 4);
             ListNewContacts.Remove(ListNewContacts.First(x => x.Id == index));
             PaintLines(ListNewContacts);
-            ShowSpnr = false;
+            ShowSpinner = false;
         }
 
         internal void SetLastCall(int index) {
@@ -1631,7 +1631,7 @@ namespace Quaratra.ViewModel {
         }
 
         internal async void SaveUpdateNewContact() {
-            ShowSpnr = true;
+            ShowSpinner = true;
             List<NewContact> list = ListNewContacts.ToList();
             foreach (NewContact newContact in list) {
                 if (newContact.Update) {
@@ -1680,7 +1680,7 @@ namespace Quaratra.ViewModel {
                     }
                 }
             }
-            ShowSpnr = false;
+            ShowSpinner = false;
             EndSave?.Invoke(this, null);
         }
 
@@ -1789,23 +1789,23 @@ namespace Quaratra.ViewModel {
             return points;
         }
 
-        private void PaintDiagramm(List<List<Point>> diagrommData, double imageDiagrammWidth, DateTime dateBegin) {
+        private void PaintDiagramm(List<List<Point>> diagramData, double imageDiagrammWidth, DateTime dateBegin) {
             Bitmap bmp = CreateBack((int)imageDiagrammWidth, (int)(imageDiagrammWidth / 2));
-            Point max = GetMax(diagrommData);
+            Point max = GetMax(diagramData);
             double xCof = (double)bmp.Width / max.X;
             double yCof = max.Y > 0 ? (double)bmp.Height / max.Y : 0;
             bmp = MakeGrid(bmp);
-            for (int i = 0; i < diagrommData.Count; i++) {
-                if (diagrommData[i].Count == 0 || !DiagrammEnable[i]) continue;
+            for (int i = 0; i < diagramData.Count; i++) {
+                if (diagramData[i].Count == 0 || !DiagrammEnable[i]) continue;
                 int width = bmp.Width;
                 int height = bmp.Height;
-                List<Point> points = diagrommData[i].Select(pnt => new Point {
+                List<Point> points = diagramData[i].Select(pnt => new Point {
                     X = (int)(pnt.X * xCof >= width ? width - 1 : pnt.X * xCof),
                     Y = (int)(height - pnt.Y * yCof >= height ? height - 1 : height - pnt.Y * yCof)
                 }).ToList();
                 bmp = CreateLine(bmp, points, LineColors[i]);
             }
-            bmp = WritePoints(bmp, diagrommData, dateBegin);
+            bmp = WritePoints(bmp, diagramData, dateBegin);
             Diagramm = Functions.ConvertBitmapToSource(bmp);
         }
 
@@ -1847,8 +1847,8 @@ namespace Quaratra.ViewModel {
             return bmp;
         }
 
-        private Bitmap WritePoints(Bitmap bmp, List<List<Point>> diagrommData, DateTime dateBegin) {
-            Point max = GetMax(diagrommData);
+        private Bitmap WritePoints(Bitmap bmp, List<List<Point>> diagramData, DateTime dateBegin) {
+            Point max = GetMax(diagramData);
             Font font = new Font("Arial", 8f);
             SolidBrush brush = new SolidBrush(Color.Black);
             StringFormat format = new StringFormat();
@@ -1869,12 +1869,12 @@ namespace Quaratra.ViewModel {
             return bmp;
         }
 
-        private Point GetMax(List<List<Point>> diagrommData) {
-            int maxX = diagrommData.Select(list => list.Count).Concat(new[] {0}).Max();
+        private Point GetMax(List<List<Point>> diagramData) {
+            int maxX = diagramData.Select(list => list.Count).Concat(new[] {0}).Max();
             int maxY = 0;
-            for (int i = 0; i < diagrommData.Count; i++) {
-                if (diagrommData[i].Count == 0 || !DiagrammEnable[i]) continue;
-                int y = diagrommData[i].Max(p => p.Y);
+            for (int i = 0; i < diagramData.Count; i++) {
+                if (diagramData[i].Count == 0 || !DiagrammEnable[i]) continue;
+                int y = diagramData[i].Max(p => p.Y);
                 if (y > maxY) maxY = y;
             }
             return new Point {X = maxX, Y = maxY};
@@ -1973,11 +1973,11 @@ namespace Quaratra.ViewModel {
             }
         }
 
-        private int _groupActionindex;
+        private int _groupActionIndex;
         public int GroupActionIndex {
-            get { return _groupActionindex; }
+            get { return _groupActionIndex; }
             set {
-                _groupActionindex = value;
+                _groupActionIndex = value;
                 OnPropertyChanged(nameof(GroupActionIndex));
             }
         }
@@ -2014,26 +2014,26 @@ namespace Quaratra.ViewModel {
             }
         }
 
-        private string _selectedClientTipe;
+        private string _selectedClientType;
         public string SelectedClientType {
-            get { return _selectedClientTipe ?? "Все"; }
+            get { return _selectedClientType ?? "Все"; }
             set {
                 _groupe = 0;
                 UpStepEnable = true;
                 DownStepEnable = false;
-                _selectedClientTipe = value;
+                _selectedClientType = value;
                 ClientList = new List<ListItemClient>();
                 OnPropertyChanged(nameof(SelectedClientType));
                 LoadClientList(value);
             }
         }
 
-        private int _allClientsCou;
-        public int AllClientsCou {
-            get { return _allClientsCou; }
+        private int _allClientsCount;
+        public int AllClientsCount {
+            get { return _allClientsCount; }
             set {
-                _allClientsCou = value;
-                OnPropertyChanged(nameof(AllClientsCou));
+                _allClientsCount = value;
+                OnPropertyChanged(nameof(AllClientsCount));
             }
         }
 
@@ -2173,13 +2173,13 @@ namespace Quaratra.ViewModel {
             }
         }
 
-        private bool _showSpnr;
+        private bool _showSpinner;
 
-        public bool ShowSpnr {
-            get { return _showSpnr; }
+        public bool ShowSpinner {
+            get { return _showSpinner; }
             set {
-                _showSpnr = value;
-                OnPropertyChanged(nameof(ShowSpnr));
+                _showSpinner = value;
+                OnPropertyChanged(nameof(ShowSpinner));
             }
         }
 

@@ -233,7 +233,7 @@ namespace Quaratra.ViewModel
             TrucksList = await LoadTrucks();
         }
 
-        public void ShowFasePassport(int index)
+        public void ShowFacePassport(int index)
         {
             var drivers = _drivers.First(x => x.Id == index);
             if (drivers.Face != null) ShowImageEditor(drivers.Face);
@@ -242,7 +242,7 @@ namespace Quaratra.ViewModel
                     MessageBoxImage.Asterisk);
         }
 
-        public void ShowFaseLicense(int index)
+        public void ShowFaceLicense(int index)
         {
             var drivers = _drivers.First(x => x.Id == index);
             if (drivers.LicenseFace != null) ShowImageEditor(drivers.LicenseFace);
@@ -1401,9 +1401,9 @@ namespace Quaratra.ViewModel
                         Content = Functions.ImageToByte(ive.ContentImage)
                     };
                     ShowInfoPanel("Сохранение изображения");
-                    var rsult = await _quaratra.Save(image);
+                    var result = await _quaratra.Save(image);
                     ShowInfoPanel();
-                    Functions.ShowSaveResult(rsult);
+                    Functions.ShowSaveResult(result);
                 }
             }
             catch
@@ -1642,13 +1642,13 @@ namespace Quaratra.ViewModel
                 Head = ipOrOoo4,
                 FactAdr = factAddress
             };
-            var contDat = DateTime.Today;
-            if (Functions.CheckBit(NewVersionClient.SignSteps.Step, 9)) contDat = NewVersionClient.SignSteps.Date9;
+            var contractDate = DateTime.Today;
+            if (Functions.CheckBit(NewVersionClient.SignSteps.Step, 9)) contractDate = NewVersionClient.SignSteps.Date9;
             // A year below 2000 means Date9 was never set (MinValue). Printing then signs the
             // contract with today's date and enables Save.
-            if (contDat.Year < 2000)
+            if (contractDate.Year < 2000)
             {
-                contDat = DateTime.Today;
+                contractDate = DateTime.Today;
                 SignContract();
                 SaveEnabled = true;
             }
@@ -1656,7 +1656,7 @@ namespace Quaratra.ViewModel
             // An unsigned print raises _signFlag so that Closing reminds the user to mark the
             // signature.
             if (!Functions.CheckBit(NewVersionClient.SignSteps.Step, 9)) _signFlag = true;
-            doc.CreateContract(contDat);
+            doc.CreateContract(contractDate);
         }
 
         /// <summary>
@@ -1703,7 +1703,7 @@ namespace Quaratra.ViewModel
         // Создание документа для ДИАДОК
         public void PrintDiadoc()
         {
-            var diadok = new DocProcessor
+            var diadoc = new DocProcessor
             {
                 Post = NewVersionClient.Requisites.ChifPost,
                 Ip = NewVersionClient.Requisites.ChifName ?? NewVersionClient.Requisites.SurName + " " + NewVersionClient.Requisites.Name + " " + NewVersionClient.Requisites.Patron,
@@ -1725,10 +1725,10 @@ namespace Quaratra.ViewModel
                 Email = NewVersionClient.Requisites.Email,
                 FullName = NewVersionClient.Requisites.FirmFullName
             };
-            diadok.CreateDiadoc();
+            diadoc.CreateDiadoc();
         }
 
-        public async void SendEmailDidoc()
+        public async void SendEmailDiadoc()
         {
             var mail = new EmailProcessor
             {
