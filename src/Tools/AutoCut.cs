@@ -42,8 +42,8 @@ namespace Quaratra.Tools
 				var result = newBmp.Clone(new Rectangle(x0, y0, x1 - x0, y1 - y0), newBmp.PixelFormat);
 				// A crop more than 5 times longer on one side than the other is taken as a bad
 				// detection, so the uncropped image is kept.
-				if ((double)result.Width / (double)result.Height > 5 ||
-				    (double)result.Height / (double)result.Width > 5)
+				if ((double)result.Width / result.Height > 5 ||
+				    (double)result.Height / result.Width > 5)
 					return bitmap;
 
 				return result;

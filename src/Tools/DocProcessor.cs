@@ -127,7 +127,7 @@ namespace Quaratra.Tools
 					var par = document.InsertParagraph("", false);
 					// Width is fixed at 600 and height keeps the aspect ratio: a 1200x1800 image
 					// becomes 600x900.
-					var picture = image.CreatePicture((int)(600 * ((double)bmp.Height / (double)bmp.Width)), 600);
+					var picture = image.CreatePicture((int)(600 * ((double)bmp.Height / bmp.Width)), 600);
 
 					par.InsertPicture(picture, 0);
 

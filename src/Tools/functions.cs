@@ -452,8 +452,7 @@ namespace Quaratra.Tools
         {
             var stream = new MemoryStream();
             img.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
-            var pic = stream;
-            return pic.ToArray();
+            return stream.ToArray();
         }
 
         public static List<ContactType> GetContactTypes()

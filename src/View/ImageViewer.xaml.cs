@@ -536,7 +536,7 @@ namespace Quaratra.View
             }
             // A single scale serves both axes because Uniform keeps the aspect ratio. For example,
             // a 2000-pixel-wide image shown at 500 gives 4.
-            var deltaX = (double)ContentImage.Width / MainImage.ActualWidth;
+            var deltaX = ContentImage.Width / MainImage.ActualWidth;
             // The 2 accounts for the 2-pixel border, so the crop starts inside the frame line.
             // Likewise, 4 in the size lines removes both borders.
             double beginX = EditBorder.Margin.Left - (MainImage.Margin.Left + borderX - 2);

@@ -79,7 +79,7 @@ namespace Quaratra.ViewModel
             return Task.Run(async () =>
             {
                 var toReturn = new ObservableCollection<CarForShow>();
-                _trucks = await _quaratra.LoadCars((int) Client.Client.Id, true);
+                _trucks = await _quaratra.LoadCars(Client.Client.Id, true);
                 foreach (var drivers in _trucks)
                 {
                     toReturn.Add(new CarForShow
@@ -101,7 +101,7 @@ namespace Quaratra.ViewModel
             return Task.Run(async () =>
             {
                 var toReturn = new ObservableCollection<CarForShow>();
-                _trailers = await _quaratra.LoadCars((int) Client.Client.Id, false);
+                _trailers = await _quaratra.LoadCars(Client.Client.Id, false);
                 foreach (var drivers in _trailers)
                 {
                     toReturn.Add(new CarForShow
@@ -123,7 +123,7 @@ namespace Quaratra.ViewModel
             return Task.Run(async () =>
             {
                 var toReturn = new ObservableCollection<DriverForShow>();
-                _drivers = await _quaratra.LoadDrivers((int) Client.Client.Id);
+                _drivers = await _quaratra.LoadDrivers(Client.Client.Id);
                 foreach (var drivers in _drivers)
                 {
                     toReturn.Add(new DriverForShow
@@ -147,7 +147,7 @@ namespace Quaratra.ViewModel
             var editor = new DriverEditor
             {
                 User = CurrentUser.Id,
-                ClientId = (int) Client.Client.Id
+                ClientId = Client.Client.Id
             };
             editor.UpdateDriversList += async (obj, arg) => { DriversList = await LoadDrivers(); };
             editor.ShowDialog();
@@ -158,7 +158,7 @@ namespace Quaratra.ViewModel
             var editor = new TruckEditor(car)
             {
                 User = CurrentUser.Id,
-                ClientId = (int) Client.Client.Id
+                ClientId = Client.Client.Id
             };
             editor.UpdateCarsList += async (obj, arg) =>
             {
@@ -173,7 +173,7 @@ namespace Quaratra.ViewModel
             var editor = new DriverEditor(_drivers.First(x => x.Id == index))
             {
                 User = CurrentUser.Id,
-                ClientId = (int) Client.Client.Id
+                ClientId = Client.Client.Id
             };
             editor.UpdateDriversList += async (obj, arg) => { DriversList = await LoadDrivers(); };
             editor.ShowDialog();
@@ -205,7 +205,7 @@ namespace Quaratra.ViewModel
                 : _trailers.First(x => x.Id == index))
             {
                 User = CurrentUser.Id,
-                ClientId = (int) Client.Client.Id
+                ClientId = Client.Client.Id
             };
             editor.UpdateCarsList += async (obj, arg) =>
             {
@@ -998,7 +998,7 @@ namespace Quaratra.ViewModel
             // Bit 9 of the step mask marks a signed contract; once it is set, signing controls
             // stay disabled.
             SubsEnable = !Functions.CheckBit(client.SignSteps.Step, 9);
-            InvoiceNum = _quaratra.GenInvoice((int) client.Client.Id);
+            InvoiceNum = _quaratra.GenInvoice(client.Client.Id);
             DriversList = await LoadDrivers();
             TrucksList = await LoadTrucks();
             TrailersList = await LoadTrailers();
@@ -1057,7 +1057,7 @@ namespace Quaratra.ViewModel
         /// </summary>
         public void CreateComments(bool needLoad = false)
         {
-            if (needLoad) NewVersionClient.Comments = _quaratra.GetComments((int) Client.Client.Id);
+            if (needLoad) NewVersionClient.Comments = _quaratra.GetComments(Client.Client.Id);
             // Setting a fresh empty list raises PropertyChanged before the filtered list is
             // assigned, so the view refreshes even when the new list has the same contents.
             CommentsList = new List<CommentItem>();
@@ -1697,7 +1697,7 @@ namespace Quaratra.ViewModel
             Step4 = true;
             SaveSteps();
 
-            _quaratra.SetObmetoGetCoins((int) NewVersionClient.Client.Id);
+            _quaratra.SetObmetoGetCoins(NewVersionClient.Client.Id);
         }
 
         // Создание документа для ДИАДОК

@@ -28,7 +28,6 @@ namespace Quaratra.Model.Bik
         {
             return Task.Run(() =>
             {
-                var bank = new BankDetailResponse();
                  try
                  {
                      var response = _client.Get<string>("api.html?type=json&bik=" + bik);
