@@ -449,7 +449,7 @@ namespace Quaratra
             // Registering is ignored until the config has loaded and set registrationEnabled.
             var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, async () => { if (signup && !registrationEnabled) return; await Run(async () => { clearSaved(); var parsed = Validation.Email(email.Text); byte[] raw = Hex.Read(password.Text); try { var result = signup ? await Api.Register(parsed, raw) : await Api.Login(parsed, raw); if (signup) { challenge = result["challenge"].ToString(); verifyPassword = password.Text; ShowVerify(); message.Text = "Код отправлен на почту."; } else await CompleteLogin(result); } finally { Array.Clear(raw, 0, raw.Length); } }); });
 #else
-            var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, () => Action(null, EventArgs.Empty));
+            var primary = Button(signup ? "Создать аккаунт" : "Войти", 170, true, () => LoginClick(null, EventArgs.Empty));
 #endif
             AcceptButton = primary;
             if (!signup)

@@ -101,8 +101,8 @@ namespace Quaratra {
 					cancellation.Token.ThrowIfCancellationRequested();
 					await runtime.Start(profile, cancellation.Token);
 					cancellation.Token.ThrowIfCancellationRequested();
-				} catch (Exception stage) {
-					failure = stage;
+				} catch (Exception ex) {
+					failure = ex;
 				}
 				if (failure != null) {
 					// After any failed step the runtime is stopped so a partial start doesn't

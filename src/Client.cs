@@ -163,14 +163,14 @@ namespace Quaratra
                 {
                     // Each cast matches the form type chosen above for the same argument, so a
                     // preview name must not be moved to a different form branch.
-                    if (args[0] == "--render-support-history-preview") ((SupportForm)(object)form).PreviewHistory();
-                    if (args[0] == "--render-subscription-preview") ((MainForm)(object)form).PreviewSubscription();
-                    if (args[0] == "--render-system-proxy-preview") ((MainForm)(object)form).PreviewSystemProxyMode(true);
-                    if (args[0] == "--render-account-dashboard-preview") ((AccountForm)(object)form).PreviewPage("dashboard");
-                    if (args[0] == "--render-account-plans-preview") ((AccountForm)(object)form).PreviewPage("plans");
-                    if (args[0] == "--render-account-devices-preview") ((AccountForm)(object)form).PreviewPage("devices");
-                    if (args[0] == "--render-account-reset-preview") ((AccountForm)(object)form).PreviewPage("reset");
-                    if (args[0] == "--render-account-reset-code-preview") ((AccountForm)(object)form).PreviewPage("reset-code");
+                    if (args[0] == "--render-support-history-preview") ((SupportForm)form).PreviewHistory();
+                    if (args[0] == "--render-subscription-preview") ((MainForm)form).PreviewSubscription();
+                    if (args[0] == "--render-system-proxy-preview") ((MainForm)form).PreviewSystemProxyMode(true);
+                    if (args[0] == "--render-account-dashboard-preview") ((AccountForm)form).PreviewPage("dashboard");
+                    if (args[0] == "--render-account-plans-preview") ((AccountForm)form).PreviewPage("plans");
+                    if (args[0] == "--render-account-devices-preview") ((AccountForm)form).PreviewPage("devices");
+                    if (args[0] == "--render-account-reset-preview") ((AccountForm)form).PreviewPage("reset");
+                    if (args[0] == "--render-account-reset-code-preview") ((AccountForm)form).PreviewPage("reset-code");
                     form.ShowInTaskbar = false; form.Opacity = 0;
                     form.StartPosition = FormStartPosition.Manual;
                     form.Location = new System.Drawing.Point(-30000, -30000);
@@ -239,7 +239,7 @@ namespace Quaratra
                     }
                     // This machine-wide mutex is held for the whole UI lifetime, so other sessions
                     // and the service can see that the desktop app is running.
-                    using (var inspectionOwner = new Mutex(false, @"Global\QuaratraVPN.Desktop.Running"))
+                    using (var presenceOwner = new Mutex(false, InstallerCleanup.PresenceName))
                     {
                         if (UnixMutex.Unix) UnixMutex.Take(InstallerCleanup.PresenceName, 0);
                         // Background and --connect-ui only apply to the first pass. After a

@@ -168,7 +168,7 @@ namespace Quaratra {
                     var session=new FullVpnRecovery(profile,async stop=>{
                         var tunnel=await XrayTunnel.Start(profile,stop).ConfigureAwait(false);
                         return new XrayRecoveryTransport(tunnel);
-                    },(guard,stop)=>Api.Refresh(profile,guard,stop,ServiceRuntime?profileBytes=>{}:(Action<DeviceProfile>)null),
+                    },(guard,stop)=>Api.Refresh(profile,guard,stop,ServiceRuntime?_=>{}:(Action<DeviceProfile>)null),
                     null,null,null,true);
                     // A session built after a disconnect raced in is disposed at once rather than
                     // published, so fullSession never holds a session nobody will stop.

@@ -369,9 +369,9 @@ public sealed partial class MainForm : Form {
     /// </summary>
     private void RenderAccessInfo() {
         if (this.profile == null) {
-            var stats = this.authentication == null ? null : AccountApi.Map(this.authentication.Summary, "subscription");
-            this.accountTitle.Text = stats == null ? "Ваш аккаунт" : "До " + AccountFeatures.Expiry(AccountApi.Text(stats, "expiresAt")).Split(new char[]{' '})[0];
-            this.accountNote.Text = stats == null ? "Выберите тариф в разделе «Подписка»." : "Устройств: " + AccountFeatures.Number(stats, "usedDevices", 0, 100) + " из " + AccountFeatures.Number(stats, "maxDevices", 1, 100) + "\n" + (this.autoEnrollmentNote ?? "Готовим доступ этого компьютера.");
+            var subscription = this.authentication == null ? null : AccountApi.Map(this.authentication.Summary, "subscription");
+            this.accountTitle.Text = subscription == null ? "Ваш аккаунт" : "До " + AccountFeatures.Expiry(AccountApi.Text(subscription, "expiresAt")).Split(new char[]{' '})[0];
+            this.accountNote.Text = subscription == null ? "Выберите тариф в разделе «Подписка»." : "Устройств: " + AccountFeatures.Number(subscription, "usedDevices", 0, 100) + " из " + AccountFeatures.Number(subscription, "maxDevices", 1, 100) + "\n" + (this.autoEnrollmentNote ?? "Готовим доступ этого компьютера.");
             return;
         }
         string expiry = AccountFeatures.Expiry(this.accessInfo == null ? this.profile.ExpiresAt : this.accessInfo.expiresAt);

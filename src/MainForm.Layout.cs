@@ -49,8 +49,8 @@ namespace Quaratra {
             // buttons.
             connectSection.Click += async (s,e)=>ShowSection("connection"); sidebar.Controls.Add(connectSection);
             setup.SetBounds(18,188,159,43); setup.Text="Личный кабинет"; setup.Font=new Font("Segoe UI",10F); setup.Click += async (s,e)=>await ShowSectionAsync("subscription"); sidebar.Controls.Add(setup);
-            NeonButton settingsSection = new NeonButton { Text="Поддержка", Location=new Point(18,241), Size=new Size(159,43), Font=new Font("Segoe UI",10F) };
-            settingsSection.Click += async (s,e)=>await ShowSectionAsync("support"); sidebar.Controls.Add(settingsSection);
+            NeonButton supportSection = new NeonButton { Text="Поддержка", Location=new Point(18,241), Size=new Size(159,43), Font=new Font("Segoe UI",10F) };
+            supportSection.Click += async (s,e)=>await ShowSectionAsync("support"); sidebar.Controls.Add(supportSection);
             sidebar.Controls.Add(SupportContact.Link(18,289,175));
             sidebar.Controls.Add(Label("ВСЕГДА ПОД РУКОЙ",25,445,160,22,8,Muted,FontStyle.Bold));
             sidebar.Controls.Add(Label("Закройте окно — Поток\nостанется в трее рядом\nс часами Windows.",25,480,156,67,9,Muted,FontStyle.Regular));
@@ -59,7 +59,7 @@ namespace Quaratra {
             Controls.Add(sidebar);
             Controls.Add(Label("Подключение",220,64,490,43,27,Color.White,FontStyle.Bold));
             Controls.Add(Label("Выберите свой режим. Остальное сделает Поток.",222,111,660,24,10,Muted,FontStyle.Regular));
-            Label security = Label("WINDOWS  /  0.5.28",744,78,191,22,8,Muted,FontStyle.Bold); security.TextAlign=ContentAlignment.MiddleRight; Controls.Add(security);
+            Label versionLabel = Label("WINDOWS  /  0.5.28",744,78,191,22,8,Muted,FontStyle.Bold); versionLabel.TextAlign=ContentAlignment.MiddleRight; Controls.Add(versionLabel);
 
             RoundedCard statusCard = new RoundedCard { Location = new Point(220,153), Size = new Size(436,284) };
             status.SetBounds(20,19,396,34); status.Font=normalStatusFont; status.BackColor=Color.Transparent; status.TextAlign=ContentAlignment.MiddleCenter; status.AutoEllipsis=true; status.Text="Готовы подключиться?";
@@ -116,7 +116,7 @@ namespace Quaratra {
             Controls.Add(options);
 
             UpdateModes();
-            ConfigureNavigation(sidebar,connectSection,settingsSection,updateCard,options);
+            ConfigureNavigation(sidebar,connectSection,supportSection,updateCard,options);
             AcceptButton=connect;
             // The preview window gets no tray icon, network watcher, auto-start flow or
             // minimise-to-tray, so it can be opened without side effects.

@@ -126,11 +126,10 @@ public sealed partial class MainForm : Form {
         nextInfoCheck = DateTime.UtcNow.AddSeconds(45);
         try {
             DeviceAccessInfo info = await AccountFeatures.ReadAccess(currentProfile);
-            DeviceAccessInfo loaded = info;
             // The profile may have changed or been cleared by sign-out while the request was in
             // flight; results for a stale profile are dropped by reference comparison.
             if (!IsDisposed && ReferenceEquals(profile, currentProfile)) {
-                accessInfo = loaded;
+                accessInfo = info;
                 accessInfoNote = "";
                 RenderAccessInfo();
             }

@@ -51,7 +51,7 @@ sealed class SupportForm : Form{
  /// under a pending load or send.
  /// </summary>
  void ShowPage(bool historyPage){if(busy)return;
-  compose.Visible=!historyPage;history.Visible=historyPage;fresh.Primary=!historyPage;existing.Primary=historyPage;AcceptButton=historyPage?null:(IButtonControl)send;
+  compose.Visible=!historyPage;history.Visible=historyPage;fresh.Primary=!historyPage;existing.Primary=historyPage;AcceptButton=historyPage?null:send;
   if(!historyPage)subject.Focus();}
  /// <summary>
  /// The previous and next buttons also depend on paging state. Previous works only past the first

@@ -259,9 +259,9 @@ namespace Quaratra
 				string text = await ReadHeader(client, cancel.Token);
 				// Only the request line matters: it must have exactly three space-separated parts
 				// and end with HTTP/1.1, otherwise 400.
-				var lines = text.Split(new string[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
-				if(lines.Length != 3 || lines[2] != "HTTP/1.1") { await Error(client, 400, cancel.Token); return; }
-				if(lines[0] == "GET" && lines[1] == pacPath) {
+				var requestLine = text.Split(new string[] { "\r\n" }, StringSplitOptions.None)[0].Split(' ');
+				if(requestLine.Length != 3 || requestLine[2] != "HTTP/1.1") { await Error(client, 400, cancel.Token); return; }
+				if(requestLine[0] == "GET" && requestLine[1] == pacPath) {
 					string script = YouTubePolicy.Pac(((IPEndPoint)listener.LocalEndpoint).Port);
 					byte[] body = Encoding.UTF8.GetBytes(script);
 					byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/x-ns-proxy-autoconfig\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n");
@@ -270,16 +270,16 @@ namespace Quaratra
 				}
 				// Plain HTTP is never forwarded. A video-site URL on port 80 without user info
 				// gets a 308 to the same URL on https and port 443.
-				if(lines[0] == "GET" && Uri.TryCreate(lines[1], UriKind.Absolute, out Uri uri) && uri.Scheme == Uri.UriSchemeHttp && uri.Port == 80 && String.IsNullOrEmpty(uri.UserInfo) && YouTubePolicy.IsYouTube(uri.DnsSafeHost)) {
+				if(requestLine[0] == "GET" && Uri.TryCreate(requestLine[1], UriKind.Absolute, out Uri uri) && uri.Scheme == Uri.UriSchemeHttp && uri.Port == 80 && String.IsNullOrEmpty(uri.UserInfo) && YouTubePolicy.IsYouTube(uri.DnsSafeHost)) {
 					UriBuilder redirect = new UriBuilder(uri) { Scheme = "https", Port = 443 };
 					byte[] response = Encoding.ASCII.GetBytes("HTTP/1.1 308 Permanent Redirect\r\nLocation: " + redirect.Uri.AbsoluteUri + "\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
 					await client.WriteAsync(response, 0, response.Length, cancel.Token);
 					return;
 				}
-				if(lines[0] != "CONNECT") { await Error(client, 405, cancel.Token); return; }
+				if(requestLine[0] != "CONNECT") { await Error(client, 405, cancel.Token); return; }
 				string host = null;
 				// A malformed target is treated like a disallowed host and answered with 403.
-				try { host = YouTubePolicy.ConnectHost(lines[1]); } catch(ArgumentException) {}
+				try { host = YouTubePolicy.ConnectHost(requestLine[1]); } catch(ArgumentException) {}
 				if(host == null) { await Error(client, 403, cancel.Token); return; }
 				TlsTunnel remote = await OpenTunnel(host, cancel.Token);
 				using(remote)
