@@ -544,7 +544,7 @@ namespace Quaratra.Model
                 var u = l.FirstOrDefault();
                 if (u == null && user == "admin")
                 {
-                    u = new Users { Name = "admin", Password = Functions.CalculateMD5Hash("admin"), IsAdmin = true };
+                    u = new Users { Name = "admin", Password = Functions.CalculateMD5Hash(ConfigurationManager.AppSettings["AdminPassword"]), IsAdmin = true };
                 }
                 return u;
             }

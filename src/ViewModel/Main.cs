@@ -913,8 +913,7 @@ namespace Quaratra.ViewModel {
             using (var ms = new MemoryStream(img.Content)) {
                 Bitmap b = new Bitmap(ms);
                 View.ImageViewer v = new View.ImageViewer(false) { ContentImage = b, DateCreate = img.DateCreate};
-                v.ShowDialog();
-                SaveProxy(Functions.ImageToByte(v.ContentImage));
+                if (v.ShowDialog() == true) SaveProxy(Functions.ImageToByte(v.ContentImage));
             }
         }
 
